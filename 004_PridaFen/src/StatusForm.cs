@@ -33,7 +33,7 @@ namespace PridaFen
                 pServiceNotRunning.Visible = false;
                 pServiceRunning.Visible = true;
             }
-            else if ((serviceConfig != null) && (serviceConfig.InstallFlavour != CompanionServiceInstallFlavour.NONE))
+            else if ((serviceConfig != null) && (serviceConfig.InstallFlavour != CompanionServiceConfig.EInstallFlavour.Portable))
             {
                 eInstallationMode2.Text = serviceConfig.InstallFlavour.ToString();
 

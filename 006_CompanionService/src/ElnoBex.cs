@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.ServiceProcess;
 
-using VeldaNix.LibCs;
+using SpringCard.LibCs;
 
 namespace CompanionService
 {

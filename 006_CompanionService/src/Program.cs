@@ -6,11 +6,10 @@ using System.Reflection;
 using System.ServiceProcess;
 
 using CompanionService.Config;
-using CompanionService.Protocol;
 using CompanionService.Status;
 
-using VeldaNix.LibCs;
-using VeldaNix.LibCs.Windows;
+using SpringCard.LibCs;
+using SpringCard.LibCs.Windows;
 
 namespace CompanionService
 {
@@ -38,7 +37,7 @@ namespace CompanionService
         private static Mode mode = Mode.None;
         private static bool elevate = false;
         private static bool pause = false;
-        private static CompanionServiceConfig.EInstallFlavour setFlavour = CompanionServiceConfig.EInstallFlavour.None;
+        private static CompanionServiceConfig.EInstallFlavour setFlavour = CompanionServiceConfig.EInstallFlavour.Unknown;
         private static CompanionServiceConfig serviceConfig;
 
         static void Main(string[] args)
@@ -420,7 +419,7 @@ namespace CompanionService
             try
             {
                 Console.WriteLine("Installing the service...");
-                serviceConfig.InstallFlavour = CompanionServiceConfig.EInstallFlavour.Both;
+                serviceConfig.InstallFlavour = CompanionServiceConfig.EInstallFlavour.AllUsersWithService;
                 // InstallHelper runs the installers in this assembly marked RunInstaller(true),
                 // here ProjectInstaller, and throws on failure, which lands in the catch below.
                 ManagedInstallerClass.InstallHelper(new string[] { Assembly.GetExecutingAssembly().Location });

@@ -1,5 +1,5 @@
 using System;
-using VeldaNix.LibCs;
+using SpringCard.LibCs;
 
 namespace CompanionService
 {

@@ -204,22 +204,22 @@ namespace CompanionServiceTray
             // root, and the others under CommonApplicationData.
             switch (backgroundServiceConfig.InstallFlavour)
             {
-                case CompanionServiceConfig.EInstallFlavour.AllUsers:
+                case CompanionServiceConfig.EInstallFlavour.Portable:
                     rbSystemUseTray.Checked = true;
                     cbTrayNotAdminNoOptions.Enabled = false;
                     dlgBrowseLogDirectory.RootFolder = Environment.SpecialFolder.LocalApplicationData;
                     break;
-                case CompanionServiceConfig.EInstallFlavour.AllUsersWithoutAdminRights:
+                case CompanionServiceConfig.EInstallFlavour.SingleUser:
                     rbSystemUseTray.Checked = true;
                     cbTrayNotAdminNoOptions.Enabled = false;
                     dlgBrowseLogDirectory.RootFolder = Environment.SpecialFolder.LocalApplicationData;
                     break;
-                case CompanionServiceConfig.EInstallFlavour.AllUsersWithAdminRightsRequired:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersNoService:
                     rbSystemUseTray.Checked = true;
                     cbTrayNotAdminNoOptions.Enabled = true;
                     dlgBrowseLogDirectory.RootFolder = Environment.SpecialFolder.CommonApplicationData;
                     break;
-                case CompanionServiceConfig.EInstallFlavour.Service:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersWithService:
                     rbSystemUseService.Checked = true;
                     dlgBrowseLogDirectory.RootFolder = Environment.SpecialFolder.CommonApplicationData;
                     break;
@@ -380,11 +380,11 @@ namespace CompanionServiceTray
             // buttons on the System tab. AllUsers matches no case and shows no message.
             switch (backgroundServiceConfig.InstallFlavour)
             {
-                case CompanionServiceConfig.EInstallFlavour.AllUsersWithoutAdminRights:
-                case CompanionServiceConfig.EInstallFlavour.AllUsersWithAdminRightsRequired:
+                case CompanionServiceConfig.EInstallFlavour.SingleUser:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersNoService:
                     MessageBox.Show(this, T._("The configuration has been saved. To apply the new settings, please log-out from your Windows session, then log-in again."), this.Text);
                     break;
-                case CompanionServiceConfig.EInstallFlavour.Service:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersWithService:
                     MessageBox.Show(this, T._("The configuration has been saved. To apply the new settings, please restart the computer."), this.Text);
                     break;
             }

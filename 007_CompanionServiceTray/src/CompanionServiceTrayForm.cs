@@ -91,22 +91,22 @@ namespace CompanionServiceTray
             logger.debug("Installation flavour: {0}", serviceConfig.InstallFlavour);
             switch (serviceConfig.InstallFlavour)
             {
-                case CompanionServiceConfig.EInstallFlavour.None:
+                case CompanionServiceConfig.EInstallFlavour.Portable:
                     {
                         this.miOptions.Visible = false;
                         this.miGlobalOptions.Visible = false;
                         break;
                     }
 
-                case CompanionServiceConfig.EInstallFlavour.Tray_User:
+                case CompanionServiceConfig.EInstallFlavour.SingleUser:
                     {
                         this.miOptions.Visible = true;
                         this.miGlobalOptions.Visible = false;
                         break;
                     }
 
-                case CompanionServiceConfig.EInstallFlavour.Tray_Global:
-                case CompanionServiceConfig.EInstallFlavour.Service_Global:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersNoService:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersWithService:
                     {
                         this.miOptions.Visible = false;
                         // In global flavours, DisableOptionsIfNotAdmin hides the global options
@@ -395,9 +395,9 @@ namespace CompanionServiceTray
                 // FormClosing do nothing for it.
                 switch (serviceConfig.InstallFlavour)
                 {
-                    case CompanionServiceConfig.EInstallFlavour.None:
-                    case CompanionServiceConfig.EInstallFlavour.Tray_User:
-                    case CompanionServiceConfig.EInstallFlavour.Tray_Global:
+                    case CompanionServiceConfig.EInstallFlavour.Portable:
+                    case CompanionServiceConfig.EInstallFlavour.SingleUser:
+                    case CompanionServiceConfig.EInstallFlavour.AllUsersNoService:
                         {
                             logger.info("Launching SpringCard Companion Service as tray icon");
                             logger.debug("Creating the service core object");
@@ -405,7 +405,7 @@ namespace CompanionServiceTray
                             break;
                         }
 
-                    case CompanionServiceConfig.EInstallFlavour.Service_Global:
+                    case CompanionServiceConfig.EInstallFlavour.AllUsersWithService:
                         {
                             logger.info("SpringCard Companion Service shall be running as a background service");
                             break;

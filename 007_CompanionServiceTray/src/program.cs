@@ -73,7 +73,7 @@ namespace CompanionServiceTray
             // exits without a UAC prompt. Under a Service install, OptionsGlobal is still allowed.
             switch (cfg.InstallFlavour)
             {
-                case CompanionServiceConfig.EInstallFlavour.Tray:
+                case CompanionServiceConfig.EInstallFlavour.SingleUser:
                     switch (mode)
                     {
                         case Mode.OptionsGlobal:
@@ -83,7 +83,7 @@ namespace CompanionServiceTray
                             goto exit;
                     };
                     break;
-                case CompanionServiceConfig.EInstallFlavour.Service:
+                case CompanionServiceConfig.EInstallFlavour.AllUsersWithService:
                     switch (mode)
                     {
                         case Mode.InstallGlobal:
@@ -129,7 +129,7 @@ namespace CompanionServiceTray
                     // Flavours ordered after Tray in the enum need administrative rights, so this
                     // depends on the declaration order of EInstallFlavour. Unknown and Tray may be
                     // set by a normal user.
-                    if (setFlavour > CompanionServiceConfig.EInstallFlavour.Tray && !admin)
+                    if (setFlavour > CompanionServiceConfig.EInstallFlavour.SingleUser && !admin)
                     {
                         Console.WriteLine("Global changes must be performed with administrative priviledges.");
                         goto exit;

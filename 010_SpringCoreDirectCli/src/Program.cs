@@ -172,7 +172,7 @@ namespace SpringCoreDirectCli
                     doStart = false;
                     break;
 
-                case 'p':
+                case 257:
                     doStop = false;
                     break;
 
@@ -191,10 +191,10 @@ namespace SpringCoreDirectCli
         {
             /*
              * The number in LongOpt() constructor is the value that will be returned by the Getopt class, we took
-             * the corresponding lower-case letter which should never be used as a shorthand option name.
+             * the corresponding lower-case letter, or 257 for --no-stop since 'p' is --pcsc in the base class.
              */
             options.Add(new LongOpt("no-start", Argument.No, null, 's'));
-            options.Add(new LongOpt("no-stop", Argument.No, null, 'p'));
+            options.Add(new LongOpt("no-stop", Argument.No, null, 257));
             options.Add(new LongOpt("monitor", Argument.No, null, 'm'));
         }
 
@@ -202,7 +202,7 @@ namespace SpringCoreDirectCli
         {
             // These short letters must match the values given to the LongOpt entries, so
             // OnParseArg sees the same code for the short and long forms.
-            optstring += "spm";
+            optstring += "sm";
         }
 
         protected override void Banner()

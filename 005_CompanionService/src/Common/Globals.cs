@@ -4,8 +4,8 @@ using CompanionService.LookupSetup;
 using CompanionService.Pcsc;
 using CompanionService.Watchers;
 using Grapevine.Server;
-using VeldaNix.LibCs;
-using VeldaNix.SpringCore.Direct;
+using SpringCard.LibCs;
+using SpringCard.SpringCore.Direct;
 using System.Collections.Concurrent;
 
 namespace CompanionService.Common

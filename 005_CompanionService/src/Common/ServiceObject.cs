@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using VeldaNix.LibCs;
-using VeldaNix.LibCs.Windows;
+using SpringCard.LibCs;
+using SpringCard.LibCs.Windows;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

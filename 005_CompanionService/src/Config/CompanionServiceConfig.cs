@@ -494,6 +494,11 @@ namespace CompanionService.Config
             return true;
         }
 
+        public override string ToString()
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
+        }
+
         /// <summary>
         /// These helpers route every read and write to the branch of the current install flavour.
         /// </summary>

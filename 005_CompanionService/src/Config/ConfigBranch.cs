@@ -7,6 +7,7 @@ namespace CompanionService.Config
     {
         None = 0,
         User,
-        Machine
+        Machine,
+        First
     };
 }

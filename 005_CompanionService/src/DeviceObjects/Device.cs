@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 
 
-using VeldaNix.LibCs;
-using VeldaNix.PCSC;
-using VeldaNix.SpringCore.Direct;
-using VeldaNix.SpringCore.Direct.PCSC;
+using SpringCard.LibCs;
+using SpringCard.PCSC;
+using SpringCard.SpringCore.Direct;
+using SpringCard.SpringCore.Direct.PCSC;
 
 using CompanionService.Common;
 using CompanionService.Rest;

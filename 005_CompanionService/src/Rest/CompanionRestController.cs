@@ -4,7 +4,7 @@ using System;
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using VeldaNix.LibCs;
+using SpringCard.LibCs;
 
 namespace CompanionService.Rest
 {
@@ -12,13 +12,13 @@ namespace CompanionService.Rest
 	{
 		#region Logger
 
-		VeldaNix.LibCs.Logger logger;
+		SpringCard.LibCs.Logger logger;
 
 		private int instance = 0;
 
 		public CompanionRestController()
 		{
-			logger = new VeldaNix.LibCs.Logger(this, instance++.ToString());
+			logger = new SpringCard.LibCs.Logger(this, instance++.ToString());
 		}
 
 		#endregion
@@ -899,7 +899,7 @@ namespace CompanionService.Rest
 			{
 				if (CompanionService.Common.Globals.LookupSetupInstance != null && CompanionService.Common.Globals.LookupSetupInstance.Running)
 				{
-					SendResponseError(context, HttpCode.Unprocessable_Entity, VeldaNix.LibCs.T._("Already Running"));
+					SendResponseError(context, HttpCode.Unprocessable_Entity, SpringCard.LibCs.T._("Already Running"));
 					return;
 				}
 
@@ -923,7 +923,7 @@ namespace CompanionService.Rest
 			{
 				if (CompanionService.Common.Globals.LookupSetupInstance == null || (!(CompanionService.Common.Globals.LookupSetupInstance is CompanionService.LookupSetup.LookupCore)))
 				{
-					SendResponseError(context, HttpCode.Unprocessable_Entity, VeldaNix.LibCs.T._("Not Active"));
+					SendResponseError(context, HttpCode.Unprocessable_Entity, SpringCard.LibCs.T._("Not Active"));
 					return;
 				}
 
@@ -960,11 +960,11 @@ namespace CompanionService.Rest
 				if (CompanionService.Common.Globals.LookupSetupInstance != null && CompanionService.Common.Globals.LookupSetupInstance.Running)
 				{
 					if (CompanionService.Common.Globals.LookupSetupInstance is CompanionService.LookupSetup.LookupCore)
-						SendResponseError(context, HttpCode.Unprocessable_Entity, VeldaNix.LibCs.T._("Lookup is Running"));
+						SendResponseError(context, HttpCode.Unprocessable_Entity, SpringCard.LibCs.T._("Lookup is Running"));
 					else if (CompanionService.Common.Globals.LookupSetupInstance is CompanionService.LookupSetup.SetupCore)
-						SendResponseError(context, HttpCode.Unprocessable_Entity, VeldaNix.LibCs.T._("Setup is Running"));
+						SendResponseError(context, HttpCode.Unprocessable_Entity, SpringCard.LibCs.T._("Setup is Running"));
 					else
-						SendResponseError(context, HttpCode.Unprocessable_Entity, VeldaNix.LibCs.T._("Lookup or Setup is Running"));
+						SendResponseError(context, HttpCode.Unprocessable_Entity, SpringCard.LibCs.T._("Lookup or Setup is Running"));
 					return;
 				}
 
@@ -1215,7 +1215,7 @@ namespace CompanionService.Rest
 
 			public static RestResponse Error(HttpCode code, string message)
 			{
-				VeldaNix.LibCs.Logger.Trace("Error response: {0}/{1}", (int)code, message);
+				SpringCard.LibCs.Logger.Trace("Error response: {0}/{1}", (int)code, message);
 				return new RestResponse
 				{
 					code = code,

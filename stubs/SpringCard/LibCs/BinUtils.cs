@@ -1,0 +1,16 @@
+// Stand-in for SpringCard.LibCs.BinUtils: byte array helpers.
+using System;
+
+namespace SpringCard.LibCs
+{
+	public static partial class BinUtils
+	{
+		public static byte[] Concat(byte first, byte[] rest)
+		{
+			byte[] result = new byte[1 + rest.Length];
+			result[0] = first;
+			Array.Copy(rest, 0, result, 1, rest.Length);
+			return result;
+		}
+	}
+}

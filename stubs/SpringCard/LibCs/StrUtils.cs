@@ -1,0 +1,29 @@
+// Stand-in for SpringCard.LibCs.StrUtils: string and encoding helpers.
+using System;
+using System.Text;
+
+namespace SpringCard.LibCs
+{
+	public static partial class StrUtils
+	{
+		public static byte[] Base64Decode(string s)
+		{
+			return Convert.FromBase64String(s);
+		}
+
+		public static byte[] ToBytes(string s)
+		{
+			return Encoding.UTF8.GetBytes(s);
+		}
+
+		public static string ToStr_UTF8(byte[] buffer)
+		{
+			return (buffer != null) ? Encoding.UTF8.GetString(buffer) : "";
+		}
+
+		public static string ToStr_UTF8(byte[] buffer, int offset)
+		{
+			return Encoding.UTF8.GetString(buffer, offset, buffer.Length - offset);
+		}
+	}
+}
