@@ -31,10 +31,16 @@ namespace Tests
 			}
 		}
 
-		/// <summary>Starts bin/program.exe with the arguments (one string, as on a command line).</summary>
-		public RunningProgram Start(string program, string arguments)
+		/// <summary>Starts bin/program.exe with the arguments (one string, as on a command line); terminal: in a
+		/// pseudo-terminal, as from a console (Mono's Console.ReadKey waits only there).</summary>
+		public RunningProgram Start(string program, string arguments, bool terminal = false)
 		{
-			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(RepoRoot, "bin", program + ".exe") + "\" " + arguments);
+			string command = "mono \"" + Path.Combine(RepoRoot, "bin", program + ".exe") + "\" " + arguments;
+			ProcessStartInfo info = terminal ? new ProcessStartInfo("script", "-qfec '" + command + "' /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
+			if (terminal)
+				info.EnvironmentVariables["TERM"] = "xterm";
+			info.EnvironmentVariables["HOME"] = Folder;
+			info.EnvironmentVariables["COMPANION_MACHINE_CONFIG"] = Path.Combine(Folder, "machine.cfg");
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
 			info.RedirectStandardOutput = true;
@@ -121,6 +127,13 @@ namespace Tests
 		public void Close()
 		{
 			process.StandardInput.Close();
+		}
+
+		/// <summary>Ends a program that runs until it is stopped (a server).</summary>
+		public void Kill()
+		{
+			process.Kill();
+			process.WaitForExit();
 		}
 
 		/// <summary>Waits until the output holds the text; false on timeout.</summary>

@@ -292,7 +292,7 @@ namespace SpringCoreDirectCli
                     for (UInt16 id = 0x00; id <= 0xFF; id++)
                     {
                         byte[] info_raw = null;
-                        if (!device.Control.GetData((byte)id, ref info_raw))
+                        if (!device.Control.GetData((byte)id, out info_raw))
                         {
                             // With --ignore-errors, failing ids are skipped silently. Without it,
                             // a failure on id 0 is reported and the loop continues. A failure on
@@ -312,7 +312,7 @@ namespace SpringCoreDirectCli
 
                         string k = null, v = null;
                         UInt64 i = 0;
-                        DirectDevice.GetData.FormatEntry((byte)id, info_raw, ref k, ref v, ref i);
+                        DirectDevice.GetData.FormatEntry((byte)id, info_raw, out k, out v, out i);
 
                         // FormatEntry returns either a text value in v or a number in i. When v is
                         // empty, the numeric value is printed instead.
@@ -1496,7 +1496,7 @@ namespace SpringCoreDirectCli
             Console.WriteLine("     --ignore-errors      Continue even if the device returns an error");
             Console.WriteLine();
 
-            Usage_Common();
+            Usage_Common(true);
         }
 
         protected override void OverrideArgsOptions(ref List<LongOpt> options)

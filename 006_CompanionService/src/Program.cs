@@ -497,6 +497,8 @@ namespace CompanionService
             IsRunning = false;
             // The lookup uses an exact, case-sensitive name. If no service matches, both outputs
             // stay false.
+            try
+            {
             foreach (ServiceController s in ServiceController.GetServices())
             {
                 if (s.ServiceName.Equals(ElnoBex.ServiceName))
@@ -505,6 +507,11 @@ namespace CompanionService
                     IsRunning = s.Status == ServiceControllerStatus.Running;
                     break;
                 }
+            }
+            }
+            catch (NotImplementedException)
+            {
+                // No service control manager to ask (Mono off Windows)
             }
         }
 

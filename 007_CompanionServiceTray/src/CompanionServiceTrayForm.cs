@@ -271,6 +271,13 @@ namespace CompanionServiceTray
 
         public void NotifyUser(int timeout, string title, string text, string icon)
         {
+            // Called from the REST thread: the balloon and the message box belong to the UI thread
+            if (InvokeRequired)
+            {
+                BeginInvoke(new System.Action(() => NotifyUser(timeout, title, text, icon)));
+                return;
+            }
+
             logger.trace("User notification (title={0}, text={1}, icon={2}, timeout={3})", title, text, icon, timeout);
 
             if (String.IsNullOrEmpty(title))

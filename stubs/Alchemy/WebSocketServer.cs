@@ -1,35 +1,42 @@
-// Stand-in for the Alchemy WebSocket server library (not available).
-// Compile-only placeholder (service issue): the server does not listen yet; its WebSocket
-// behaviour comes with the WebSocket issue.
+// Stand-in for Alchemy's WebSocketServer (the Alchemy library is not available): the listening,
+// handshake and framing are handed on to WebSocketSharp's server.
 using System;
 using System.Net;
 using Alchemy.Classes;
 
 namespace Alchemy
 {
+	/// <summary>
+	/// Accepts clients on the given address and port and reports each one through the On*
+	/// callbacks with its UserContext. TimeOut closes a client that sends nothing for that long.
+	/// </summary>
 	public class WebSocketServer : IDisposable
 	{
+		public OnEventDelegate OnReceive, OnSend, OnConnect, OnConnected, OnDisconnect;
+		public TimeSpan TimeOut = TimeSpan.FromMinutes(1);
+
+		private WebSocketSharp.Server.WebSocketServer server;
+
 		public WebSocketServer(int port, IPAddress listenAddress)
 		{
+			server = new WebSocketSharp.Server.WebSocketServer(listenAddress, port, false);
+			server.AddWebSocketService<UserContext.Session>("/", () => new UserContext.Session(this));
 		}
-
-		public OnEventDelegate OnReceive { get; set; }
-		public OnEventDelegate OnSend { get; set; }
-		public OnEventDelegate OnConnect { get; set; }
-		public OnEventDelegate OnConnected { get; set; }
-		public OnEventDelegate OnDisconnect { get; set; }
-		public TimeSpan TimeOut { get; set; }
 
 		public void Start()
 		{
+			server.Start();
 		}
 
 		public void Stop()
 		{
+			if (server.IsListening)
+				server.Stop();
 		}
 
 		public void Dispose()
 		{
+			Stop();
 		}
 	}
 }

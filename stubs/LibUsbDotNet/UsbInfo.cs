@@ -1,26 +1,43 @@
-// Stand-in for the LibUsbDotNet library (not available).
-// Compile-only placeholder (service issue): declarations only, the device issue gives them their
-// behaviour.
+// Stand-in for the LibUsbDotNet library (not available): the descriptors of a device on the bus (UsbDevice.cs).
 using System.Collections.Generic;
 using LibUsbDotNet.Descriptors;
 
 namespace LibUsbDotNet.Info
 {
-	public abstract class UsbDeviceInfo
+	public class UsbDeviceInfo
 	{
-		public abstract string SerialString { get; }
-		public abstract string ManufacturerString { get; }
-		public abstract string ProductString { get; }
+		internal UsbDeviceInfo(string serialString, string manufacturerString, string productString)
+		{
+			SerialString = serialString;
+			ManufacturerString = manufacturerString;
+			ProductString = productString;
+		}
+
+		public string SerialString { get; private set; }
+		public string ManufacturerString { get; private set; }
+		public string ProductString { get; private set; }
 	}
 
-	public abstract class UsbConfigInfo
+	public class UsbConfigInfo
 	{
-		public abstract IList<UsbInterfaceInfo> InterfaceInfoList { get; }
+		internal UsbConfigInfo(params ClassCodeType[] interfaceClasses)
+		{
+			InterfaceInfoList = new List<UsbInterfaceInfo>();
+			foreach (ClassCodeType interfaceClass in interfaceClasses)
+				InterfaceInfoList.Add(new UsbInterfaceInfo(interfaceClass));
+		}
+
+		public IList<UsbInterfaceInfo> InterfaceInfoList { get; private set; }
 	}
 
-	public abstract class UsbInterfaceInfo
+	public class UsbInterfaceInfo
 	{
-		public abstract UsbInterfaceDescriptor Descriptor { get; }
+		internal UsbInterfaceInfo(ClassCodeType interfaceClass)
+		{
+			Descriptor = new UsbInterfaceDescriptor(interfaceClass);
+		}
+
+		public UsbInterfaceDescriptor Descriptor { get; private set; }
 	}
 }
 
@@ -35,8 +52,13 @@ namespace LibUsbDotNet.Descriptors
 		VendorSpec = 0xFF
 	}
 
-	public abstract class UsbInterfaceDescriptor
+	public class UsbInterfaceDescriptor
 	{
-		public abstract ClassCodeType Class { get; }
+		internal UsbInterfaceDescriptor(ClassCodeType interfaceClass)
+		{
+			Class = interfaceClass;
+		}
+
+		public ClassCodeType Class { get; private set; }
 	}
 }

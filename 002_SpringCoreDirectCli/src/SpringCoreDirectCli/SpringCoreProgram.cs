@@ -38,6 +38,7 @@ namespace SpringCoreDirectCli
 			// Input/Output Errors
 			FileNotFound = -20,
 			FileInvalid = -21,
+			FileDataError = -22,
 
 			// SAM errors
 			SamReaderNotFound = -30,

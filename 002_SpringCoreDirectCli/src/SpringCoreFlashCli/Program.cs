@@ -283,7 +283,7 @@ namespace SpringCoreFlashCli
                 case 'R':
                     resetAfterWrite = true;
                     break;
-                case 'N':
+                case 8:
                     resetAfterWrite = false;
                     break;
                 case 'F':
@@ -331,8 +331,8 @@ namespace SpringCoreFlashCli
             options.Add(new LongOpt("old-protocol", Argument.None, null, 'O'));
             options.Add(new LongOpt("reset-dfu", Argument.None, null, 'r'));
             options.Add(new LongOpt("force-reset", Argument.None, null, 'R'));
-            options.Add(new LongOpt("no-force-reset", Argument.None, null, 'N'));
-            options.Add(new LongOpt("dont-force-reset", Argument.None, null, 'N'));
+            options.Add(new LongOpt("no-force-reset", Argument.None, null, 8));
+            options.Add(new LongOpt("dont-force-reset", Argument.None, null, 8));
         }
 
         protected override void OverrideArgsString(ref string optstring)

@@ -10,7 +10,7 @@ namespace CompanionService.Config
     /// </summary>
     public class ConfigUnix : ConfigBase
     {
-        public const string MachineConfigFile = @"/etc/springcard/companion.cfg";
+        public static readonly string MachineConfigFile = Environment.GetEnvironmentVariable("COMPANION_MACHINE_CONFIG") ?? @"/etc/springcard/companion.cfg";
         /// <summary>
         /// If HOME is unset, the concatenation yields the relative path
         /// "/.local/springcard/companion.cfg" rooted at /.

@@ -1028,7 +1028,7 @@ namespace CompanionService.DeviceObjects
             byte[] subject;
             if (!Fetch(device.DeviceId, "SealSubject", out subject))
             {
-                if (!device.Direct.Control.GetSealSubject(ref subject))
+                if (!device.Direct.Control.GetSealSubject(out subject))
                 {
                     logger.debug("{0}: Failed to get the subject of the Seal from the device");
                 }
@@ -1043,7 +1043,7 @@ namespace CompanionService.DeviceObjects
             }
             if (!Fetch(device.DeviceId, "SealSignature", out device.SealSignature))
             {
-                if (!device.Direct.Control.ReadSealSignature(ref device.SealSignature))
+                if (!device.Direct.Control.ReadSealSignature(out device.SealSignature))
                 {
                     logger.debug("{0}: Failed to get the signature of the Seal from the device");
                 }

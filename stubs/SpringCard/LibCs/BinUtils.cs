@@ -12,5 +12,18 @@ namespace SpringCard.LibCs
 			Array.Copy(rest, 0, result, 1, rest.Length);
 			return result;
 		}
+
+		public static byte[] Concat(byte[] first, byte last)
+		{
+			return Concat(first, new byte[] { last });
+		}
+
+		public static byte[] Concat(byte[] first, byte[] rest)
+		{
+			byte[] result = new byte[first.Length + rest.Length];
+			Array.Copy(first, result, first.Length);
+			Array.Copy(rest, 0, result, first.Length, rest.Length);
+			return result;
+		}
 	}
 }

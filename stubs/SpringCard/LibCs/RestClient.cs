@@ -6,10 +6,6 @@ namespace SpringCard.LibCs
 {
 	public partial class RestClient
 	{
-		public RestClient()
-		{
-		}
-
 		public bool DownloadTextFile(string url, string fileName)
 		{
 			try

@@ -11,7 +11,8 @@ namespace SpringCard.LibCs
 			return Convert.FromBase64String(s);
 		}
 
-		public static byte[] ToBytes(string s)
+		/* Every caller passes false (or nothing) as the second argument: plain text, no terminating zero */
+		public static byte[] ToBytes(string s, bool zeroTerminated = false)
 		{
 			return Encoding.UTF8.GetBytes(s);
 		}

@@ -13,6 +13,8 @@ namespace SpringCard.SpringCore.Direct.Simulator
 		internal static byte[] AuthenticateBegin(byte keySelect)
 		{
 			authKey = BinConvert.HexToBytes(Read(state => (keySelect == (byte)DirectDevice.KeySelect.Admin) ? state.AdminKey : state.UserKey));
+			authSelect = keySelect;
+			Authenticated = NotAuthenticated;
 			authRndB = new byte[16];
 			using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
 				rng.GetBytes(authRndB);
@@ -25,6 +27,7 @@ namespace SpringCard.SpringCore.Direct.Simulator
 			byte[] plain = DirectDevice.AesCbc(authKey, cryptogram, false);
 			if (!plain.Skip(16).SequenceEqual(DirectDevice.RotateLeft(authRndB)))
 				return null;
+			Authenticated = authSelect;
 			return DirectDevice.AesCbc(authKey, DirectDevice.RotateLeft(plain.Take(16).ToArray()), true);
 		}
 	}

@@ -8,7 +8,7 @@ namespace SpringCard.SpringCore.Direct.Simulator
 		/*
 		 * The SAM class (0x53):
 		 *   83                 load the default configuration: the configuration and template registers (0200-03FF)
-		 *                      lose the values written to them
+		 *                      go back to the out-of-factory configuration (FactoryConfig)
 		 *   89 01 00           read the PN5180 configuration kept in NVM (status 03 when it is erased)
 		 *   89 01 01 <image>   write it
 		 *   89 01 02           erase it
@@ -20,8 +20,9 @@ namespace SpringCard.SpringCore.Direct.Simulator
 				case 0x83:
 					if (command.Length != 1)
 						return Status(STATUS_WRONG_LENGTH);
-					for (ushort address = 0x0200; address <= 0x03FF; address++)
-						state.WriteRegister(address, null);
+					state.EraseRegisters(0x0200, 0x03FF);
+					foreach (var register in state.FactoryConfig)
+						state.Registers[register.Key] = register.Value;
 					return Status(STATUS_OK);
 
 				case 0x89:

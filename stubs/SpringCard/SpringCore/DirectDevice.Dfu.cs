@@ -213,7 +213,7 @@ namespace SpringCard.SpringCore.Direct
 			{
 				if (!device.Active())
 					return false;
-				SimulatedReader.Use(state => { state.BootloaderRunning = !state.FirmwareValid; });
+				SimulatedReader.Use(state => { state.BootloaderRunning = !state.FirmwareValid; state.Count(Statistics.Registers.RESET_COUNT); });
 				return true;
 			}
 

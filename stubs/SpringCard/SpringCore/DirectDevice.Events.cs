@@ -121,6 +121,9 @@ namespace SpringCard.SpringCore.Direct
 
 		private void StartEvents()
 		{
+			// Opened again after a Release that kept the events going (UsbDirectDevice)
+			if ((eventThread != null) && eventThread.IsAlive)
+				return;
 			eventStop = false;
 			eventRunning = SimulatedReader.Read(state => state.RdrRunning);
 			eventThread = new Thread(EventLoop);

@@ -1,9 +1,8 @@
 // Stand-in for SpringCard.SpringCore.Direct.DirectDevice: the members the service library (005) calls that no other
-// part had written yet. Exchange(byte, ...) and Dispose are complete; the others are compile-only placeholders
-// (service issue): each answers "not available" (false / null) and GetLastError() then gives ERR_NOT_IMPLEMENTED.
-// The device issue and the tools' issues give them their behaviour: whoever writes the real member deletes its
-// placeholder here.
+// part writes: the outcome of the last exchange, the identity of the simulated reader, and its reader function.
 using System;
+using System.Text;
+using SpringCard.LibCs;
 
 namespace SpringCard.SpringCore.Direct
 {
@@ -37,22 +36,23 @@ namespace SpringCard.SpringCore.Direct
 		{
 			public enum STA : byte
 			{
-				NO_ERROR,
-				ERR_BAD_DATA,
-				ERR_BAD_PARAMETER,
-				ERR_BAD_LENGTH,
-				ERR_BAD_INS,
-				ERR_AUTHENTICATION,
-				ERR_LOCKED,
-				ERR_BAD_STATE,
-				ERR_INTERNAL_ERROR,
-				ERR_BAD_CLA,
-				ERR_BUSY,
-				ERR_CANCEL,
-				ERR_ACCESS_DENIED,
-				ERR_EXECUTE_ERROR,
-				ERR_NOT_NOW,
-				ERR_NOT_AGAIN
+				// The statuses the simulated reader answers (SimulatedReader.STATUS_*) first
+				NO_ERROR = 0x00,
+				ERR_BAD_INS = 0x01,
+				ERR_BAD_LENGTH = 0x02,
+				ERR_BAD_PARAMETER = 0x03,
+				ERR_BAD_STATE = 0x04,
+				ERR_BAD_DATA = 0x05,
+				ERR_AUTHENTICATION = 0x06,
+				ERR_LOCKED = 0x07,
+				ERR_INTERNAL_ERROR = 0x08,
+				ERR_BUSY = 0x09,
+				ERR_CANCEL = 0x0A,
+				ERR_ACCESS_DENIED = 0x0B,
+				ERR_EXECUTE_ERROR = 0x0C,
+				ERR_NOT_NOW = 0x0D,
+				ERR_NOT_AGAIN = 0x0E,
+				ERR_BAD_CLA = 0x0F
 			}
 		}
 
@@ -67,18 +67,14 @@ namespace SpringCard.SpringCore.Direct
 			[Flags]
 			public enum Fuses : byte
 			{
-				FACTORY_CONFIG_LOCKED = 0x02
+				CONSTANTS_LOCKED = 0x01,
+				FACTORY_CONFIG_LOCKED = 0x02,
+				SEAL_LOCKED = 0x08
 			}
 
-			/* The registers that hold per-device values */
-			public static readonly Registers[] IndividualRegisters = { Registers.CONFIG_REGISTER_ID };
-		}
-
-		public partial class Statistics
-		{
-			public enum Registers : ushort
-			{
-			}
+			/* The registers that hold per-device values: the ConfigId, then the inventory, location, license key and license
+			   cryptogram free registers */
+			public static readonly Registers[] IndividualRegisters = { Registers.CONFIG_REGISTER_ID, (Registers)0x0201, (Registers)0x0202, (Registers)0x0209, (Registers)0x020A };
 		}
 
 		public partial class GetData
@@ -101,73 +97,65 @@ namespace SpringCard.SpringCore.Direct
 				public bool HasEthernet;
 				public bool HasAesHW;
 			}
-
-			public static void FormatEntry(byte id, byte[] raw, out string type, out string content, out UInt64 value)
-			{
-				type = string.Format("{0:X02}", id);
-				content = null;
-				value = 0;
-			}
 		}
 
 		private DeviceError lastError;
+		private ProtocolI.STA lastStatus;
 
-		private bool NotImplemented()
+		/* Keeps the outcome of an exchange: the answer of the device (status first), null when it did not answer */
+		protected void SetLastResult(byte[] recv)
 		{
-			lastError = DeviceError.ERR_NOT_IMPLEMENTED;
-			return false;
+			lastStatus = ProtocolI.STA.NO_ERROR;
+			if (recv == null)
+				lastError = DeviceError.ERR_IO_ERROR;
+			else if (recv.Length == 0)
+				lastError = DeviceError.ERR_PROTOCOL_LENGTH;
+			else
+			{
+				lastStatus = (ProtocolI.STA)recv[0];
+				lastError = (lastStatus == ProtocolI.STA.NO_ERROR) ? DeviceError.NO_ERROR : DeviceError.STATUS_ERROR;
+			}
 		}
 
 		public DeviceError GetLastError() { return lastError; }
-		public ProtocolI.STA GetLastStatus() { return ProtocolI.STA.NO_ERROR; }
+		public ProtocolI.STA GetLastStatus() { return lastStatus; }
 
-		public string GetPnpId() { return null; }
-		public string GetOriginalVendorName() { return null; }
-		public string GetOriginalProductName() { return null; }
-		public string GetHardwareCharacteristics() { return null; }
-		public string GetUniqueId() { return null; }
-		public string GetConfigurationId() { return null; }
-		public string GetRevision() { return null; }
-		public string GetBuildDateTime() { return null; }
+		/* Vendor and product identifiers on USB, in hex */
+		public string GetPnpId() { return Identity(state => state.UsbVendorId.ToString("X04") + state.UsbProductId.ToString("X04")); }
+		/* The simulated reader carries no other brand than its own */
+		public string GetOriginalVendorName() { return Identity(state => state.VendorName); }
+		public string GetOriginalProductName() { return Identity(state => state.ProductName); }
+		public string GetHardwareCharacteristics() { return Identity(state => state.HardwareCharacteristics); }
+		public string GetUniqueId() { return Identity(state => state.UniqueId); }
+		public string GetRevision() { return Identity(state => state.Revision); }
+		public string GetBuildDateTime() { return Identity(state => state.BuildDateTime); }
 
-		public static bool IsSealValid(byte[] subject, byte[] signature)
+		/* The ConfigId register as a GUID text, null when it is empty */
+		public string GetConfigurationId()
 		{
-			return false;
+			byte[] value;
+			if (!Control.ReadFreeRegister((ushort)Configuration.Registers.CONFIG_REGISTER_ID, out value) || (value.Length == 0))
+				return null;
+			byte[] guid = new byte[16];
+			Array.Copy(value, guid, Math.Min(value.Length, guid.Length));
+			string hex = BinConvert.ToHex(guid);
+			return string.Format("{0}-{1}-{2}-{3}-{4}", hex.Substring(0, 8), hex.Substring(8, 4), hex.Substring(12, 4), hex.Substring(16, 4), hex.Substring(20));
 		}
 
 		public partial class ControlI
 		{
-			public bool ReaderStart() { return device.NotImplemented(); }
-			public bool ReaderStop() { return device.NotImplemented(); }
-			public bool Wink() { return device.NotImplemented(); }
-			public bool Reset() { return device.NotImplemented(); }
-			public bool LoadFactoryConfig(bool preserveIndividuals = false) { return device.NotImplemented(); }
+			/* The reader function, as the RDR class commands A3 (start) and A0 (stop) */
+			public bool ReaderStart() { return device.Exchange(CLA.RDR, 0xA3, null); }
+			public bool ReaderStop() { return device.Exchange(CLA.RDR, 0xA0, null); }
 
+			/* A register holding text (UTF-8); the value is left as it is when the register cannot be read */
 			public bool ReadFreeRegister(ushort id, ref string value)
 			{
-				return device.NotImplemented();
-			}
-
-			public DirectDevice.GetData.BootloaderFlags GetBootloaderFlags()
-			{
-				device.NotImplemented();
-				return null;
-			}
-
-			public bool GetData(byte id, out byte[] data)
-			{
-				data = null;
-				return device.NotImplemented();
-			}
-
-			public bool GetSealSubject(ref byte[] subject)
-			{
-				return device.NotImplemented();
-			}
-
-			public bool ReadSealSignature(ref byte[] signature)
-			{
-				return device.NotImplemented();
+				byte[] raw;
+				if (!ReadFreeRegister(id, out raw))
+					return false;
+				value = Encoding.UTF8.GetString(raw).TrimEnd('\0');
+				return true;
 			}
 		}
 	}

@@ -80,6 +80,8 @@ namespace SpringCard.SpringCore.Direct
 		public static List<string> GetList(ListMode mode)
 		{
 			List<string> result = new List<string>();
+			if ((mode & ListMode.Companion) != 0)
+				result.AddRange(CompanionDirectDevice.GetList());
 			if (!SimulatedReader.Present)
 				return result;
 			string serialNumber = SimulatedReader.Read(state => state.SerialNumber);
@@ -100,6 +102,8 @@ namespace SpringCard.SpringCore.Direct
 				device = new DirectDevice(path);
 			else if (path.StartsWith(PcscDirectDevice.PathPrefix))
 				device = new PcscDirectDevice(path, (options & DeviceCreateOptionsE.ForceTransmitApi) != 0);
+			else if (path.StartsWith(CompanionDirectDevice.PathPrefix))
+				device = new CompanionDirectDevice(path.Substring(CompanionDirectDevice.PathPrefix.Length));
 			else
 				return null;
 			device.eventQueue = eventQueue;
@@ -150,6 +154,7 @@ namespace SpringCard.SpringCore.Direct
 				logger.trace("<{0:X02} {1}", cla, BinConvert.ToHex(send));
 			Stopwatch stopwatch = Stopwatch.StartNew();
 			recv = SimulatedReader.Exchange(cla, send);
+			SetLastResult(recv);
 			uint ms = (uint)stopwatch.ElapsedMilliseconds;
 
 			statFrames++;
@@ -209,7 +214,7 @@ namespace SpringCard.SpringCore.Direct
 			maxResponseMs = statMaxMs;
 		}
 
-		private string Identity(Func<SimulatedState, string> field)
+		internal virtual string Identity(Func<SimulatedState, string> field)
 		{
 			if (!opened)
 				return null;

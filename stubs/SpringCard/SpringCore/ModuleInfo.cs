@@ -1,15 +1,18 @@
 // Stand-in for SpringCard.SpringCore.Direct.Library.ModuleInfo: the version of the device library.
 using System.Reflection;
 
-namespace SpringCard.SpringCore.Direct.Library
+namespace SpringCard.SpringCore.Direct
 {
-	public static partial class ModuleInfo
+	public static partial class Library
 	{
-		public static string FullVersion
+		public static partial class ModuleInfo
 		{
-			get
+			public static string FullVersion
 			{
-				return typeof(ModuleInfo).Assembly.GetName().Version.ToString();
+				get
+				{
+					return typeof(ModuleInfo).Assembly.GetName().Version.ToString();
+				}
 			}
 		}
 	}

@@ -1,87 +1,126 @@
-// Stand-in for SpringCard.LibCs.Nddu (the network device discovery protocol of the network readers), written from its
-// callers.
-// Compile-only placeholder (service issue): nothing is sent on the network and no device answers; the lookup and
-// setup issue gives the protocol its behaviour.
+// Stand-in for SpringCard.LibCs.Nddu.NdduManager (the network device discovery library is not
+// available): the discovery exchange over UDP. Frames go to the address named by the environment
+// variable NDDU_ADDRESS (default 127.255.255.255, the loopback broadcast) on DevicePort; the
+// readers answer to the sender, bound to HostPort.
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+
+[assembly: InternalsVisibleTo("NetworkReader")]
+
 namespace SpringCard.LibCs.Nddu
 {
-	public partial class NdduManager
+	/// <summary>
+	/// Frames are text: a first line naming the frame, then "key=value" lines.
+	///   LOOKUP   host to readers: seq
+	///   DEVICE   reader to host: its announce (see NdduDevice)
+	///   SETUP    host to readers: seq, mac, password[, newpassword] and the network settings
+	///   MESSAGE  reader to host: mac, code (0 = success), text
+	/// </summary>
+	public class NdduManager
 	{
-		public delegate void OnLookupCallback(string info);
-		public delegate void OnDeviceDataCallback(NdduDevice device);
-		public delegate void OnDeviceMessageRawCallback(string macAddress, int code, string message);
+		public const int DevicePort = 3990;
+		public const int HostPort = 3991;
+		internal const string LookupFrame = "LOOKUP";
+		internal const string DeviceFrame = "DEVICE";
+		internal const string SetupFrame = "SETUP";
+		internal const string MessageFrame = "MESSAGE";
 
-		public OnLookupCallback OnLookup;
-		public OnDeviceDataCallback OnDeviceData;
-		public OnDeviceMessageRawCallback OnDeviceMessageRaw;
+		public Action<string> OnLookup;
+		public Action<NdduDevice> OnDeviceData;
+		public Action<string, int, string> OnDeviceMessageRaw;
 
+		private UdpClient udp;
+		private Thread receiver;
+		private volatile bool stopping;
 		private int sequence;
 
+		internal static IPEndPoint DevicesEndPoint
+		{
+			get
+			{
+				string address = Environment.GetEnvironmentVariable("NDDU_ADDRESS");
+				return new IPEndPoint(IPAddress.Parse(string.IsNullOrEmpty(address) ? "127.255.255.255" : address), DevicePort);
+			}
+		}
+
+		/// <summary>
+		/// Binds HostPort (throws when another manager holds it) and starts receiving.
+		/// </summary>
 		public void Start()
 		{
-		}
-
-		public void Lookup()
-		{
-		}
-
-		public void Send(byte[] message)
-		{
+			udp = new UdpClient(new IPEndPoint(IPAddress.Any, HostPort)) { EnableBroadcast = true };
+			udp.Client.ReceiveTimeout = 200;
+			receiver = new Thread(Receive) { IsBackground = true, Name = "NDDU" };
+			receiver.Start();
 		}
 
 		public int GetNextSequence()
 		{
-			return ++sequence;
+			return Interlocked.Increment(ref sequence);
 		}
 
+		public void Lookup()
+		{
+			Send(Encoding.UTF8.GetBytes(LookupFrame + "\nseq=" + GetNextSequence() + "\n"));
+		}
+
+		public void Send(byte[] frame)
+		{
+			udp.Send(frame, frame.Length, DevicesEndPoint);
+		}
+
+		/// <summary>
+		/// Ends the receiving; may be called from a callback.
+		/// </summary>
 		public void Stop()
 		{
+			stopping = true;
+			if (Thread.CurrentThread != receiver)
+				receiver.Join();
 		}
 
 		public void Close()
 		{
-		}
-	}
-
-	public partial class NdduDevice
-	{
-		public readonly string Announce;
-
-		public NdduDevice(string announce)
-		{
-			Announce = announce;
+			udp.Close();
 		}
 
-		public string MacAddress;
-		public string Type;
-		public string Mode;
-		public string Port;
-		public bool DhcpEnable;
-		public string Ipv4Address;
-		public string Ipv4Mask;
-		public string Ipv4Gateway;
-		public string ConfigGotoPage;
-		public long Uptime = -1;
-		public string Dns1;
-		public string Dns2;
-
-		public void SetDhcpIpConfig()
+		private void Receive()
 		{
-			DhcpEnable = true;
-		}
+			while (!stopping)
+			{
+				string text;
+				try
+				{
+					IPEndPoint from = null;
+					text = Encoding.UTF8.GetString(udp.Receive(ref from));
+				}
+				catch (SocketException)
+				{
+					continue;
+				}
 
-		public void SetStaticIpConfig(string address, string mask, string gateway, string dns1, string dns2)
-		{
-			DhcpEnable = false;
-			Ipv4Address = address;
-			Ipv4Mask = mask;
-			Ipv4Gateway = gateway;
-			Dns1 = dns1;
-			Dns2 = dns2;
-		}
-
-		public byte[] NetworkConfigMessage(int sequence, string writePassword, byte[] options)
-		{
-			return new byte[0];
+				int p = text.IndexOf('\n');
+				string body = (p < 0) ? "" : text.Substring(p + 1);
+				switch ((p < 0) ? text : text.Substring(0, p))
+				{
+					case LookupFrame:
+						OnLookup?.Invoke(body);
+						break;
+					case DeviceFrame:
+						OnDeviceData?.Invoke(new NdduDevice(body));
+						break;
+					case MessageFrame:
+						var values = NdduDevice.Parse(body);
+						int code;
+						int.TryParse(NdduDevice.Value(values, "code"), out code);
+						OnDeviceMessageRaw?.Invoke(NdduDevice.Value(values, "mac"), code, NdduDevice.Value(values, "text"));
+						break;
+				}
+			}
 		}
 	}
 }

@@ -23,8 +23,7 @@ namespace SpringCard.LibCs.Windows
 				{ "RuntimeVersion", Environment.Version.ToString() },
 				{ "Runtime", (Type.GetType("Mono.Runtime") != null) ? "Mono" : ".NET Framework" },
 				{ "CurrentDirectory", Environment.CurrentDirectory },
-				{ "ApplicationDirectory", AppDomain.CurrentDomain.BaseDirectory },
-				{ "SystemDirectory", Environment.SystemDirectory }
+				{ "ApplicationDirectory", AppDomain.CurrentDomain.BaseDirectory }
 			};
 		}
 	}
