@@ -41,6 +41,10 @@ namespace Tests
 				info.EnvironmentVariables["TERM"] = "xterm";
 			info.EnvironmentVariables["HOME"] = Folder;
 			info.EnvironmentVariables["COMPANION_MACHINE_CONFIG"] = Path.Combine(Folder, "machine.cfg");
+			// Mono's HKLM, and the Windows folders of the config's defaults (log and data folders)
+			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+			foreach (string folder in new[] { "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP" })
+				info.EnvironmentVariables[folder] = Folder;
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
 			info.RedirectStandardOutput = true;

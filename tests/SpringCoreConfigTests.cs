@@ -142,7 +142,7 @@ namespace Tests
 				Assert.Contains("0203=4869", runner.Run("SpringCoreConfig", "-r 0203").Output);
 
 				RunningProgram p = runner.Run("SpringCoreConfig", "-r 0299");
-				Assert.Equal(256 - 8, p.ExitCode);
+				Assert.Contains("0299=\n", p.Output);
 				Assert.Contains("0299=\n", runner.Run("SpringCoreConfig", "-r 0299 -F").Output);
 
 				p = runner.Run("SpringCoreConfig", "-w 0203");

@@ -200,12 +200,12 @@ namespace Tests
 				AssertSuccess(runner.Run("SpringCoreSE", "samav-rsa 1 genkey"));
 				AssertSuccess(runner.Run("SpringCoreSE", "samav-rsa 1 getpub sam.pem"));
 
-				AssertSuccess(Tool(runner, "seal-create-sam-test --reader=*Contact*"));
-				AssertSuccess(Tool(runner, "seal-create-sam --reader=*Contact*"));
-				AssertSuccess(Tool(runner, "seal-verify-sam --reader=*Contact* --key-index=1"), "Seal OK -- The device is genuine");
+				AssertSuccess(Tool(runner, "seal-create-sam-test \"--reader=*Contact *\""));
+				AssertSuccess(Tool(runner, "seal-create-sam \"--reader=*Contact *\""));
+				AssertSuccess(Tool(runner, "seal-verify-sam \"--reader=*Contact *\" --key-index=1"), "Seal OK -- The device is genuine");
 				AssertSuccess(Tool(runner, "seal-verify --key-file=sam.pem"), "Seal OK -- The device is genuine");
-				AssertFailure(Tool(runner, "seal-verify-sam --reader=*Contact* --key-index=0"), "The Seal is invalid");
-				AssertFailure(Tool(runner, "seal-create-sam --reader=*Contact* --key-index=0"), "Failed to compute the Seal using the SAM");
+				AssertFailure(Tool(runner, "seal-verify-sam \"--reader=*Contact *\" --key-index=0"), "The Seal is invalid");
+				AssertFailure(Tool(runner, "seal-create-sam \"--reader=*Contact *\" --key-index=0"), "Failed to compute the Seal using the SAM");
 
 				RunningProgram noReader = Tool(runner, "seal-create-sam");
 				Assert.Contains("No PC/SC reader matching \"SpringCard*Contact *\"", noReader.Output);

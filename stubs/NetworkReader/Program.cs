@@ -1,13 +1,14 @@
 // Device stand-in: a network reader on the discovery port (see SpringCard.LibCs.Nddu.NdduManager).
 // Usage: NetworkReader.exe MAC [TYPE [WRITE-PASSWORD]]. It answers each lookup with its announce,
 // takes the setup frames addressed to its MAC (checking the write password when it has one) and
-// prints each new network setting. It runs until it is killed.
+// prints each new network setting. It runs until its standard input ends.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using SpringCard.LibCs.Nddu;
 
 namespace NetworkReader
@@ -31,6 +32,7 @@ namespace NetworkReader
 			udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			udp.Client.Bind(new IPEndPoint(IPAddress.Any, NdduManager.DevicePort));
 			Console.WriteLine("{0} listening on UDP port {1}", device.MacAddress, NdduManager.DevicePort);
+			new Thread(() => { Console.In.ReadToEnd(); Environment.Exit(0); }) { IsBackground = true }.Start();
 
 			for (;;)
 			{

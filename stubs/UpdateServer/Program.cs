@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 
 namespace UpdateServer
 {
@@ -43,8 +44,17 @@ namespace UpdateServer
 			HttpListener listener = new HttpListener();
 			listener.Prefixes.Add(prefix);
 			listener.Start();
-			Console.WriteLine("Serving version {0} on {1}", version, prefix);
+			new Thread(() => Serve(listener, version, file, prefix + download)) { IsBackground = true }.Start();
+			Console.WriteLine("Serving version {0} on {1} until the end of the input", version, prefix);
+			while (Console.In.ReadLine() != null)
+			{
+			}
+			return 0;
+		}
 
+		static void Serve(HttpListener listener, string version, string file, string downloadUrl)
+		{
+			string download = new Uri(downloadUrl).AbsolutePath;
 			while (true)
 			{
 				HttpListenerContext context = listener.GetContext();
@@ -55,9 +65,9 @@ namespace UpdateServer
 				if (path == "/latest")
 				{
 					context.Response.ContentType = "application/json";
-					body = Encoding.UTF8.GetBytes(string.Format("{{\"Version\":\"{0}\",\"Url\":\"{1}\"}}", version, prefix + download));
+					body = Encoding.UTF8.GetBytes(string.Format("{{\"Version\":\"{0}\",\"Url\":\"{1}\"}}", version, downloadUrl));
 				}
-				else if (path == "/" + download)
+				else if (path == download)
 				{
 					context.Response.ContentType = "application/octet-stream";
 					body = File.ReadAllBytes(file);

@@ -1044,7 +1044,9 @@ namespace CompanionService.Rest
 				return;
 			}
 
-			SendResponseSuccessOrError(context, device.Direct.Control.Wink());
+			bool result = device.Direct.Open() && device.Direct.Control.Wink();
+			device.Direct.Release();
+			SendResponseSuccessOrError(context, result);
 		}
 
 		[RESTRoute(Method = HttpMethod.POST, PathInfo = "^/pcsc/reader/[-_0-9A-Za-z]+/connect$")]

@@ -187,8 +187,8 @@ namespace CompanionService.WebSocket
         {
         }
         /// <summary>
-        /// The PC/SC owner is looked up by the client's address string, the same key this cleanup
-        /// passes on to DropClient.
+        /// The PC/SC owner is looked up by the client's address string, while owners are kept by
+        /// token: none is found, and the client's PC/SC sessions end with their idle timer.
         /// </summary>
         private void OnDisconnect(Alchemy.Classes.UserContext context)
         {
@@ -199,7 +199,8 @@ namespace CompanionService.WebSocket
                 // removed from wsClients and later broadcasts still target it.
                 try
                 {
-                    PcscCommands.DropClient(owner);
+                    if (owner != null)
+                        PcscCommands.DropClient(owner);
                     this.wsClients.Remove(context);
                     this.logger.info(string.Format("WebSocket: Lost client {0}", context.ClientAddress.ToString()));
                 }

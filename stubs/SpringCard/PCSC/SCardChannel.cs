@@ -43,7 +43,6 @@ namespace SpringCard.PCSC
 		/* Reader name -> channels of this process connected to its card */
 		private static readonly Dictionary<string, int> cardConnections = new Dictionary<string, int>();
 
-		private bool connected;
 		private bool direct;
 
 		public SCardChannel(string readerName)
@@ -73,7 +72,7 @@ namespace SpringCard.PCSC
 			Release();
 			CardAtr = new CardBuffer(atr);
 			ProtocolAsString = "T=1";
-			connected = true;
+			Connected = true;
 			direct = false;
 			lock (cardConnections)
 			{
@@ -91,14 +90,14 @@ namespace SpringCard.PCSC
 				return false;
 			Release();
 			ProtocolAsString = "";
-			connected = true;
+			Connected = true;
 			direct = true;
 			return Succeed();
 		}
 
 		public bool Disconnect()
 		{
-			if (!connected)
+			if (!Connected)
 				return Fail(SCARD.SCARD_E_INVALID_HANDLE);
 			Release();
 			return Succeed();
@@ -112,7 +111,7 @@ namespace SpringCard.PCSC
 
 		public bool ReconnectReset()
 		{
-			if (!connected || direct)
+			if (!Connected || direct)
 				return Fail(SCARD.SCARD_E_INVALID_HANDLE);
 			if (SimulatedPcsc.CardAtr(ReaderName) == null)
 				return Fail(SCARD.SCARD_W_REMOVED_CARD);
@@ -121,7 +120,7 @@ namespace SpringCard.PCSC
 
 		public RAPDU Transmit(CAPDU capdu)
 		{
-			if (!connected || direct)
+			if (!Connected || direct)
 				return FailApdu(SCARD.SCARD_E_INVALID_HANDLE);
 			if (SCARD.UseLogger)
 				Logger.Trace("PC/SC {0} < {1}", ReaderName, capdu.AsString(" "));
@@ -136,7 +135,7 @@ namespace SpringCard.PCSC
 
 		public RAPDU Control(CAPDU capdu)
 		{
-			if (!connected)
+			if (!Connected)
 				return FailApdu(SCARD.SCARD_E_INVALID_HANDLE);
 			byte[] answer = SimulatedPcsc.Control(ReaderName, capdu.GetBytes());
 			if (answer == null)
@@ -168,7 +167,7 @@ namespace SpringCard.PCSC
 
 		private void Release()
 		{
-			if (connected && !direct)
+			if (Connected && !direct)
 			{
 				lock (cardConnections)
 				{
@@ -176,7 +175,7 @@ namespace SpringCard.PCSC
 						cardConnections.Remove(ReaderName);
 				}
 			}
-			connected = false;
+			Connected = false;
 			CardAtr = null;
 		}
 

@@ -1,7 +1,7 @@
-// Device stand-in: the simulated PC/SC reader, a slot of the simulated reader holding a contactless card. The reader is
-// listed while the simulated reader is present; the card is in it unless the file "pcsc-empty" exists in the simulator
-// folder. The card answers from its state (SimulatedState.PcscCard); the reader's control (escape) commands go to the
-// simulated reader itself.
+// Device stand-in: the simulated PC/SC readers, slots of the simulated reader listed while it is present: the
+// contactless one holds a card unless the file "pcsc-empty" exists in the simulator folder, the contact one its SAM
+// (SimulatedPcsc.Sam.cs). The card answers from its state (SimulatedState.PcscCard); the readers' control (escape)
+// commands go to the simulated reader itself.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,7 @@ namespace SpringCard.SpringCore.Direct.Simulator
 		internal const ushort SW_FUNCTION_NOT_SUPPORTED = 0x6A81;
 		internal const ushort SW_INS_NOT_SUPPORTED = 0x6D00;
 		internal const ushort SW_CLA_NOT_SUPPORTED = 0x6E00;
+		private const string SamAtr = "3B86800153414D2041566F";
 
 		internal static string ContactlessReaderName(SimulatedState state)
 		{
@@ -27,23 +28,31 @@ namespace SpringCard.SpringCore.Direct.Simulator
 		{
 			List<string> names = new List<string>();
 			if (SimulatedReader.Present)
+			{
 				names.Add(SimulatedReader.Read(ContactlessReaderName));
+				names.Add(SamReaderName);
+			}
 			return names;
 		}
 
 		/* The ATR of the card in the reader, or null when the reader has no card (or is not listed) */
 		internal static byte[] CardAtr(string readerName)
 		{
+			if (HoldsSam(readerName))
+				return BinConvert.HexToBytes(SamAtr);
 			if (!ReaderNames().Contains(readerName) || File.Exists(Path.Combine(SimulatedReader.Folder, "pcsc-empty")))
 				return null;
 			return SimulatedReader.Read(state => BinConvert.HexToBytes(state.PcscCard.Atr));
 		}
 
-		/* The answer of the card (data and status word), or null when the card is gone */
+		/* The answer of the card (data and status word), or null when the card is gone; the SAM takes no APDU here (its
+		   commands are run by CardHelpers.SamAV) */
 		internal static byte[] Transmit(string readerName, byte[] apdu)
 		{
 			if (CardAtr(readerName) == null)
 				return null;
+			if (HoldsSam(readerName))
+				return Answer(null, SW_INS_NOT_SUPPORTED);
 			return SimulatedReader.Use(state => CardApdu(state.PcscCard, apdu));
 		}
 

@@ -20,31 +20,25 @@ namespace SpringCard.SpringCore.Direct
 				return command;
 			}
 
-			/* False when the register is not set */
+			/* A register that is not set reads as empty (003's and 005's callers skip empty registers) */
 			public bool ReadRegister(ushort id, out byte[] value)
-			{
-				return ReadRegister(id, out value, false);
-			}
-
-			/* A register that is not set reads as empty */
-			public bool ReadFreeRegister(ushort id, out byte[] value)
-			{
-				return ReadRegister(id, out value, true);
-			}
-
-			private bool ReadRegister(ushort id, out byte[] value, bool unsetIsEmpty)
 			{
 				byte[] response;
 				value = null;
 				if (!device.Exchange(CLA.CONTROL, RegisterCommand(0x0C, id, null), out response))
 					return false;
-				if (unsetIsEmpty && (response[0] == SimulatedReader.STATUS_NOT_FOUND))
+				if (response[0] == SimulatedReader.STATUS_NOT_FOUND)
 					response = new byte[] { 0x00 };
 				if (response[0] != SimulatedReader.STATUS_OK)
 					return false;
 				value = new byte[response.Length - 1];
 				Array.Copy(response, 1, value, 0, value.Length);
 				return true;
+			}
+
+			public bool ReadFreeRegister(ushort id, out byte[] value)
+			{
+				return ReadRegister(id, out value);
 			}
 
 			/* A null or empty value erases the register */

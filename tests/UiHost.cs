@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace Tests
+{
+	/// <summary>
+	/// The forms of the tray (007) and of the status program (004) opened in the tests' process, as their Main opens them:
+	/// the configuration of this process (HOME, the machine file, Mono's HKLM, the Windows folders and the simulated
+	/// reader) lives in one temporary folder, emptied by Reset.
+	/// </summary>
+	public static class UiHost
+	{
+		public static readonly string Folder = Path.Combine(Path.GetTempPath(), "companion-ui-" + Guid.NewGuid().ToString("N"));
+
+		static UiHost()
+		{
+			Directory.CreateDirectory(Folder);
+			Environment.SetEnvironmentVariable("HOME", Folder);
+			Environment.SetEnvironmentVariable("COMPANION_MACHINE_CONFIG", Path.Combine(Folder, "machine.cfg"));
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
+			Environment.SetEnvironmentVariable("SPRINGCARD_SIMULATOR_DIR", Folder);
+			foreach (string folder in new[] { "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP" })
+				Environment.SetEnvironmentVariable(folder, Folder);
+		}
+
+		public static string UserConfig
+		{
+			get
+			{
+				return Path.Combine(Folder, ".local", "springcard", "companion.cfg");
+			}
+		}
+
+		/// <summary>Starts from an empty configuration, then writes the given "name=value" lines into the user's.</summary>
+		public static void Reset(params string[] userConfig)
+		{
+			foreach (string file in new[] { UserConfig, Path.Combine(Folder, "machine.cfg"), Path.Combine(Folder, "cards.txt") })
+				File.Delete(file);
+			Directory.CreateDirectory(Path.GetDirectoryName(UserConfig));
+			File.WriteAllLines(UserConfig, userConfig);
+		}
+
+		/// <summary>Runs the message loop of this thread until the condition holds; false on timeout.</summary>
+		public static bool Pump(Func<bool> until, int timeoutMs = 20000)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
+			while (!until())
+			{
+				if (DateTime.Now > end)
+					return false;
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			return true;
+		}
+
+		public static void Pump(int ms)
+		{
+			Pump(() => false, ms);
+		}
+
+		public static T Get<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+		}
+
+		public static void Call(object owner, string method, params object[] args)
+		{
+			owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(owner, args);
+		}
+
+		public static List<Form> OpenForms()
+		{
+			return Application.OpenForms.Cast<Form>().ToList();
+		}
+
+		/// <summary>
+		/// Answers the message boxes shown on this thread with the given result; returns the texts ("caption: text")
+		/// of those it answered.
+		/// </summary>
+		public static List<string> AnswerMessageBoxes(DialogResult answer)
+		{
+			List<string> texts = new List<string>();
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+			timer.Tick += (sender, e) =>
+			{
+				foreach (Form box in OpenForms().Where(f => f.GetType().Name == "MessageBoxForm"))
+				{
+					lock (texts)
+						texts.Add(box.Text + ": " + Get<string>(box, "msgbox_text"));
+					box.DialogResult = answer;
+				}
+			};
+			timer.Start();
+			return texts;
+		}
+	}
+}
