@@ -1,5 +1,5 @@
 // Stand-in for SpringCard.SpringCore.Direct.Ble (devices reached over Bluetooth Low Energy), written from its callers.
-// Compile-only placeholder (service issue): there is no BLE adapter, so no device is listed.
+// Host stand-in: this machine has no Bluetooth adapter, so no device is listed.
 using System.Collections.Generic;
 
 namespace SpringCard.SpringCore.Direct.Ble

@@ -137,8 +137,9 @@ namespace SpringCard.SpringCore.Direct
 			if (eventThread == null)
 				return;
 			eventStop = true;
+			// Bounded: at process exit (a finalizer closing the device) the thread no longer runs
 			if (eventThread != Thread.CurrentThread)
-				eventThread.Join();
+				eventThread.Join(1000);
 			eventThread = null;
 		}
 

@@ -1,7 +1,7 @@
 // Stand-in for SpringCard.LibCs.Windows.USB, HID and Serial (the Windows Plug and Play devices of each kind, from WMI),
 // written from their callers.
-// Compile-only placeholder (service issue): no Windows Plug and Play device is listed; the service calls these on
-// Windows only.
+// Host stand-in: this machine has no Windows Plug and Play manager, so no device is listed (the service calls these
+// on Windows only; on Linux it finds the reader through LibUsbDotNet).
 using System.Collections.Generic;
 using SpringCard.LibCs.Windows.WMI;
 
