@@ -1,9 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using CompanionService.Config;
 using CompanionServiceTray;
+using SpringCard.LibCs.Windows;
 using Xunit;
 
 namespace Tests
@@ -68,6 +68,7 @@ namespace Tests
 		{
 			UiHost.Reset();
 			CompanionServiceOptionsForm form = Open();
+			C<CheckBox>(form, "cbTrayAutorun").Checked = true;
 			C<CheckBox>(form, "cbTrayNoSplash").Checked = true;
 			C<CheckBox>(form, "cbTrayNoExitMenu").Checked = true;
 			C<CheckBox>(form, "cbTrayNoExitConfirm").Checked = true;
@@ -78,9 +79,10 @@ namespace Tests
 			CompanionServiceTrayConfig config = new CompanionServiceTrayConfig(false);
 			Assert.True(config.DisableSplashScreen && config.DisableExitMenu && config.DisableExitConfirm && config.AutoUpdate);
 			Assert.Equal(14, config.VersionCheckInterval);
+			Assert.True(AppUtils.IsRegisteredForAutoStart(false));
 
 			form = Open();
-			Assert.True(C<CheckBox>(form, "cbTrayNoExitMenu").Checked && C<RadioButton>(form, "rbInstallUpdatesAuto").Checked);
+			Assert.True(C<CheckBox>(form, "cbTrayAutorun").Checked && C<CheckBox>(form, "cbTrayNoExitMenu").Checked && C<RadioButton>(form, "rbInstallUpdatesAuto").Checked);
 			Assert.Equal(4, C<ComboBox>(form, "cbVersionCheckInterval").SelectedIndex);
 
 			using (ProgramRunner runner = new ProgramRunner())
@@ -88,15 +90,19 @@ namespace Tests
 				RunningProgram server = runner.Start("UpdateServer", "--port 3989 --version " + CompanionService.Library.ModuleInfo.FullVersion + " --file \"" + Path.Combine(ProgramRunner.RepoRoot, "bin", "UpdateServer.exe") + "\"");
 				Assert.True(server.WaitFor("Serving version"), server.Output);
 				Environment.SetEnvironmentVariable("COMPANION_UPDATE_URL", "http://127.0.0.1:3989");
-				List<string> boxes = UiHost.AnswerMessageBoxes(DialogResult.OK);
-				C<Button>(form, "btnCheckNow").PerformClick();
+				using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.OK))
+				{
+					C<Button>(form, "btnCheckNow").PerformClick();
+					Assert.Contains("You are already running the latest version of the application.", Assert.Single(boxes.Texts));
+				}
 				Environment.SetEnvironmentVariable("COMPANION_UPDATE_URL", null);
 				server.Close();
 				server.WaitExit();
 				Assert.Contains("GET /latest", server.Output);
-				Assert.Contains("You are already running the latest version of the application.", Assert.Single(boxes));
 			}
-			form.Close();
+			C<CheckBox>(form, "cbTrayAutorun").Checked = false;
+			Save(form);
+			Assert.False(AppUtils.IsRegisteredForAutoStart(false));
 		}
 
 		[Fact]
@@ -177,10 +183,12 @@ namespace Tests
 			UiHost.Reset();
 			CompanionServiceOptionsForm form = Open();
 			C<CheckBox>(form, "cbTrayNoSplash").Checked = true;
-			List<string> boxes = UiHost.AnswerMessageBoxes(DialogResult.No);
-			C<Button>(form, "btnClose").PerformClick();
-			Assert.True(UiHost.Pump(() => form.IsDisposed));
-			Assert.Contains("There are unsaved changes.", Assert.Single(boxes));
+			using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.No))
+			{
+				C<Button>(form, "btnClose").PerformClick();
+				Assert.True(UiHost.Pump(() => form.IsDisposed));
+				Assert.Contains("There are unsaved changes.", Assert.Single(boxes.Texts));
+			}
 			Assert.False(new CompanionServiceTrayConfig(false).DisableSplashScreen);
 		}
 	}

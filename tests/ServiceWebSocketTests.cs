@@ -192,17 +192,17 @@ namespace Tests
 			using (ProgramRunner runner = new ProgramRunner())
 			{
 				RunningProgram service = ServiceTests.StartConsole(runner);
+				// The client that leaves comes first in the server's list of clients
+				WebSocketClient leaves = new WebSocketClient();
+				leaves.Call("pcsc.readers");
 				using (WebSocketClient stays = new WebSocketClient())
 				{
-					using (WebSocketClient leaves = new WebSocketClient())
-					{
-						// Both are known to the server once each has had an answer
-						stays.Call("pcsc.readers");
-						leaves.Call("pcsc.readers");
-						PresentCard(runner, "04000000000001");
-						Assert.Equal("04000000000001", (string)stays.WaitEvent("Reader.TagRead")["params"]["TagId"]);
-						Assert.Equal("04000000000001", (string)leaves.WaitEvent("Reader.TagRead")["params"]["TagId"]);
-					}
+					stays.Call("pcsc.readers");
+					PresentCard(runner, "04000000000001");
+					Assert.Equal("04000000000001", (string)leaves.WaitEvent("Reader.TagRead")["params"]["TagId"]);
+					Assert.Equal("04000000000001", (string)stays.WaitEvent("Reader.TagRead")["params"]["TagId"]);
+
+					leaves.Dispose();
 					Thread.Sleep(500);
 					PresentCard(runner, "04000000000002");
 					Assert.Equal("04000000000002", (string)stays.WaitEvent("Reader.TagRead")["params"]["TagId"]);

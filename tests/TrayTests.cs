@@ -149,17 +149,23 @@ namespace Tests
 			Assert.True(ServiceTests.WaitAnswers(false), "Another service answers");
 			Program.no_splash = true;
 			CompanionServiceTrayForm tray = new CompanionServiceTrayForm(true, false, stop, 0);
-			tray.Show();
-			Assert.True(UiHost.Pump(() => ServiceTests.Answers()));
+			using (UiHost.MessageBoxes errors = new UiHost.MessageBoxes(DialogResult.OK))
+			{
+				tray.Show();
+				Assert.True(UiHost.Pump(() => ServiceTests.Answers() || errors.Texts.Count > 0));
+				Assert.True(errors.Texts.Count == 0, string.Join("\n", errors.Texts));
+			}
 			return tray;
 		}
 
 		private static void Exit(CompanionServiceTrayForm tray)
 		{
-			List<string> boxes = UiHost.AnswerMessageBoxes(DialogResult.Yes);
-			UiHost.Get<ToolStripMenuItem>(tray, "miClose").PerformClick();
-			Assert.True(UiHost.Pump(() => tray.IsDisposed));
-			Assert.Contains("Are you sure you want to exit?", boxes.Single());
+			using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.Yes))
+			{
+				UiHost.Get<ToolStripMenuItem>(tray, "miClose").PerformClick();
+				Assert.True(UiHost.Pump(() => tray.IsDisposed));
+				Assert.Contains("Are you sure you want to exit?", boxes.Texts.Single());
+			}
 			Assert.False(ServiceTests.Answers());
 		}
 
@@ -200,14 +206,16 @@ namespace Tests
 			UiHost.Reset("InstallFlavour=1");
 			CompanionServiceTrayForm tray = OpenTray(new EventWaitHandle(false, EventResetMode.ManualReset));
 
-			List<string> boxes = UiHost.AnswerMessageBoxes(DialogResult.OK);
-			Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":-1,\"Title\":\"Card\",\"Text\":\"Present your card\",\"Icon\":\"warning\"}").Body);
-			Assert.True(UiHost.Pump(() => boxes.Count > 0));
-			Assert.Equal("Card: Present your card", boxes[0]);
+			using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.OK))
+			{
+				Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":-1,\"Title\":\"Card\",\"Text\":\"Present your card\",\"Icon\":\"warning\"}").Body);
+				Assert.True(UiHost.Pump(() => boxes.Texts.Count > 0));
+				Assert.Equal("Card: Present your card", boxes.Texts[0]);
 
-			Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":2,\"Title\":\"Card\",\"Text\":\"Balloon\",\"Icon\":\"info\"}").Body);
-			UiHost.Pump(500);
-			Assert.Single(boxes);
+				Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":2,\"Title\":\"Card\",\"Text\":\"Balloon\",\"Icon\":\"info\"}").Body);
+				UiHost.Pump(500);
+				Assert.Single(boxes.Texts);
+			}
 
 			Exit(tray);
 		}
@@ -215,7 +223,7 @@ namespace Tests
 		[Fact]
 		public void KeyboardWedgeTypesTheCardsRead()
 		{
-			UiHost.Reset("InstallFlavour=1", "KeyboardWedgeSuffix=", "KeyboardWedgePrefix=<");
+			UiHost.Reset("InstallFlavour=1", "KeyboardWedgeSuffix=", "KeyboardWedgePrefix=<"); SpringCard.LibCs.Logger.ConsoleLevel = SpringCard.LibCs.Logger.Level.DEBUG;
 			CompanionServiceTrayForm tray = OpenTray(new EventWaitHandle(false, EventResetMode.ManualReset));
 
 			Form target = new Form();
@@ -225,11 +233,11 @@ namespace Tests
 			target.Activate();
 			box.Focus();
 			File.WriteAllText(Path.Combine(UiHost.Folder, "cards.txt"), "04A1B2C3D4\n");
-			Assert.True(UiHost.Pump(() => box.Text.Contains("04A1B2C3D4")), box.Text);
-			Assert.Equal("<04A1B2C3D4", box.Text);
+			bool typed = UiHost.Pump(() => box.Text.Contains("04A1B2C3D4"));
 			target.Close();
-
 			Exit(tray);
+			Assert.True(typed, box.Text);
+			Assert.Equal("<04A1B2C3D4", box.Text);
 		}
 
 		[Fact]

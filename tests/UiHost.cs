@@ -26,6 +26,8 @@ namespace Tests
 			Environment.SetEnvironmentVariable("SPRINGCARD_SIMULATOR_DIR", Folder);
 			foreach (string folder in new[] { "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP" })
 				Environment.SetEnvironmentVariable(folder, Folder);
+			// The tray's Main (its help) makes BelmeRo.exe the program of this process, as when it runs
+			AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelmeRo.exe"), new[] { "--help" });
 		}
 
 		public static string UserConfig
@@ -80,24 +82,31 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Answers the message boxes shown on this thread with the given result; returns the texts ("caption: text")
-		/// of those it answered.
+		/// Answers the message boxes shown on this thread with the given result, until disposed; Texts holds those it
+		/// answered ("caption: text").
 		/// </summary>
-		public static List<string> AnswerMessageBoxes(DialogResult answer)
+		public sealed class MessageBoxes : IDisposable
 		{
-			List<string> texts = new List<string>();
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
-			timer.Tick += (sender, e) =>
+			public readonly List<string> Texts = new List<string>();
+			private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+
+			public MessageBoxes(DialogResult answer)
 			{
-				foreach (Form box in OpenForms().Where(f => f.GetType().Name == "MessageBoxForm"))
+				timer.Tick += (sender, e) =>
 				{
-					lock (texts)
-						texts.Add(box.Text + ": " + Get<string>(box, "msgbox_text"));
-					box.DialogResult = answer;
-				}
-			};
-			timer.Start();
-			return texts;
+					foreach (Form box in OpenForms().Where(f => f.GetType().Name == "MessageBoxForm"))
+					{
+						Texts.Add(box.Text + ": " + Get<string>(box, "msgbox_text"));
+						box.DialogResult = answer;
+					}
+				};
+				timer.Start();
+			}
+
+			public void Dispose()
+			{
+				timer.Dispose();
+			}
 		}
 	}
 }

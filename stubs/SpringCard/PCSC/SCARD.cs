@@ -17,7 +17,6 @@ namespace SpringCard.PCSC
 		public const uint SCARD_E_NOT_TRANSACTED = 0x80100016;
 		public const uint SCARD_W_REMOVED_CARD = 0x80100069;
 
-		public const uint SCARD_SCOPE_USER = 0;
 		public const uint SCARD_SCOPE_SYSTEM = 2;
 
 		public const uint SCARD_STATE_IGNORE = 0x0001;

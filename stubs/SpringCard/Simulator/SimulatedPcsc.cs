@@ -11,15 +11,15 @@ namespace SpringCard.SpringCore.Direct.Simulator
 {
 	internal static partial class SimulatedPcsc
 	{
-		internal const ushort SW_OK = 0x9000;
-		internal const ushort SW_WRONG_LENGTH = 0x6700;
-		internal const ushort SW_WRONG_P1P2 = 0x6B00;
-		internal const ushort SW_FUNCTION_NOT_SUPPORTED = 0x6A81;
-		internal const ushort SW_INS_NOT_SUPPORTED = 0x6D00;
-		internal const ushort SW_CLA_NOT_SUPPORTED = 0x6E00;
+		private const ushort SW_OK = 0x9000;
+		private const ushort SW_WRONG_LENGTH = 0x6700;
+		private const ushort SW_WRONG_P1P2 = 0x6B00;
+		private const ushort SW_FUNCTION_NOT_SUPPORTED = 0x6A81;
+		private const ushort SW_INS_NOT_SUPPORTED = 0x6D00;
+		private const ushort SW_CLA_NOT_SUPPORTED = 0x6E00;
 		private const string SamAtr = "3B86800153414D2041566F";
 
-		internal static string ContactlessReaderName(SimulatedState state)
+		private static string ContactlessReaderName(SimulatedState state)
 		{
 			return state.VendorName + " " + state.ProductName + " Contactless (" + state.SerialNumber + ") 00";
 		}

@@ -22,13 +22,14 @@ namespace SpringCard.LibCs.Nddu
 	/// </summary>
 	public class NdduManager
 	{
-		public const int DevicePort = 3990;
-		public const int HostPort = 3991;
+		public const int DevicePort = 3992;
+		public const int HostPort = 3993;
 		internal const string LookupFrame = "LOOKUP";
 		internal const string DeviceFrame = "DEVICE";
 		internal const string SetupFrame = "SETUP";
 		internal const string MessageFrame = "MESSAGE";
 
+		/* Lookup frames go to the readers' port: this host sees none */
 		public Action<string> OnLookup;
 		public Action<NdduDevice> OnDeviceData;
 		public Action<string, int, string> OnDeviceMessageRaw;
@@ -107,9 +108,6 @@ namespace SpringCard.LibCs.Nddu
 				string body = (p < 0) ? "" : text.Substring(p + 1);
 				switch ((p < 0) ? text : text.Substring(0, p))
 				{
-					case LookupFrame:
-						OnLookup?.Invoke(body);
-						break;
 					case DeviceFrame:
 						OnDeviceData?.Invoke(new NdduDevice(body));
 						break;
