@@ -223,21 +223,21 @@ namespace Tests
 		[Fact]
 		public void KeyboardWedgeTypesTheCardsRead()
 		{
-			UiHost.Reset("InstallFlavour=1", "KeyboardWedgeSuffix=", "KeyboardWedgePrefix=<"); SpringCard.LibCs.Logger.ConsoleLevel = SpringCard.LibCs.Logger.Level.DEBUG;
+			UiHost.Reset("InstallFlavour=1", "KeyboardWedgePrefix=<");
 			CompanionServiceTrayForm tray = OpenTray(new EventWaitHandle(false, EventResetMode.ManualReset));
 
 			Form target = new Form();
 			TextBox box = new TextBox { Multiline = true, AcceptsReturn = true, Dock = DockStyle.Fill };
 			target.Controls.Add(box);
 			target.Show();
-			target.Activate();
+			UiHost.Activate(target);
 			box.Focus();
 			File.WriteAllText(Path.Combine(UiHost.Folder, "cards.txt"), "04A1B2C3D4\n");
-			bool typed = UiHost.Pump(() => box.Text.Contains("04A1B2C3D4"));
+			bool typed = UiHost.Pump(() => box.Text.EndsWith("\n"));
 			target.Close();
 			Exit(tray);
 			Assert.True(typed, box.Text);
-			Assert.Equal("<04A1B2C3D4", box.Text);
+			Assert.Equal("<04A1B2C3D4", box.Text.TrimEnd());
 		}
 
 		[Fact]

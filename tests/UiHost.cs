@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -74,6 +75,30 @@ namespace Tests
 		public static void Call(object owner, string method, params object[] args)
 		{
 			owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(owner, args);
+		}
+
+		[DllImport("libX11")]
+		private static extern IntPtr XOpenDisplay(IntPtr name);
+		[DllImport("libX11")]
+		private static extern IntPtr XDefaultRootWindow(IntPtr display);
+		[DllImport("libX11")]
+		private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+		[DllImport("libX11")]
+		private static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, ref IntPtr data, int count);
+		[DllImport("libX11")]
+		private static extern int XCloseDisplay(IntPtr display);
+
+		/// <summary>
+		/// Makes the form the active window, as a desktop's window manager does when the user clicks it (Xvfb has none;
+		/// Mono's SendKeys types into the active window).
+		/// </summary>
+		public static void Activate(Form form)
+		{
+			IntPtr display = XOpenDisplay(IntPtr.Zero);
+			IntPtr window = form.Handle;
+			XChangeProperty(display, XDefaultRootWindow(display), XInternAtom(display, "_NET_ACTIVE_WINDOW", false), XInternAtom(display, "WINDOW", false), 32, 0, ref window, 1);
+			XCloseDisplay(display);
+			Pump(200);
 		}
 
 		public static List<Form> OpenForms()

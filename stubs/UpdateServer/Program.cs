@@ -1,5 +1,6 @@
 // Stand-in for the update server of the tray (007): serves on 127.0.0.1 the latest version with the address of its
-// installer (GET /latest gives {"Version":...,"Url":...}) and that installer (GET /download/<its file name>).
+// installer (GET /latest gives {"Version":...,"Url":...}) and that installer (GET /download/<its file name>), until its
+// standard input ends.
 using System;
 using System.IO;
 using System.Net;
