@@ -58,18 +58,8 @@ namespace SpringCard.SpringCore.Direct
 				public ushort[] Protocols = new ushort[0];
 			}
 
-			public partial class ReaderTagEventData
+			public partial class ReaderTagEventData : SpringCard.SmartReader.Data.TagEvent
 			{
-				public bool IsInsert;
-				public bool IsRemove;
-				public byte Interface;
-				public ushort Protocol;
-				public byte Template;
-				public byte[] Uid;
-				public byte[] Data;
-				public bool DataIsText;
-				public byte[] Details;
-				public bool DetailsIsText;
 			}
 
 			public object Data;
