@@ -200,7 +200,7 @@ namespace CompanionServiceTray
 
             CompanionServiceConfig backgroundServiceConfig = new CompanionServiceConfig();
             // Only the admin-rights-required flavour lets the "no options if not admin" box be
-            // edited. The all-users flavours browse logs under the per-user LocalApplicationData
+            // edited. Portable and SingleUser browse logs under the per-user LocalApplicationData
             // root, and the others under CommonApplicationData.
             switch (backgroundServiceConfig.InstallFlavour)
             {
@@ -377,7 +377,7 @@ namespace CompanionServiceTray
             backgroundServiceConfig.RestPort = (int)eSystemRestPort.Value;
             backgroundServiceConfig.WebSocketPort = (int)eSystemWsPort.Value;
             // The message depends on the install flavour read from the config, not on the radio
-            // buttons on the System tab. AllUsers matches no case and shows no message.
+            // buttons on the System tab. Portable matches no case and shows no message.
             switch (backgroundServiceConfig.InstallFlavour)
             {
                 case CompanionServiceConfig.EInstallFlavour.SingleUser:

@@ -26,7 +26,7 @@ namespace CompanionServiceTray
     public partial class CompanionServiceTrayForm : Form, ICompanionServiceBase
     {
         /// <summary>
-        /// Stays null in the Service_Global flavour, when the configuration is invalid, or after a
+        /// Stays null in the AllUsersWithService flavour, when the configuration is invalid, or after a
         /// failed start.
         /// </summary>
         CompanionServiceCore serviceCore;
@@ -397,7 +397,7 @@ namespace CompanionServiceTray
             }
             else
             {
-                // Tray flavours host the core inside this process. Service_Global leaves
+                // Tray flavours host the core inside this process. AllUsersWithService leaves
                 // serviceCore null and relies on the background service, so stop, reset and
                 // FormClosing do nothing for it.
                 switch (serviceConfig.InstallFlavour)
@@ -644,8 +644,8 @@ namespace CompanionServiceTray
                     {
                         // The JToken indexer returns null for an absent key (the server leaves
                         // out TagData and TagDetails when the tag has none).
-                        String d_isremove = jmessage["params"]["IsRemove"]?.ToString();
-                        String d_tagid = jmessage["params"]["TagId"]?.ToString();
+                        String d_isremove = jmessage["params"]["IsRemove"].ToString();
+                        String d_tagid = jmessage["params"]["TagId"].ToString();
                         String d_tagdata = jmessage["params"]["TagData"]?.ToString();
                         String d_tagdetails = jmessage["params"]["TagDetails"]?.ToString();
 

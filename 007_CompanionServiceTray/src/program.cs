@@ -126,8 +126,8 @@ namespace CompanionServiceTray
                     }
                     break;
                 case Mode.InitConfig:
-                    // Flavours ordered after Tray in the enum need administrative rights, so this
-                    // depends on the declaration order of EInstallFlavour. Unknown and Tray may be
+                    // Flavours ordered after SingleUser in the enum need administrative rights, so this
+                    // depends on the declaration order of EInstallFlavour. Unknown, Portable and SingleUser may be
                     // set by a normal user.
                     if (setFlavour > CompanionServiceConfig.EInstallFlavour.SingleUser && !admin)
                     {

@@ -38,11 +38,6 @@ namespace Grapevine.Server
 				listener.Prefixes.Add(string.Format("http://{0}:{1}/", host, port));
 		}
 
-		public bool IsListening
-		{
-			get { return listener.IsListening; }
-		}
-
 		/// <summary>
 		/// Throws when the port cannot be listened on.
 		/// </summary>

@@ -45,9 +45,6 @@ namespace LibUsbDotNet.Descriptors
 {
 	public enum ClassCodeType : byte
 	{
-		PerInterface = 0x00,
-		Comm = 0x02,
-		Hid = 0x03,
 		SmartCard = 0x0B,
 		VendorSpec = 0xFF
 	}

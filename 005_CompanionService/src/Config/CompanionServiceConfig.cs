@@ -83,6 +83,10 @@ namespace CompanionService.Config
 
             set
             {
+                // Outside Windows only AllUsersWithService is accepted.
+                if ((SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows) && (value != EInstallFlavour.AllUsersWithService))
+                    throw new Exception("This flavour is not supported out of Windows");
+
                 switch (value)
                 {
                     case EInstallFlavour.SingleUser:

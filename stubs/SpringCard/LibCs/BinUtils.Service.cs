@@ -5,9 +5,9 @@ namespace SpringCard.LibCs
 {
 	public static partial class BinUtils
 	{
+		/* Every caller asks for little-endian */
 		public enum Endianness
 		{
-			BigEndian,
 			LittleEndian,
 			Little_Endian = LittleEndian
 		}
@@ -23,17 +23,12 @@ namespace SpringCard.LibCs
 
 		public static byte[] FromWord(ushort value, Endianness endianness)
 		{
-			if (endianness == Endianness.LittleEndian)
-				return new byte[] { (byte)value, (byte)(value >> 8) };
-			return new byte[] { (byte)(value >> 8), (byte)value };
+			return new byte[] { (byte)value, (byte)(value >> 8) };
 		}
 
 		public static byte[] FromDword(uint value, Endianness endianness)
 		{
-			byte[] result = new byte[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
-			if (endianness == Endianness.LittleEndian)
-				Array.Reverse(result);
-			return result;
+			return new byte[] { (byte)value, (byte)(value >> 8), (byte)(value >> 16), (byte)(value >> 24) };
 		}
 
 		public static byte[] Copy(byte[] buffer, int offset, int length)

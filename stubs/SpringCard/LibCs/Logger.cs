@@ -14,15 +14,8 @@ namespace SpringCard.LibCs
 			INFO = 4,
 			TRACE = 5,
 			DEBUG = 6,
-			ALL = 7,
 			None = NONE,
-			Fatal = FATAL,
-			Error = ERROR,
-			Warning = WARNING,
-			Info = INFO,
-			Trace = TRACE,
-			Debug = DEBUG,
-			All = ALL
+			Trace = TRACE
 		}
 
 		public static Level ConsoleLevel = Level.NONE;

@@ -148,7 +148,7 @@ namespace SpringCard.SpringCore.Direct.Simulator
 		 *   0D <reg:2> <value>    write a register (no value: erase it)
 		 *   22 FF                 stop the CCID slots             (status 04 when they are not running)
 		 *   57                    wink
- *   A0 / A3               stop / start the reader function (as the RDR class)
+		 *   A0 / A3               stop / start the reader function (as the RDR class)
 		 * Any other INS gives status 01, a wrong length status 02.
 		 */
 		private static byte[] ExchangeControl(SimulatedState state, byte[] command)

@@ -12,7 +12,8 @@ namespace SpringCard.SpringCore.Direct
 {
 	public partial class DirectDevice
 	{
-		/* RDR event frames: 01 <active>, reader state; 02 <interface> <protocol> <uid>, a card seen */
+		/* RDR event frames: 01 <active> {<interface> <protocol>}, reader state and what it polls for; 02 <interface> <protocol> <uid>,
+		   a card seen */
 		internal const byte RDR_EVENT_STATE = 0x01;
 		internal const byte RDR_EVENT_TAG = 0x02;
 		internal const byte RDR_INTERFACE_ISO14443A = 0x01;
@@ -54,8 +55,8 @@ namespace SpringCard.SpringCore.Direct
 			public partial class ReaderStateEventData
 			{
 				public bool Active;
-				public byte[] Interfaces = new byte[0];
-				public ushort[] Protocols = new ushort[0];
+				public byte[] Interfaces;
+				public ushort[] Protocols;
 			}
 
 			public partial class ReaderTagEventData : SpringCard.SmartReader.Data.TagEvent
@@ -74,11 +75,15 @@ namespace SpringCard.SpringCore.Direct
 				{
 					case RDR_EVENT_STATE:
 						ReaderStateEventData state = new ReaderStateEventData { Active = (b[1] != 0) };
-						if (state.Active)
+						List<byte> interfaces = new List<byte>();
+						List<ushort> protocols = new List<ushort>();
+						for (int i = 2; i + 1 < b.Length; i += 2)
 						{
-							state.Interfaces = new byte[] { RDR_INTERFACE_ISO14443A };
-							state.Protocols = new ushort[] { RDR_PROTOCOL_ISO14443_4 };
+							interfaces.Add(b[i]);
+							protocols.Add(b[i + 1]);
 						}
+						state.Interfaces = interfaces.ToArray();
+						state.Protocols = protocols.ToArray();
 						result.Data = state;
 						return result;
 					case RDR_EVENT_TAG:
@@ -168,7 +173,7 @@ namespace SpringCard.SpringCore.Direct
 
 				bool nowRunning = SimulatedReader.Read(state => state.RdrRunning);
 				if (nowRunning != eventRunning)
-					PostEvent(eventSequence++, CLA.RDR, new byte[] { RDR_EVENT_STATE, (byte)(nowRunning ? 1 : 0) });
+					PostEvent(eventSequence++, CLA.RDR, nowRunning ? new byte[] { RDR_EVENT_STATE, 1, RDR_INTERFACE_ISO14443A, RDR_PROTOCOL_ISO14443_4 } : new byte[] { RDR_EVENT_STATE, 0 });
 				eventRunning = nowRunning;
 
 				if (nowRunning)

@@ -67,7 +67,6 @@ namespace SpringCard.SpringCore.Direct
 			[Flags]
 			public enum Fuses : byte
 			{
-				CONSTANTS_LOCKED = 0x01,
 				FACTORY_CONFIG_LOCKED = 0x02,
 				SEAL_LOCKED = 0x08
 			}

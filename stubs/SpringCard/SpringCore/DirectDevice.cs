@@ -24,7 +24,6 @@ namespace SpringCard.SpringCore.Direct
 		[Flags]
 		public enum DeviceCreateOptionsE
 		{
-			None = 0x00,
 			ForceTransmitApi = 0x01
 		}
 
@@ -101,7 +100,7 @@ namespace SpringCard.SpringCore.Direct
 			if (path.StartsWith(UsbPathPrefix))
 				device = new DirectDevice(path);
 			else if (path.StartsWith(PcscDirectDevice.PathPrefix))
-				device = new PcscDirectDevice(path, (options & DeviceCreateOptionsE.ForceTransmitApi) != 0);
+				device = new PcscDirectDevice(path);
 			else if (path.StartsWith(CompanionDirectDevice.PathPrefix))
 				device = new CompanionDirectDevice(path.Substring(CompanionDirectDevice.PathPrefix.Length));
 			else

@@ -8,15 +8,11 @@ namespace SpringCard.SpringCore.Direct
 {
 	public partial class NetDirectDevice : DirectDevice
 	{
-		public readonly string Protocol;
-		public readonly string Host;
-		public readonly int Port;
+		private readonly string host;
 
-		private NetDirectDevice(string path, string protocol, string host, int port) : base(path)
+		private NetDirectDevice(string path, string host) : base(path)
 		{
-			Protocol = protocol;
-			Host = host;
-			Port = port;
+			this.host = host;
 		}
 
 		public static NetDirectDevice Create(string path, BlockingCollection<IncomingEvent> eventQueue)
@@ -33,7 +29,7 @@ namespace SpringCard.SpringCore.Direct
 			}
 			if ((protocol != "udp") && (protocol != "tcp"))
 				return null;
-			int port = 3978;
+			int port;
 			p = rest.LastIndexOf(':');
 			if (p >= 0)
 			{
@@ -43,14 +39,14 @@ namespace SpringCard.SpringCore.Direct
 			}
 			if ((rest.Length == 0) || (Uri.CheckHostName(rest) == UriHostNameType.Unknown))
 				return null;
-			NetDirectDevice device = new NetDirectDevice(path, protocol, rest, port);
+			NetDirectDevice device = new NetDirectDevice(path, rest);
 			device.eventQueue = eventQueue;
 			return device;
 		}
 
 		public override bool Open()
 		{
-			if ((Host != "127.0.0.1") && (Host.ToLower() != "localhost"))
+			if ((host != "127.0.0.1") && (host.ToLower() != "localhost"))
 				return false;
 			return base.Open();
 		}

@@ -1,16 +1,13 @@
-// Stand-in for the PC/SC transport of SpringCard.SpringCore.Direct: a device reached through a PC/SC reader
-// (SCardControl, or SCardTransmit when forced). The PC/SC reader here is the simulated reader.
+// Stand-in for the PC/SC transport of SpringCard.SpringCore.Direct: a device reached through a PC/SC reader. The PC/SC
+// reader here is the simulated reader, which takes the frames alike whether the transmit API is forced or not.
 namespace SpringCard.SpringCore.Direct.PCSC
 {
 	public partial class PcscDirectDevice : DirectDevice
 	{
 		internal const string PathPrefix = "pcsc:";
 
-		public readonly bool UseTransmitApi;
-
-		public PcscDirectDevice(string deviceId, bool useTransmitApi) : base(deviceId)
+		public PcscDirectDevice(string deviceId) : base(deviceId)
 		{
-			UseTransmitApi = useTransmitApi;
 		}
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for SpringCard.LibCs.Translations (the translation catalogs behind SpringCard.LibCs.T).
-// Compile-only placeholder (service issue): the service only names the namespace; the tray's issue gives the catalogs.
+// The service only names the namespace (a using) and calls nothing in it; no catalog ships with this build.
 namespace SpringCard.LibCs.Translations
 {
 	public static partial class Translation
