@@ -129,8 +129,7 @@ namespace Tests
 			form = Open();
 			Assert.Equal("Service is not installed", C<Label>(form, "lbGlobalServiceStatus").Text);
 			C<RadioButton>(form, "rbSystemUseService").Checked = true;
-			UiHost.Pump(1500);
-			Assert.True(C<LinkLabel>(form, "lkServiceInstall").Enabled);
+			Assert.True(UiHost.Pump(() => C<LinkLabel>(form, "lkServiceInstall").Enabled));
 			UiHost.Call(form, "lkServiceInstall_LinkClicked", null, null);
 			string machine = Path.Combine(UiHost.Folder, "machine.cfg");
 			Assert.True(UiHost.Pump(() => File.Exists(machine) && File.ReadAllText(machine).Contains("InstallFlavour=3"), 30000));

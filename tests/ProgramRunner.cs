@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -13,6 +14,7 @@ namespace Tests
 	public sealed class ProgramRunner : IDisposable
 	{
 		public readonly string Folder;
+		private readonly List<RunningProgram> started = new List<RunningProgram>();
 
 		public ProgramRunner()
 		{
@@ -32,42 +34,55 @@ namespace Tests
 		}
 
 		/// <summary>Starts bin/program.exe with the arguments (one string, as on a command line); terminal: in a
-		/// pseudo-terminal, as from a console (Mono's Console.ReadKey waits only there).</summary>
-		public RunningProgram Start(string program, string arguments, bool terminal = false)
+		/// pseudo-terminal, as from a console (Mono's Console.ReadKey waits only there); uid: as that user; environment:
+		/// more "name=value" settings.</summary>
+		public RunningProgram Start(string program, string arguments, bool terminal = false, int uid = 0, params string[] environment)
 		{
 			string command = "mono \"" + Path.Combine(RepoRoot, "bin", program + ".exe") + "\" " + arguments;
-			ProcessStartInfo info = terminal ? new ProcessStartInfo("script", "-qfec '" + command + "' /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
 			if (terminal)
-				info.EnvironmentVariables["TERM"] = "xterm";
+				return StartCommand("script", "-qfec '" + command + "' /dev/null", new List<string>(environment) { "TERM=xterm" }.ToArray());
+			if (uid != 0)
+				return StartCommand("setpriv", string.Format("--reuid={0} --regid={0} --clear-groups {1}", uid, command), environment);
+			return StartCommand("mono", command.Substring(5), environment);
+		}
+
+		/// <summary>Starts a command in the folder, with the folder as its home, temporary, Windows and simulated
+		/// reader's folders; ended at Dispose if it still runs.</summary>
+		public RunningProgram StartCommand(string file, string arguments, params string[] environment)
+		{
+			ProcessStartInfo info = new ProcessStartInfo(file, arguments);
 			info.EnvironmentVariables["HOME"] = Folder;
 			info.EnvironmentVariables["COMPANION_MACHINE_CONFIG"] = Path.Combine(Folder, "machine.cfg");
 			// Mono's HKLM, and the Windows folders of the config's defaults (log and data folders)
 			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
-			foreach (string folder in new[] { "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP" })
+			foreach (string folder in new[] { "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP", "TMPDIR", "SPRINGCARD_SIMULATOR_DIR" })
 				info.EnvironmentVariables[folder] = Folder;
+			foreach (string setting in environment)
+				info.EnvironmentVariables[setting.Substring(0, setting.IndexOf('='))] = setting.Substring(setting.IndexOf('=') + 1);
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
 			info.RedirectStandardOutput = true;
 			info.RedirectStandardError = true;
 			info.WorkingDirectory = Folder;
-			info.EnvironmentVariables["SPRINGCARD_SIMULATOR_DIR"] = Folder;
-			info.EnvironmentVariables["TMPDIR"] = Folder;
-			return new RunningProgram(Process.Start(info));
-		}
-
-		/// <summary>Runs the program to its end, with the given standard input, and returns its exit code and output.</summary>
-		public RunningProgram Run(string program, string arguments, string stdin = null, int timeoutMs = 60000)
-		{
-			RunningProgram p = Start(program, arguments);
-			if (stdin != null)
-				p.Input(stdin);
-			p.Close();
-			p.WaitExit(timeoutMs);
+			RunningProgram p = new RunningProgram(Process.Start(info));
+			started.Add(p);
 			return p;
 		}
 
+		/// <summary>Runs the program to its end, with no input, and returns its exit code and output.</summary>
+		public RunningProgram Run(string program, string arguments)
+		{
+			RunningProgram p = Start(program, arguments);
+			p.Close();
+			p.WaitExit();
+			return p;
+		}
+
+		/// <summary>Ends what a failed test left running (a server holding its ports), then removes the folder.</summary>
 		public void Dispose()
 		{
+			foreach (RunningProgram p in started)
+				p.Kill();
 			try
 			{
 				Directory.Delete(Folder, true);
@@ -133,10 +148,18 @@ namespace Tests
 			process.StandardInput.Close();
 		}
 
-		/// <summary>Ends a program that runs until it is stopped (a server).</summary>
+		/// <summary>Ends a program that runs until it is stopped (a server); nothing if it has ended.</summary>
 		public void Kill()
 		{
-			process.Kill();
+			try
+			{
+				if (!process.HasExited)
+					process.Kill();
+			}
+			catch (InvalidOperationException)
+			{
+				// It ended meanwhile
+			}
 			process.WaitForExit();
 		}
 

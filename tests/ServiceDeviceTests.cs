@@ -98,7 +98,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ResetsAndTellsItsFirmwareAndBootloader()
+		public void ResetsAndTellsItsFirmwareBootloaderDataAndStatistics()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
@@ -108,8 +108,13 @@ namespace Tests
 					Assert.Equal("Simulated", (string)firmware["Vendor"]);
 					Assert.Equal("sim-core", (string)firmware["Firmware"]);
 					Assert.Equal("1.00", (string)firmware["Version"]);
+					JObject data = JObject.Parse(Http("GET", "/device/" + id + "/data").Body);
+					Assert.Equal("Simulated", (string)data["VendorName"]);
+					Assert.Equal("5C000001", (string)data["SerialNumber"]);
+					Assert.Empty(JObject.Parse(Http("GET", "/device/" + id + "/stats").Body));
 					Assert.Contains("\"success\"", Http("POST", "/device/" + id + "/reset", "").Body);
-					Assert.Equal(1, (int)JObject.Parse(Http("GET", "/device/" + id + "/stats").Body)["RESET_COUNT"]);
+					Http("GET", "/device/" + id + "/reset");
+					Assert.Equal(2, (int)JObject.Parse(Http("GET", "/device/" + id + "/stats").Body)["RESET_COUNT"]);
 					Assert.False((bool)JObject.Parse(Http("GET", "/device/" + id + "/bootloader-info").Body)["ForceBootloader"]);
 					Assert.Contains("\"success\"", Http("GET", "/device/" + id + "/reset-bootloader").Body);
 					JObject bootloader = JObject.Parse(Http("GET", "/device/" + id + "/bootloader-info").Body);
@@ -120,7 +125,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void WritesAndReadsTheSpecificConfig()
+		public void WritesReadsAndBlanksTheConfig()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
@@ -131,18 +136,7 @@ namespace Tests
 					ServiceTests.Reply refused = Http("POST", "/device/" + id + "/config/specific", "{\"0300\":\"01\"}");
 					Assert.Equal(499, refused.Code);
 					Assert.Contains("Register not in accept list", refused.Body);
-				});
-			}
-		}
 
-		[Fact]
-		public void WritesThenBlanksTheConfig()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				WithService(runner, id =>
-				{
-					Http("PUT", "/device/" + id + "/config/specific", "{\"0201\":\"4C6F74203432\"}");
 					JObject written = JObject.Parse(Http("PUT", "/device/" + id + "/config?specific=preserve", "{\"0300\":\"0102\"}").Body);
 					Assert.Equal("success", (string)written["Result"]);
 					Assert.Matches("^[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}$", (string)written["ConfigId"]);
@@ -154,24 +148,6 @@ namespace Tests
 					Assert.Equal(405, Http("PUT", "/device/" + id + "/config?specific=keep", "{\"0300\":\"01\"}").Code);
 					Assert.Contains("\"success\"", Http("DELETE", "/device/" + id + "/config").Body);
 					Assert.Null(Reader(runner)["Registers"]["0301"]);
-				});
-			}
-		}
-
-		[Fact]
-		public void ReadsDataAndStatistics()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				WithService(runner, id =>
-				{
-					JObject data = JObject.Parse(Http("GET", "/device/" + id + "/data").Body);
-					Assert.Equal("Simulated", (string)data["VendorName"]);
-					Assert.Equal("5C000001", (string)data["SerialNumber"]);
-					Assert.Empty(JObject.Parse(Http("GET", "/device/" + id + "/stats").Body));
-					Http("GET", "/device/" + id + "/reset");
-					Http("GET", "/device/" + id + "/reset");
-					Assert.Equal(2, (int)JObject.Parse(Http("GET", "/device/" + id + "/stats").Body)["RESET_COUNT"]);
 				});
 			}
 		}

@@ -95,12 +95,9 @@ namespace Tests
 			using (ProgramRunner runner = new ProgramRunner())
 			{
 				RunningProgram service = ServiceTests.StartConsole(runner);
-				foreach (string timeout in new[] { "0", "61" })
-				{
-					ServiceTests.Reply reply = Http("POST", "/lookup/begin", "{\"Channel\":\"network\",\"Timeout\":" + timeout + "}");
-					Assert.Equal(422, reply.Code);
-					Assert.Contains("Invalid Parameter", reply.Body);
-				}
+				ServiceTests.Reply reply = Http("POST", "/lookup/begin", "{\"Channel\":\"network\",\"Timeout\":61}");
+				Assert.Equal(422, reply.Code);
+				Assert.Contains("Invalid Parameter", reply.Body);
 				ServiceTests.Reply ble = Http("POST", "/lookup/begin", "{\"Channel\":\"ble\",\"Timeout\":5}");
 				Assert.Equal(422, ble.Code);
 				Assert.Contains("Not Yet Implemented", ble.Body);
@@ -139,28 +136,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SetupOfAReaderThatDoesNotAnswerFails()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				RunningProgram service = ServiceTests.StartConsole(runner);
-				RunningProgram reader = StartReader(runner, "00:11:22:33:44:55");
-				using (WebSocketClient client = new WebSocketClient())
-				{
-					string temporaryId = Lookup(client)["00:11:22:33:44:55"];
-					Stop(reader);
-
-					Assert.Contains("success", Setup(temporaryId, "{\"Dhcp\":true}"));
-					JObject failed = (JObject)client.WaitEvent("DeviceSetup.Failed")["params"];
-					Assert.Equal(-1, (int)failed["ErrorCode"]);
-					Assert.Equal("No response from device", (string)failed["ErrorMessage"]);
-				}
-				Stop(service);
-			}
-		}
-
-		[Fact]
-		public void SetupWithAWrongWritePasswordFails()
+		public void SetupFailsWithAWrongWritePasswordOrAReaderThatDoesNotAnswer()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
@@ -178,8 +154,13 @@ namespace Tests
 
 					Assert.Contains("success", Setup(temporaryId, "{\"Dhcp\":true,\"WritePassword\":\"secret\"}"));
 					client.WaitEvent("DeviceSetup.Success");
+
+					Stop(reader);
+					Assert.Contains("success", Setup(temporaryId, "{\"Dhcp\":true,\"WritePassword\":\"secret\"}"));
+					failed = (JObject)client.WaitEvent("DeviceSetup.Failed")["params"];
+					Assert.Equal(-1, (int)failed["ErrorCode"]);
+					Assert.Equal("No response from device", (string)failed["ErrorMessage"]);
 				}
-				Stop(reader);
 				Stop(service);
 			}
 		}

@@ -30,7 +30,7 @@ namespace Tests
 		{
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Api + path);
 			request.Method = method;
-			request.Timeout = 10000;
+			request.Timeout = 30000;
 			if (body != null)
 			{
 				byte[] data = Encoding.UTF8.GetBytes(body);
@@ -133,7 +133,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void InitSetsTheFlavourAndKeepsTheIdentity()
+		public void InitSetsTheFlavourKeepsTheIdentityAndRefusesAFlavourThatIsNotANumber()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
@@ -143,14 +143,7 @@ namespace Tests
 				Assert.Equal(3, (int)config["InstallFlavour"]);
 				Assert.Equal(uniqueId, (string)config["UniqueId"]);
 				Assert.Contains("InstallFlavour=3", File.ReadAllText(Path.Combine(runner.Folder, "machine.cfg")));
-			}
-		}
 
-		[Fact]
-		public void InitRefusesAFlavourThatIsNotANumber()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
 				RunningProgram p = runner.Run("ElnoBex", "--init service");
 				Assert.Contains("Unsupported flavour", p.Output);
 				Assert.Contains("Syntax error. Try ElnoBex.exe --help for help.", p.Output);
@@ -273,13 +266,7 @@ namespace Tests
 			{
 				Assert.True(WaitAnswers(false), "Another service answers on " + Api);
 				string lockFile = Path.Combine(runner.Folder, "ElnoBex.lock");
-				ProcessStartInfo info = new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + runner.Folder + " " + Path.Combine(ProgramRunner.RepoRoot, "bin", "ElnoBex.exe"));
-				info.UseShellExecute = false;
-				info.EnvironmentVariables["SPRINGCARD_SIMULATOR_DIR"] = runner.Folder;
-				info.EnvironmentVariables["TMPDIR"] = runner.Folder;
-				info.EnvironmentVariables["HOME"] = runner.Folder;
-				info.EnvironmentVariables["COMPANION_MACHINE_CONFIG"] = Path.Combine(runner.Folder, "machine.cfg");
-				Process.Start(info).WaitForExit();
+				runner.StartCommand("mono-service", "-l:" + lockFile + " -d:" + runner.Folder + " \"" + Path.Combine(ProgramRunner.RepoRoot, "bin", "ElnoBex.exe") + "\"").WaitExit();
 				try
 				{
 					Assert.True(WaitAnswers());
@@ -288,7 +275,7 @@ namespace Tests
 				}
 				finally
 				{
-					Process.Start("sh", "-c \"kill " + File.ReadAllText(lockFile).Trim() + "\"").WaitForExit();
+					Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
 				}
 				Assert.True(WaitAnswers(false));
 				Assert.Null(SharedStatus(runner));

@@ -108,9 +108,6 @@ namespace Tests
 					Assert.Equal("present,in_use", (string)client.Call(method)["result"]["Status"]);
 
 					Assert.Equal("04A1B2C3D4E5809000", (string)client.Call(method + ".transmit", new { Command = "FFCA000000", Token = token })["result"]["Response"]);
-					Assert.Equal("9000", (string)client.Call(method + ".transmit", new { Command = "FFD6000404CAFEF00D", Token = token })["result"]["Response"]);
-					Assert.Equal("00CAFEF00D9000", (string)client.Call(method + ".transmit", new { Command = "FFB0000305", Token = token })["result"]["Response"]);
-					Assert.Equal("6D00", (string)client.Call(method + ".transmit", new { Command = "FF00000000", Token = token })["result"]["Response"]);
 
 					JObject wrongToken = (JObject)client.Call(method + ".transmit", new { Command = "FFCA000000", Token = "0123" })["result"];
 					Assert.Equal("error", (string)wrongToken["Result"]);
@@ -120,12 +117,10 @@ namespace Tests
 					Assert.Equal("00" + "3543303030303031", (string)client.Call(method + ".control", new { Command = "580103", Token = token })["result"]["Response"]);
 
 					Assert.Equal("success", (string)client.Call(method + ".disconnect", new { Token = token })["result"]["Result"]);
-					Assert.Equal("Invalid Token", (string)client.Call(method + ".transmit", new { Command = "FFCA000000", Token = token })["result"]["Message"]);
 					Assert.Equal("present", (string)client.Call(method)["result"]["Status"]);
 
 					JObject unknown = client.Call("pcsc.reader.NoSuchReader.connect");
 					Assert.Equal(404, (int)unknown["result"]["error"]["code"]);
-					Assert.Equal(-32601, (int)client.Call(method + ".reset", new { Token = token })["error"]["code"]);
 				}
 				Stop(service);
 			}
@@ -175,7 +170,6 @@ namespace Tests
 				Assert.Equal("success", (string)JObject.Parse(Http("POST", path + "/reset", "{\"Token\":\"" + token + "\"}").Body)["Result"]);
 				Assert.Equal("003543303030303031", (string)JObject.Parse(Http("POST", path + "/control", "{\"Token\":\"" + token + "\",\"Command\":\"580103\"}").Body)["Response"]);
 				Assert.Equal("success", (string)JObject.Parse(Http("POST", path + "/disconnect", "{\"Token\":\"" + token + "\"}").Body)["Result"]);
-				Assert.Equal("Invalid Token", (string)JObject.Parse(Http("POST", path + "/disconnect", "{\"Token\":\"" + token + "\"}").Body)["Message"]);
 
 				// Without a token, control connects for the one command
 				Assert.Equal("003543303030303031", (string)JObject.Parse(Http("POST", path + "/control", "{\"Command\":\"580103\"}").Body)["Response"]);

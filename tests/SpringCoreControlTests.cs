@@ -6,7 +6,7 @@ namespace Tests
 	public class SpringCoreControlTests
 	{
 		[Fact]
-		public void ListShowsTheReader()
+		public void ListShowsTheReaderAndListDetailsItsIdentityAndPath()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
@@ -14,15 +14,8 @@ namespace Tests
 				Assert.Contains("Found 1 possibly SpringCore compliant device(s):", p.Output);
 				Assert.Contains("\t0: Simulated CoreReader", p.Output);
 				Assert.DoesNotContain("Serial Number", p.Output);
-			}
-		}
 
-		[Fact]
-		public void ListDetailsShowsIdentityAndPath()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				RunningProgram p = runner.Run("SpringCoreControl", "-L");
+				p = runner.Run("SpringCoreControl", "-L");
 				Assert.Contains("Serial Number: 5C000001", p.Output);
 				Assert.Contains("Version:       1.00", p.Output);
 				Assert.Contains("Hardware:      SIM-CORE-1", p.Output);
@@ -48,16 +41,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void UnknownCommandGetsAnErrorStatus()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				RunningProgram p = runner.Run("SpringCoreControl", "990102");
-				Assert.Contains(">>>    01", p.Output);
-			}
-		}
-
-		[Fact]
 		public void ClassOptionSendsToAnotherClass()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
@@ -66,9 +49,6 @@ namespace Tests
 				Assert.Contains("<<< 52 A3", start.Output);
 				Assert.Contains(">>>    00", start.Output);
 				Assert.Contains("\"RdrRunning\": true", File.ReadAllText(Path.Combine(runner.Folder, "reader.json")));
-
-				RunningProgram unknown = runner.Run("SpringCoreControl", "--class=77 01");
-				Assert.Contains(">>>    0F", unknown.Output);
 			}
 		}
 

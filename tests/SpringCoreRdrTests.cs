@@ -38,25 +38,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void NoStopLeavesTheReaderRunning()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				WriteCards(runner, "04A1B2C3\n");
-				RunningProgram p = runner.Start("SpringCoreRDR", "--no-stop --verbose");
-				Assert.True(p.WaitFor("Card inserted, UID=04A1B2C3"), p.Output);
-				p.Input("\n");
-				p.WaitExit();
-
-				Assert.Equal(0, p.ExitCode);
-				Assert.DoesNotContain("Stopping the RDR", p.Output);
-				Assert.DoesNotContain("PC/SC", p.Output);
-				Assert.Contains("\"RdrRunning\": true", State(runner));
-			}
-		}
-
-		[Fact]
-		public void NoStartSendsNoStart()
+		public void NoStartSendsNoStartAndNoStopLeavesTheReaderRunning()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
@@ -66,11 +48,19 @@ namespace Tests
 				Thread.Sleep(500);
 				p.Input("\n");
 				p.WaitExit();
-
 				Assert.Equal(0, p.ExitCode);
 				Assert.DoesNotContain("Starting the RDR", p.Output);
 				Assert.DoesNotContain("Card inserted", p.Output);
 				Assert.Contains("Stopping the RDR", p.Output);
+
+				p = runner.Start("SpringCoreRDR", "--no-stop --verbose");
+				Assert.True(p.WaitFor("Card inserted, UID=04A1B2C3"), p.Output);
+				p.Input("\n");
+				p.WaitExit();
+				Assert.Equal(0, p.ExitCode);
+				Assert.DoesNotContain("Stopping the RDR", p.Output);
+				Assert.DoesNotContain("PC/SC", p.Output);
+				Assert.Contains("\"RdrRunning\": true", State(runner));
 			}
 		}
 

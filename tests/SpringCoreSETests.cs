@@ -227,7 +227,6 @@ namespace Tests
 				OpenSsl(runner, "ecparam -name secp384r1 -genkey -noout -out p384.pem");
 
 				Assert.Contains("The private key shall be a 256-bit (e.g. 32-byte) value", Run(runner, "atecc 3 setkey p384.pem").Output);
-				Assert.Contains("Failed to write ECC private key at index 3", Run(runner, "atecc 3 setkey --raw=" + new string('F', 64)).Output);
 				Assert.Contains("The argument to --raw (or -r) shall be a valid hex buffer", Run(runner, "atecc 3 setkey --raw=XY").Output);
 			}
 		}

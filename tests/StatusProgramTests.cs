@@ -16,21 +16,14 @@ namespace Tests
 	public class StatusProgramTests
 	{
 		[Fact]
-		public void PrintsAnEmptyObjectWhenNoServiceRuns()
+		public void PrintsAnEmptyObjectOrTheStatusOfTheRunningService()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
 				RunningProgram p = runner.Run("PridaFen", "");
 				Assert.Equal("{}", p.Output.Trim());
 				Assert.Equal(0, p.ExitCode);
-			}
-		}
 
-		[Fact]
-		public void PrintsTheStatusOfTheRunningService()
-		{
-			using (ProgramRunner runner = new ProgramRunner())
-			{
 				RunningProgram service = ServiceTests.StartConsole(runner);
 				JObject status = JObject.Parse(runner.Run("PridaFen", "").Output);
 				service.Input("x");

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +10,7 @@ using CompanionService.Config;
 using CompanionServiceTray;
 using Newtonsoft.Json.Linq;
 using PridaFen;
+using SpringCard.LibCs;
 using SpringCard.LibCs.Windows.Forms;
 using Xunit;
 
@@ -21,28 +24,10 @@ namespace Tests
 	[Collection("Service")]
 	public class TrayTests
 	{
-		/// <summary>BelmeRo.exe as ProgramRunner starts it, as another user (uid) and with more environment.</summary>
-		internal static RunningProgram Start(ProgramRunner runner, string args, int uid = 0, params string[] env)
-		{
-			string mono = "mono \"" + Path.Combine(ProgramRunner.RepoRoot, "bin", "BelmeRo.exe") + "\" " + args;
-			ProcessStartInfo info = new ProcessStartInfo("setpriv", string.Format("--reuid={0} --regid={0} --clear-groups {1}", uid, mono));
-			info.UseShellExecute = false;
-			info.RedirectStandardInput = true;
-			info.RedirectStandardOutput = true;
-			info.RedirectStandardError = true;
-			info.WorkingDirectory = runner.Folder;
-			foreach (string name in new[] { "HOME", "TMPDIR", "SPRINGCARD_SIMULATOR_DIR", "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP" })
-				info.EnvironmentVariables[name] = runner.Folder;
-			info.EnvironmentVariables["COMPANION_MACHINE_CONFIG"] = Path.Combine(runner.Folder, "machine.cfg");
-			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(runner.Folder, "registry");
-			foreach (string e in env)
-				info.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
-			return new RunningProgram(Process.Start(info));
-		}
-
+		/// <summary>Runs BelmeRo.exe to its end (as another user: uid) and returns its output.</summary>
 		internal static string Run(ProgramRunner runner, string args, int uid = 0)
 		{
-			RunningProgram p = Start(runner, args, uid);
+			RunningProgram p = runner.Start("BelmeRo", args, uid: uid);
 			p.Close();
 			p.WaitExit();
 			return p.Output;
@@ -89,6 +74,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void StopWithNoTrayRunningEndsAtOnce()
+		{
+			using (ProgramRunner runner = new ProgramRunner())
+			{
+				string output = Run(runner, "--stop");
+				Assert.Contains("Stopping 0 instance(s)", output);
+				Assert.EndsWith("Done.", output.Trim());
+			}
+		}
+
+		[Fact]
 		public void InstallRegistersTheAutostartEntry()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
@@ -105,7 +101,6 @@ namespace Tests
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
-				new DirectoryInfo(runner.Folder).Attributes = FileAttributes.Normal;
 				Process.Start("chmod", "777 \"" + runner.Folder + "\"").WaitForExit();
 				Assert.Contains("Global changes must be performed with administrative priviledges.", Run(runner, "--install-global", 65534));
 				Assert.DoesNotContain("BelmeRo", RunEntries(runner, true));
@@ -129,7 +124,7 @@ namespace Tests
 				Run(runner, "--init 1");
 				string uniqueId = (string)JObject.Parse(Run(runner, "--config"))["UniqueId"];
 				Assert.True(ServiceTests.WaitAnswers(false), "Another service answers");
-				RunningProgram tray = Start(runner, "--no-update --no-splash");
+				RunningProgram tray = runner.Start("BelmeRo", "--no-update");
 				Assert.True(ServiceTests.WaitAnswers(), tray.Output);
 
 				JObject service = JObject.Parse(ServiceTests.Http("GET", "/service").Body);
@@ -137,107 +132,138 @@ namespace Tests
 				Assert.Equal(uniqueId, (string)service["UniqueId"]);
 
 				Assert.Contains("success", ServiceTests.Http("POST", "/service/control", "{\"Command\":\"stop\"}").Body);
-				tray.WaitExit(30000);
+				tray.WaitExit();
 				Assert.Equal(0, tray.ExitCode);
 				Assert.False(ServiceTests.Answers());
 			}
 		}
 
-		/// <summary>The tray form as Program.RunTray opens it, in a tray flavour; it hosts the core once its splash is hidden.</summary>
-		private static CompanionServiceTrayForm OpenTray(EventWaitHandle stop)
+		/// <summary>
+		/// Runs the test on the tray form as Program.RunTray opens it, in a tray flavour: it hosts the core once its splash
+		/// is hidden. The tray is stopped after, as an outside stop does, if the test left it open.
+		/// </summary>
+		private static void WithTray(Action<CompanionServiceTrayForm> test)
 		{
 			Assert.True(ServiceTests.WaitAnswers(false), "Another service answers");
 			Program.no_splash = true;
+			EventWaitHandle stop = new EventWaitHandle(false, EventResetMode.ManualReset);
 			CompanionServiceTrayForm tray = new CompanionServiceTrayForm(true, false, stop, 0);
-			using (UiHost.MessageBoxes errors = new UiHost.MessageBoxes(DialogResult.OK))
+			try
 			{
-				tray.Show();
-				Assert.True(UiHost.Pump(() => ServiceTests.Answers() || errors.Texts.Count > 0));
-				Assert.True(errors.Texts.Count == 0, string.Join("\n", errors.Texts));
+				using (UiHost.MessageBoxes errors = new UiHost.MessageBoxes(DialogResult.OK))
+				{
+					tray.Show();
+					Assert.True(UiHost.Pump(() => ServiceTests.Answers() || errors.Texts.Count > 0));
+					Assert.True(errors.Texts.Count == 0, string.Join("\n", errors.Texts));
+				}
+				test(tray);
 			}
-			return tray;
-		}
-
-		private static void Exit(CompanionServiceTrayForm tray)
-		{
-			using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.Yes))
+			finally
 			{
-				UiHost.Get<ToolStripMenuItem>(tray, "miClose").PerformClick();
-				Assert.True(UiHost.Pump(() => tray.IsDisposed));
-				Assert.Contains("Are you sure you want to exit?", boxes.Texts.Single());
+				if (!tray.IsDisposed)
+				{
+					stop.Set();
+					UiHost.Pump(() => tray.IsDisposed);
+				}
 			}
-			Assert.False(ServiceTests.Answers());
 		}
 
 		[Fact]
 		public void MenuOpensItsWindowsAndExitStopsTheCore()
 		{
 			UiHost.Reset("InstallFlavour=1");
-			CompanionServiceTrayForm tray = OpenTray(new EventWaitHandle(false, EventResetMode.ManualReset));
-			Assert.Equal("tray", (string)JObject.Parse(ServiceTests.Http("GET", "/service").Body)["Mode"]);
+			WithTray(tray =>
+			{
+				JObject service = JObject.Parse(ServiceTests.Http("GET", "/service").Body);
+				Assert.Equal("tray", (string)service["Mode"]);
 
-			NotifyIcon icon = UiHost.Get<NotifyIcon>(tray, "notifyIcon");
-			Assert.True(icon.Visible);
-			Assert.Equal(icon.ContextMenuStrip, UiHost.Get<ContextMenuStrip>(tray, "contextMenuStrip"));
-			string[] texts = icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToArray();
-			Assert.Equal(new[] { "Tessera Companion", "Open the Companion application", "Open the web application", "Status", "Open the log folder", "About", "Web site", "Options", "Global options", "Start the service", "Stop the service", "Exit" }, texts);
-			Assert.True(UiHost.Get<ToolStripMenuItem>(tray, "miOptions").Available);
-			Assert.False(UiHost.Get<ToolStripMenuItem>(tray, "miGlobalOptions").Available);
+				NotifyIcon icon = UiHost.Get<NotifyIcon>(tray, "notifyIcon");
+				Assert.True(icon.Visible);
+				Assert.Equal(icon.ContextMenuStrip, UiHost.Get<ContextMenuStrip>(tray, "contextMenuStrip"));
+				string[] texts = icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToArray();
+				Assert.Equal(new[] { "Tessera Companion", "Open the Companion application", "Open the web application", "Status", "Open the log folder", "About", "Web site", "Options", "Global options", "Start the service", "Stop the service", "Exit" }, texts);
+				Assert.True(UiHost.Get<ToolStripMenuItem>(tray, "miOptions").Available);
+				Assert.False(UiHost.Get<ToolStripMenuItem>(tray, "miGlobalOptions").Available);
 
-			UiHost.Get<ToolStripMenuItem>(tray, "miStatus").PerformClick();
-			UiHost.Get<ToolStripMenuItem>(tray, "miAbout").PerformClick();
-			UiHost.Get<ToolStripMenuItem>(tray, "miOptions").PerformClick();
-			UiHost.Pump(500);
-			List<Form> forms = UiHost.OpenForms();
-			StatusForm status = forms.OfType<StatusForm>().Single();
-			Assert.True(UiHost.Get<Panel>(status, "pServiceRunning").Visible);
-			Assert.Equal("tray", UiHost.Get<Label>(status, "eExecutionMode").Text);
-			Assert.Single(forms.OfType<AboutForm>());
-			Assert.Single(forms.OfType<CompanionServiceOptionsForm>());
-			foreach (Form form in forms.Where(f => f != tray))
-				form.Close();
+				// The web application's URL carries the ports and the service's id (no desktop here opens it)
+				StringWriter log = new StringWriter();
+				TextWriter console = Console.Out;
+				Logger.Level level = Logger.ConsoleLevel;
+				Console.SetOut(log);
+				Logger.ConsoleLevel = Logger.Level.TRACE;
+				try
+				{
+					UiHost.Get<ToolStripMenuItem>(tray, "miOpenWeb").PerformClick();
+				}
+				catch (Win32Exception)
+				{
+				}
+				finally
+				{
+					Logger.ConsoleLevel = level;
+					Console.SetOut(console);
+				}
+				Assert.Contains("Launching https://companion.example?service-host=127.0.0.1&service-api-port=3998&service-ws-port=3997&service-id=" + (string)service["UniqueId"], log.ToString());
 
-			Exit(tray);
+				UiHost.Get<ToolStripMenuItem>(tray, "miStatus").PerformClick();
+				UiHost.Get<ToolStripMenuItem>(tray, "miAbout").PerformClick();
+				UiHost.Get<ToolStripMenuItem>(tray, "miOptions").PerformClick();
+				List<Form> forms = UiHost.OpenForms();
+				StatusForm status = forms.OfType<StatusForm>().Single();
+				Assert.True(UiHost.Get<Panel>(status, "pServiceRunning").Visible);
+				Assert.Equal("tray", UiHost.Get<Label>(status, "eExecutionMode").Text);
+				Assert.Single(forms.OfType<AboutForm>());
+				Assert.Single(forms.OfType<CompanionServiceOptionsForm>());
+				foreach (Form form in forms.Where(f => f != tray))
+					form.Close();
+
+				using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.Yes))
+				{
+					UiHost.Get<ToolStripMenuItem>(tray, "miClose").PerformClick();
+					Assert.True(UiHost.Pump(() => tray.IsDisposed));
+					Assert.Contains("Are you sure you want to exit?", boxes.Texts.Single());
+				}
+				Assert.False(ServiceTests.Answers());
+			});
 		}
 
 		[Fact]
 		public void NotificationsFromTheRestApi()
 		{
 			UiHost.Reset("InstallFlavour=1");
-			CompanionServiceTrayForm tray = OpenTray(new EventWaitHandle(false, EventResetMode.ManualReset));
-
-			using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.OK))
+			WithTray(tray =>
 			{
-				Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":-1,\"Title\":\"Card\",\"Text\":\"Present your card\",\"Icon\":\"warning\"}").Body);
-				Assert.True(UiHost.Pump(() => boxes.Texts.Count > 0));
-				Assert.Equal("Card: Present your card", boxes.Texts[0]);
+				using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.OK))
+				{
+					Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":-1,\"Title\":\"Card\",\"Text\":\"Present your card\",\"Icon\":\"warning\"}").Body);
+					Assert.True(UiHost.Pump(() => boxes.Texts.Count > 0));
+					Assert.Equal("Card: Present your card", boxes.Texts[0]);
 
-				Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":2,\"Title\":\"Card\",\"Text\":\"Balloon\",\"Icon\":\"info\"}").Body);
-				UiHost.Pump(500);
-				Assert.Single(boxes.Texts);
-			}
-
-			Exit(tray);
+					Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":2,\"Title\":\"Card\",\"Text\":\"Balloon\",\"Icon\":\"info\"}").Body);
+					UiHost.Pump(500);
+					Assert.Single(boxes.Texts);
+				}
+			});
 		}
 
 		[Fact]
 		public void KeyboardWedgeTypesTheCardsRead()
 		{
 			UiHost.Reset("InstallFlavour=1", "KeyboardWedgePrefix=<");
-			CompanionServiceTrayForm tray = OpenTray(new EventWaitHandle(false, EventResetMode.ManualReset));
-
-			Form target = new Form();
-			TextBox box = new TextBox { Multiline = true, AcceptsReturn = true, Dock = DockStyle.Fill };
-			target.Controls.Add(box);
-			target.Show();
-			UiHost.Activate(target);
-			box.Focus();
-			File.WriteAllText(Path.Combine(UiHost.Folder, "cards.txt"), "04A1B2C3D4\n");
-			bool typed = UiHost.Pump(() => box.Text.EndsWith("\n"));
-			target.Close();
-			Exit(tray);
-			Assert.True(typed, box.Text);
-			Assert.Equal("<04A1B2C3D4", box.Text.TrimEnd());
+			WithTray(tray =>
+			{
+				Form target = new Form();
+				TextBox box = new TextBox { Multiline = true, AcceptsReturn = true, Dock = DockStyle.Fill };
+				target.Controls.Add(box);
+				target.Show();
+				UiHost.Activate(target);
+				box.Focus();
+				File.WriteAllText(Path.Combine(UiHost.Folder, "cards.txt"), "04A1B2C3D4\n");
+				bool typed = UiHost.Pump(() => box.Text.EndsWith("\n"));
+				target.Close();
+				Assert.True(typed, box.Text);
+				Assert.Equal("<04A1B2C3D4", box.Text.TrimEnd());
+			});
 		}
 
 		[Fact]
@@ -254,8 +280,8 @@ namespace Tests
 
 				RunningProgram server = runner.Start("UpdateServer", "--port 3989 --version 9.9.9.9 --file \"" + installer + "\"");
 				Assert.True(server.WaitFor("Serving version 9.9.9.9"), server.Output);
-				RunningProgram tray = Start(runner, "--verbose", 0, url);
-				tray.WaitExit(30000);
+				RunningProgram tray = runner.Start("BelmeRo", "--verbose", environment: url);
+				tray.WaitExit();
 				Assert.Equal(0, tray.ExitCode);
 				Assert.Contains("Updater: updating the application", tray.Output);
 				Assert.True(server.WaitFor("GET /download/CompanionSetup-9.9.9.9.exe"), server.Output);
@@ -265,8 +291,8 @@ namespace Tests
 
 				server = runner.Start("UpdateServer", "--port 3989 --version " + CompanionService.Library.ModuleInfo.FullVersion + " --file \"" + installer + "\"");
 				Assert.True(server.WaitFor("Serving version"), server.Output);
-				tray = Start(runner, "--verbose --autostop 1", 0, url);
-				tray.WaitExit(30000);
+				tray = runner.Start("BelmeRo", "--verbose --autostop 1", environment: url);
+				tray.WaitExit();
 				Assert.Contains("Updater: we are up to date", tray.Output);
 				Assert.Contains(System.DateTime.Now.ToString("yyyy-MM-dd"), File.ReadAllText(Path.Combine(runner.Folder, ".local", "springcard", "companion.cfg")));
 				server.Close();

@@ -6,13 +6,36 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 namespace Tests
 {
 	/// <summary>
+	/// The tests that use the service's ports (3997, 3998) or UiHost run one after the other; UiHost's folder, if made,
+	/// is removed after the last of them.
+	/// </summary>
+	[CollectionDefinition("Service")]
+	public sealed class ServiceCollection : ICollectionFixture<ServiceCollection>, IDisposable
+	{
+		internal static string UiFolder;
+
+		public void Dispose()
+		{
+			try
+			{
+				if (UiFolder != null)
+					Directory.Delete(UiFolder, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+	}
+
+	/// <summary>
 	/// The forms of the tray (007) and of the status program (004) opened in the tests' process, as their Main opens them:
 	/// the configuration of this process (HOME, the machine file, Mono's HKLM, the Windows folders and the simulated
-	/// reader) lives in one temporary folder, emptied by Reset.
+	/// reader) lives in one temporary folder, emptied by Reset and removed after the last test of the collection.
 	/// </summary>
 	public static class UiHost
 	{
@@ -21,6 +44,7 @@ namespace Tests
 		static UiHost()
 		{
 			Directory.CreateDirectory(Folder);
+			ServiceCollection.UiFolder = Folder;
 			Environment.SetEnvironmentVariable("HOME", Folder);
 			Environment.SetEnvironmentVariable("COMPANION_MACHINE_CONFIG", Path.Combine(Folder, "machine.cfg"));
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));

@@ -32,12 +32,22 @@ namespace NetworkReader
 			udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			udp.Client.Bind(new IPEndPoint(IPAddress.Any, NdduManager.DevicePort));
 			Console.WriteLine("{0} listening on UDP port {1}", device.MacAddress, NdduManager.DevicePort);
-			new Thread(() => { Console.In.ReadToEnd(); Environment.Exit(0); }) { IsBackground = true }.Start();
+			new Thread(() => { Console.In.ReadToEnd(); udp.Close(); }) { IsBackground = true }.Start();
 
 			for (;;)
 			{
 				IPEndPoint from = null;
-				string text = Encoding.UTF8.GetString(udp.Receive(ref from));
+				byte[] received;
+				try
+				{
+					received = udp.Receive(ref from);
+				}
+				catch (Exception)
+				{
+					// The socket is closed at the end of the input
+					return 0;
+				}
+				string text = Encoding.UTF8.GetString(received);
 				int p = text.IndexOf('\n');
 				if (p < 0)
 					continue;
