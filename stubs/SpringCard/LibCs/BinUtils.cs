@@ -7,10 +7,7 @@ namespace SpringCard.LibCs
 	{
 		public static byte[] Concat(byte first, byte[] rest)
 		{
-			byte[] result = new byte[1 + rest.Length];
-			result[0] = first;
-			Array.Copy(rest, 0, result, 1, rest.Length);
-			return result;
+			return Concat(new byte[] { first }, rest);
 		}
 
 		public static byte[] Concat(byte[] first, byte last)

@@ -2,13 +2,11 @@
 // factory authentication, key change, the authenticity seal (RSA PKCS#1 v1.5 signature, SHA-384, of the subject), and
 // the names of the information data and of the registers.
 using System;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using SpringCard.LibCs;
@@ -121,9 +119,7 @@ namespace SpringCard.SpringCore.Direct
 		{
 			try
 			{
-				AsymmetricKeyParameter key;
-				using (TextReader reader = File.OpenText(fileName))
-					key = new PemReader(reader).ReadObject() as AsymmetricKeyParameter;
+				AsymmetricKeyParameter key = PEM.ReadKey(fileName);
 				if ((key == null) || key.IsPrivate)
 					return false;
 				ISigner verifier = SealSigner(false, key);

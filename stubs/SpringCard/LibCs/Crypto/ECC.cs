@@ -1,11 +1,8 @@
 // Stand-in for SpringCard.LibCs.Crypto.ECC: elliptic-curve keys read from and written to PEM (BouncyCastle does the work).
 using System;
-using System.IO;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
-using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Utilities;
 
 namespace SpringCard.LibCs.Crypto
@@ -18,12 +15,7 @@ namespace SpringCard.LibCs.Crypto
 			try
 			{
 				X9ECParameters curve = ECNamedCurveTable.GetByName(curveName);
-				object pem;
-				using (TextReader reader = File.OpenText(fileName))
-					pem = new PemReader(reader).ReadObject();
-				if (pem is AsymmetricCipherKeyPair)
-					pem = ((AsymmetricCipherKeyPair)pem).Private;
-				ECPrivateKeyParameters key = pem as ECPrivateKeyParameters;
+				ECPrivateKeyParameters key = PEM.ReadKey(fileName) as ECPrivateKeyParameters;
 				if ((curve == null) || (key == null) || !key.Parameters.Equals(new ECDomainParameters(curve)))
 					return new byte[0];
 				return BigIntegers.AsUnsignedByteArray((curve.Curve.FieldSize + 7) / 8, key.D);

@@ -1,9 +1,6 @@
 // Stand-in for SpringCard.LibCs.Crypto.RSAPrivateKey: an RSA private key read from PEM (BouncyCastle does the work).
 using System;
-using System.IO;
-using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.OpenSsl;
 
 namespace SpringCard.LibCs.Crypto
 {
@@ -16,12 +13,7 @@ namespace SpringCard.LibCs.Crypto
 		{
 			try
 			{
-				object pem;
-				using (TextReader reader = File.OpenText(fileName))
-					pem = new PemReader(reader).ReadObject();
-				if (pem is AsymmetricCipherKeyPair)
-					pem = ((AsymmetricCipherKeyPair)pem).Private;
-				RsaPrivateCrtKeyParameters key = pem as RsaPrivateCrtKeyParameters;
+				RsaPrivateCrtKeyParameters key = PEM.ReadKey(fileName) as RsaPrivateCrtKeyParameters;
 				if (key == null)
 					return null;
 				return new RSAPrivateKey { Parameters = key };
