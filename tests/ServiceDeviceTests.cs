@@ -162,6 +162,9 @@ namespace Tests
 					Assert.Contains("\"success\"", Http("PUT", "/device/" + id + "/atecc", "{\"02\":\"C6D7C3C2B2B93F3E8F1C0AFD7E5C0B2BF1E96E2B6EB0BE9D6B3E4B40F0C2D1A2\"}").Body);
 					string publicKey = (string)JObject.Parse(Http("GET", "/device/" + id + "/atecc").Body)["02"];
 					Assert.Equal(128, publicKey.Length);
+					Assert.Contains("\"success\"", Http("PUT", "/device/" + id + "/atecc", "{\"02\":null}").Body);
+					Assert.Null(JObject.Parse(Http("GET", "/device/" + id + "/atecc").Body)["02"]);
+					Http("PUT", "/device/" + id + "/atecc", "{\"02\":\"C6D7C3C2B2B93F3E8F1C0AFD7E5C0B2BF1E96E2B6EB0BE9D6B3E4B40F0C2D1A2\"}");
 					Assert.Contains("\"success\"", Http("DELETE", "/device/" + id + "/atecc").Body);
 					Assert.Null(JObject.Parse(Http("GET", "/device/" + id + "/atecc").Body)["02"]);
 				});

@@ -145,9 +145,13 @@ namespace Tests
 				Assert.Contains("0299=\n", p.Output);
 				Assert.Contains("0299=\n", runner.Run("SpringCoreConfig", "-r 0299 -F").Output);
 
-				p = runner.Run("SpringCoreConfig", "-w 0203");
-				Assert.Contains("Invalid argument", p.Output);
-				Assert.Equal(256 - 1, p.ExitCode);
+				foreach (string bad in new[] { "0203", "0203=ABC" })
+				{
+					p = runner.Run("SpringCoreConfig", "-w " + bad);
+					Assert.Contains("Invalid argument", p.Output);
+					Assert.Equal(256 - 1, p.ExitCode);
+				}
+				Assert.Contains("0203=4869", runner.Run("SpringCoreConfig", "-r 0203").Output);
 			}
 		}
 

@@ -53,6 +53,9 @@ namespace Tests
 
 				RunningProgram dump = Run(runner, "x509 getcrt 3 -d");
 				Assert.Equal(Text(runner, "out.pem"), dump.Output);
+
+				File.WriteAllText(Path.Combine(runner.Folder, "damaged.pem"), "-----BEGIN CERTIFICATE-----\nMIIB*damaged\n-----END CERTIFICATE-----\n");
+				Assert.Contains("No certificate in file damaged.pem", Run(runner, "x509 setcrt 4 damaged.pem").Output);
 			}
 		}
 

@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -31,10 +33,10 @@ namespace Tests
 			Assert.Equal(244, p.ExitCode);
 		}
 
-		/* An RSA key pair in priv.pem / pub.pem */
-		private static void MakeKeyPair(ProgramRunner runner)
+		/* Runs each openssl command in the runner's folder */
+		private static void OpenSsl(ProgramRunner runner, params string[] commands)
 		{
-			foreach (string arguments in new string[] { "genrsa -out priv.pem 2048", "rsa -in priv.pem -pubout -out pub.pem" })
+			foreach (string arguments in commands)
 			{
 				ProcessStartInfo info = new ProcessStartInfo("openssl", arguments);
 				info.UseShellExecute = false;
@@ -47,6 +49,12 @@ namespace Tests
 					Assert.Equal(0, p.ExitCode);
 				}
 			}
+		}
+
+		/* An RSA key pair in priv.pem / pub.pem */
+		private static void MakeKeyPair(ProgramRunner runner)
+		{
+			OpenSsl(runner, "genrsa -out priv.pem 2048", "rsa -in priv.pem -pubout -out pub.pem");
 		}
 
 		[Fact]
@@ -242,9 +250,16 @@ namespace Tests
 				AssertSuccess(Tool(runner, "auth-ecdh user BLANK"), "Authenticated OK");
 				AssertFailure(Tool(runner, "auth-ecdh admin " + new string('0', 64)), "Authentication failed");
 
+				// The reader holds a factory key only where its state gives it one (FactoryPublicKey of reader.json)
+				AssertFailure(Tool(runner, "auth-factory --key-file=priv.pem"), "Authentication failed");
+				string stateFile = Path.Combine(runner.Folder, "reader.json");
+				JObject state = JObject.Parse(File.ReadAllText(stateFile));
+				state["FactoryPublicKey"] = string.Concat(File.ReadAllLines(Path.Combine(runner.Folder, "pub.pem")).Where(l => !l.StartsWith("-----")));
+				File.WriteAllText(stateFile, state.ToString());
+				OpenSsl(runner, "genrsa -out other.pem 2048");
 				AssertFailure(Tool(runner, "auth-factory"), "Authentication failed");
 				AssertSuccess(Tool(runner, "auth-factory --key-file=priv.pem"), "Authenticated OK");
-				AssertFailure(Tool(runner, "auth-factory --key-file=pub.pem"), "Authentication failed");
+				AssertFailure(Tool(runner, "auth-factory --key-file=other.pem"), "Authentication failed");
 				AssertSuccess(Tool(runner, "auth-reset"));
 			}
 		}

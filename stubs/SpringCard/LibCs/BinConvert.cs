@@ -30,9 +30,12 @@ namespace SpringCard.LibCs
 			return true;
 		}
 
+		/* An odd number of digits is rejected as a non-hex pair is (FormatException) */
 		public static byte[] HexToBytes(string s)
 		{
 			s = CleanHex(s);
+			if ((s.Length % 2) != 0)
+				throw new FormatException("Odd number of hex digits");
 			byte[] result = new byte[s.Length / 2];
 			for (int i = 0; i < result.Length; i++)
 				result[i] = byte.Parse(s.Substring(2 * i, 2), NumberStyles.HexNumber);

@@ -6,9 +6,17 @@ namespace SpringCard.LibCs
 {
 	public static partial class StrUtils
 	{
+		/* null when the text is not valid base64 */
 		public static byte[] Base64Decode(string s)
 		{
-			return Convert.FromBase64String(s);
+			try
+			{
+				return Convert.FromBase64String(s);
+			}
+			catch (FormatException)
+			{
+				return null;
+			}
 		}
 
 		/* Every caller passes false (or nothing) as the second argument: plain text, no terminating zero */

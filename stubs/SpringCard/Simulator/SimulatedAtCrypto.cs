@@ -54,11 +54,18 @@ namespace SpringCard.SpringCore.Direct.Simulator
 			chip.Slots.Clear();
 		}
 
-		/* The scalar must lie in [1, n-1] */
+		/* The scalar must lie in [1, n-1]; a null key erases the slot */
 		public static bool SetEccPrivateKey(SimulatedAtCryptoState chip, int slot, byte[] key)
 		{
+			if (!chip.Configured || (slot >= SlotCount))
+				return false;
+			if (key == null)
+			{
+				chip.Slots.Remove(slot);
+				return true;
+			}
 			BigInteger d = new BigInteger(1, key);
-			if (!chip.Configured || (slot >= SlotCount) || (key.Length != 32) || (d.SignValue == 0) || (d.CompareTo(P256.N) >= 0))
+			if ((key.Length != 32) || (d.SignValue == 0) || (d.CompareTo(P256.N) >= 0))
 				return false;
 			chip.Slots[slot] = Hex.ToHexString(key);
 			return true;

@@ -62,20 +62,18 @@ namespace SpringCard.SpringCore.Direct.Simulator
 			return factoryChallenge;
 		}
 
-		/* The host signs the challenge (SHA-256 with RSA) with the factory key; a reader that knows no factory key yet
-		   takes the one the host proves it holds */
-		internal static bool FactoryAuthenticate(byte[] publicKeyInfo, byte[] signature)
+		/* The host signs the challenge (SHA-256 with RSA) with the factory key; the reader checks it with the factory
+		   public key it was made with (FactoryPublicKey of its state), and refuses when it holds none */
+		internal static bool FactoryAuthenticate(byte[] signature)
 		{
-			bool ok = Use(state =>
+			bool ok = Read(state =>
 			{
-				ISigner verifier = SignerUtilities.GetSigner("SHA-256withRSA");
-				verifier.Init(false, PublicKeyFactory.CreateKey((state.FactoryPublicKey != null) ? Convert.FromBase64String(state.FactoryPublicKey) : publicKeyInfo));
-				verifier.BlockUpdate(factoryChallenge, 0, factoryChallenge.Length);
-				if (!verifier.VerifySignature(signature))
-					return false;
 				if (state.FactoryPublicKey == null)
-					state.FactoryPublicKey = Convert.ToBase64String(publicKeyInfo);
-				return true;
+					return false;
+				ISigner verifier = SignerUtilities.GetSigner("SHA-256withRSA");
+				verifier.Init(false, PublicKeyFactory.CreateKey(Convert.FromBase64String(state.FactoryPublicKey)));
+				verifier.BlockUpdate(factoryChallenge, 0, factoryChallenge.Length);
+				return verifier.VerifySignature(signature);
 			});
 			if (ok)
 				Authenticated = FactoryAuthenticated;

@@ -23,7 +23,7 @@ namespace SpringCard.SpringCore.Direct.Simulator
 		public long ClockOffsetTicks;
 		/* The out-of-factory configuration (registers 0200-03FF), address -> value in hex */
 		public SortedDictionary<string, string> FactoryConfig = new SortedDictionary<string, string>();
-		/* SubjectPublicKeyInfo (DER, base64) of the factory key; a reader fresh from production takes the first one */
+		/* SubjectPublicKeyInfo (DER, base64) of the factory key the reader was made with; null: none */
 		public string FactoryPublicKey;
 		/* The reader's own P-256 private key for ECDH authentication, in hex; made on first use */
 		public string EcdhPrivateKey;

@@ -5,10 +5,8 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using SpringCard.LibCs;
 using SpringCard.LibCs.Crypto;
 using SpringCard.SpringCore.Direct.Simulator;
@@ -61,8 +59,7 @@ namespace SpringCard.SpringCore.Direct
 			signer.Init(true, key.Parameters);
 			byte[] challenge = SimulatedReader.FactoryChallenge();
 			signer.BlockUpdate(challenge, 0, challenge.Length);
-			byte[] publicKeyInfo = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(new RsaKeyParameters(false, key.Parameters.Modulus, key.Parameters.PublicExponent)).GetDerEncoded();
-			return SimulatedReader.FactoryAuthenticate(publicKeyInfo, signer.GenerateSignature());
+			return SimulatedReader.FactoryAuthenticate(signer.GenerateSignature());
 		}
 
 		/* The session must be authenticated with the admin or the factory key, or with the key being changed */
