@@ -9,14 +9,15 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The tray's options form (007), as BelmeRo.exe --options opens it: controls set, Save clicked, config read back.
+	/// The tray's options form (007), as BelmeRo.exe --options-global opens it for root beside the service: controls set,
+	/// Save clicked, the machine-wide config read back.
 	/// </summary>
 	[Collection("Service")]
 	public class OptionsFormTests
 	{
-		private static CompanionServiceOptionsForm Open(bool global = false)
+		private static CompanionServiceOptionsForm Open()
 		{
-			CompanionServiceOptionsForm form = new CompanionServiceOptionsForm(true, global);
+			CompanionServiceOptionsForm form = new CompanionServiceOptionsForm(true, true);
 			form.Show();
 			UiHost.Pump(300);
 			return form;
@@ -30,7 +31,11 @@ namespace Tests
 		private static void Save(CompanionServiceOptionsForm form)
 		{
 			Assert.True(C<Button>(form, "btnSave").Enabled);
-			C<Button>(form, "btnSave").PerformClick();
+			using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.OK))
+			{
+				C<Button>(form, "btnSave").PerformClick();
+				Assert.Contains("To apply the new settings, please restart the computer.", Assert.Single(boxes.Texts));
+			}
 			Assert.False(C<Button>(form, "btnSave").Enabled);
 			form.Close();
 		}
@@ -39,28 +44,17 @@ namespace Tests
 		public void OpensWithTheCurrentSettings()
 		{
 			UiHost.Reset("TrayDisableSplashScreen=1", "HttpRestApiListenPort=4000", "LogFileLevel=2", "KeyboardWedgeReaderField=TagData", "VersionCheckInterval=7");
-			File.WriteAllLines(Path.Combine(UiHost.Folder, "machine.cfg"), new[] { "TrayDontConfirmExit=1" });
 			CompanionServiceOptionsForm form = Open();
 			Assert.True(C<CheckBox>(form, "cbTrayNoSplash").Checked);
 			Assert.False(C<CheckBox>(form, "cbTrayNoExitConfirm").Checked);
 			Assert.Equal(3, C<ComboBox>(form, "cbVersionCheckInterval").SelectedIndex);
+			Assert.True(C<RadioButton>(form, "rbSystemUseService").Checked);
 			Assert.Equal(4000, C<NumericUpDown>(form, "eSystemRestPort").Value);
 			Assert.Equal(1, C<ComboBox>(form, "cbLogLevel").SelectedIndex);
 			Assert.True(C<RadioButton>(form, "rbWedgeReadTagData").Checked);
 			Assert.Equal("Running with Administrative priviledges", C<ToolStripStatusLabel>(form, "lbUserPriviledges").Text);
 			Assert.False(C<Button>(form, "btnSave").Enabled);
 			form.Close();
-
-			form = Open(true);
-			Assert.True(C<CheckBox>(form, "cbTrayNoExitConfirm").Checked);
-			Assert.False(C<CheckBox>(form, "cbTrayNoSplash").Checked);
-			form.Close();
-
-			using (ProgramRunner runner = new ProgramRunner())
-			{
-				System.Diagnostics.Process.Start("chmod", "777 \"" + runner.Folder + "\"").WaitForExit();
-				Assert.Contains("Global changes must be performed with administrative priviledges.", TrayTests.Run(runner, "--options-global", 65534));
-			}
 		}
 
 		[Fact]
@@ -76,10 +70,10 @@ namespace Tests
 			C<RadioButton>(form, "rbInstallUpdatesAuto").Checked = true;
 			Save(form);
 
-			CompanionServiceTrayConfig config = new CompanionServiceTrayConfig(false);
+			CompanionServiceTrayConfig config = new CompanionServiceTrayConfig(true);
 			Assert.True(config.DisableSplashScreen && config.DisableExitMenu && config.DisableExitConfirm && config.AutoUpdate);
 			Assert.Equal(14, config.VersionCheckInterval);
-			Assert.True(AppUtils.IsRegisteredForAutoStart(false));
+			Assert.True(AppUtils.IsRegisteredForAutoStart(true));
 
 			form = Open();
 			Assert.True(C<CheckBox>(form, "cbTrayAutorun").Checked && C<CheckBox>(form, "cbTrayNoExitMenu").Checked && C<RadioButton>(form, "rbInstallUpdatesAuto").Checked);
@@ -102,7 +96,7 @@ namespace Tests
 			}
 			C<CheckBox>(form, "cbTrayAutorun").Checked = false;
 			Save(form);
-			Assert.False(AppUtils.IsRegisteredForAutoStart(false));
+			Assert.False(AppUtils.IsRegisteredForAutoStart(true));
 		}
 
 		[Fact]
@@ -128,11 +122,9 @@ namespace Tests
 
 			form = Open();
 			Assert.Equal("Service is not installed", C<Label>(form, "lbGlobalServiceStatus").Text);
-			C<RadioButton>(form, "rbSystemUseService").Checked = true;
 			Assert.True(UiHost.Pump(() => C<LinkLabel>(form, "lkServiceInstall").Enabled));
 			UiHost.Call(form, "lkServiceInstall_LinkClicked", null, null);
-			string machine = Path.Combine(UiHost.Folder, "machine.cfg");
-			Assert.True(UiHost.Pump(() => File.Exists(machine) && File.ReadAllText(machine).Contains("InstallFlavour=3"), 30000));
+			Assert.True(UiHost.Pump(() => File.ReadAllText(UiHost.MachineConfig).Contains("InstallFlavour=3"), 30000));
 			form.Close();
 		}
 
@@ -188,7 +180,7 @@ namespace Tests
 				Assert.True(UiHost.Pump(() => form.IsDisposed));
 				Assert.Contains("There are unsaved changes.", Assert.Single(boxes.Texts));
 			}
-			Assert.False(new CompanionServiceTrayConfig(false).DisableSplashScreen);
+			Assert.False(new CompanionServiceTrayConfig(true).DisableSplashScreen);
 		}
 	}
 }

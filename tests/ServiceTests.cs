@@ -78,11 +78,12 @@ namespace Tests
 			return true;
 		}
 
-		/// <summary>ElnoBex.exe --console in a terminal, answering on 127.0.0.1:3998.</summary>
-		public static RunningProgram StartConsole(ProgramRunner runner)
+		/// <summary>ElnoBex.exe --console in a terminal, answering on 127.0.0.1:3998; environment: more "name=value"
+		/// settings.</summary>
+		public static RunningProgram StartConsole(ProgramRunner runner, params string[] environment)
 		{
 			Assert.True(WaitAnswers(false), "Another service answers on " + Api);
-			RunningProgram p = runner.Start("ElnoBex", "--console", terminal: true);
+			RunningProgram p = runner.Start("ElnoBex", "--console", true, 0, environment);
 			Assert.True(p.WaitFor("is running, hit any key to stop"), p.Output);
 			Assert.True(WaitAnswers(), p.Output);
 			return p;
@@ -265,13 +266,27 @@ namespace Tests
 			using (ProgramRunner runner = new ProgramRunner())
 			{
 				Assert.True(WaitAnswers(false), "Another service answers on " + Api);
+				// Off Windows its settings are the machine's
+				File.WriteAllLines(Path.Combine(runner.Folder, "machine.cfg"), new[] { "UniqueId=5E55AA00-0000-4000-8000-000000000001" });
 				string lockFile = Path.Combine(runner.Folder, "ElnoBex.lock");
 				runner.StartCommand("mono-service", "-l:" + lockFile + " -d:" + runner.Folder + " \"" + Path.Combine(ProgramRunner.RepoRoot, "bin", "ElnoBex.exe") + "\"").WaitExit();
 				try
 				{
 					Assert.True(WaitAnswers());
-					Assert.Equal("service", (string)JObject.Parse(Http("GET", "/service").Body)["Mode"]);
+					JObject service = JObject.Parse(Http("GET", "/service").Body);
+					Assert.Equal("service", (string)service["Mode"]);
+					Assert.Equal("5E55AA00-0000-4000-8000-000000000001", (string)service["UniqueId"]);
 					Assert.Equal("service", (string)JObject.Parse(SharedStatus(runner))["Mode"]);
+
+					// A service has no desktop: the notification goes to the WebSocket clients
+					using (WebSocketClient client = new WebSocketClient())
+					{
+						client.Call("pcsc.readers");
+						Assert.Contains("\"success\"", Http("POST", "/service/ui", "{\"Time\":5,\"Title\":\"Hello\",\"Text\":\"A message for the user\",\"Icon\":\"info\"}").Body);
+						JObject notification = (JObject)client.WaitEvent("Service.Notification")["params"];
+						Assert.Equal("A message for the user", (string)notification["Text"]);
+						Assert.Equal("Hello", (string)notification["Title"]);
+					}
 				}
 				finally
 				{

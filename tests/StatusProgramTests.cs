@@ -1,8 +1,6 @@
-using System.IO;
 using System.Windows.Forms;
 using CompanionService.Config;
 using CompanionService.Status;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PridaFen;
 using Xunit;
@@ -65,40 +63,34 @@ namespace Tests
 			return UiHost.Get<Panel>(form, panel).Visible;
 		}
 
+		/// <summary>The window as PridaFen.exe --window opens it, with the service running, then not running.</summary>
 		[Fact]
-		public void WindowShowsTheRunningServiceOrWhyItDoesNot()
+		public void WindowShowsTheRunningServiceOrThatItDoesNotRun()
 		{
-			CompanionServiceStatus status;
+			UiHost.Reset();
 			using (ProgramRunner runner = new ProgramRunner())
 			{
-				RunningProgram service = ServiceTests.StartConsole(runner);
-				status = JsonConvert.DeserializeObject<CompanionServiceStatus>(File.ReadAllText(Path.Combine(runner.Folder, "companion-shared-status.json")));
+				RunningProgram service = UiHost.StartService(runner);
+				CompanionServiceStatus status = CompanionServiceStatus.ReadCurrent();
+				StatusForm form = Open(status);
 				service.Input("x");
 				service.WaitExit();
+				Assert.True(Shows(form, "pServiceRunning"));
+				Assert.False(Shows(form, "pServiceNotRunning") || Shows(form, "pServiceNotInstalled"));
+				Assert.Equal("http://127.0.0.1:3998", UiHost.Get<Label>(form, "eREST").Text);
+				Assert.Equal("ws://127.0.0.1:3997", UiHost.Get<Label>(form, "eWebSocket").Text);
+				Assert.Equal("AllUsersWithService", UiHost.Get<Label>(form, "eInstallationMode1").Text);
+				Assert.Equal("console", UiHost.Get<Label>(form, "eExecutionMode").Text);
+				Assert.Equal(status.Version, UiHost.Get<Label>(form, "eVersion").Text);
+				UiHost.Get<Button>(form, "btnClose").PerformClick();
+				Assert.True(UiHost.Pump(() => form.IsDisposed));
 			}
 
-			UiHost.Reset("InstallFlavour=1");
-			StatusForm form = Open(status);
-			Assert.True(Shows(form, "pServiceRunning"));
-			Assert.False(Shows(form, "pServiceNotRunning") || Shows(form, "pServiceNotInstalled"));
-			Assert.Equal("http://127.0.0.1:3998", UiHost.Get<Label>(form, "eREST").Text);
-			Assert.Equal("ws://127.0.0.1:3997", UiHost.Get<Label>(form, "eWebSocket").Text);
-			Assert.Equal("SingleUser", UiHost.Get<Label>(form, "eInstallationMode1").Text);
-			Assert.Equal("console", UiHost.Get<Label>(form, "eExecutionMode").Text);
-			Assert.Equal(status.Version, UiHost.Get<Label>(form, "eVersion").Text);
-			UiHost.Get<Button>(form, "btnClose").PerformClick();
-			Assert.True(UiHost.Pump(() => form.IsDisposed));
-
-			form = Open(null);
-			Assert.True(Shows(form, "pServiceNotRunning"));
-			Assert.Equal("SingleUser", UiHost.Get<Label>(form, "eInstallationMode2").Text);
-			form.Close();
-
-			UiHost.Reset();
-			form = Open(null);
-			Assert.True(Shows(form, "pServiceNotInstalled"));
-			Assert.False(Shows(form, "pServiceRunning") || Shows(form, "pServiceNotRunning"));
-			form.Close();
+			StatusForm stopped = Open(CompanionServiceStatus.ReadCurrent());
+			Assert.True(Shows(stopped, "pServiceNotRunning"));
+			Assert.False(Shows(stopped, "pServiceRunning") || Shows(stopped, "pServiceNotInstalled"));
+			Assert.Equal("AllUsersWithService", UiHost.Get<Label>(stopped, "eInstallationMode2").Text);
+			stopped.Close();
 		}
 	}
 }

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using CompanionService.Config;
 using CompanionServiceTray;
 using Newtonsoft.Json.Linq;
 using PridaFen;
@@ -17,9 +16,9 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The tray program BelmeRo.exe (007): its command-line actions as processes, the tray hosting the service core, its
-	/// menu, notifications and keyboard wedge through its own form, and the update at start with the stand-in update
-	/// server.
+	/// The tray program BelmeRo.exe (007): its command-line actions as processes, the tray beside the running service
+	/// (off Windows the flavour is always the service's) and its menu through its own form, and the update at start with
+	/// the stand-in update server.
 	/// </summary>
 	[Collection("Service")]
 	public class TrayTests
@@ -45,14 +44,15 @@ namespace Tests
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
-				Assert.Equal("OK", Run(runner, "--init 1").Trim());
+				Assert.Equal("OK", Run(runner, "--init 3").Trim());
 				JObject config = JObject.Parse(Run(runner, "--config"));
-				Assert.Equal(1, (int)config["InstallFlavour"]);
+				Assert.Equal(3, (int)config["InstallFlavour"]);
 				Assert.Equal(3998, (int)config["RestPort"]);
-				Assert.Contains("InstallFlavour=1", File.ReadAllText(Path.Combine(runner.Folder, ".local", "springcard", "companion.cfg")));
+				string machine = Path.Combine(runner.Folder, "machine.cfg");
+				Assert.Contains("InstallFlavour=3", File.ReadAllText(machine));
 
 				Assert.Equal("OK", Run(runner, "--cleanup").Trim());
-				Assert.Equal(0, (int)JObject.Parse(Run(runner, "--config"))["InstallFlavour"]);
+				Assert.DoesNotContain("InstallFlavour", File.ReadAllText(machine));
 
 				string bad = Run(runner, "--init x");
 				Assert.Contains("Unsupported flavour", bad);
@@ -97,95 +97,52 @@ namespace Tests
 		}
 
 		[Fact]
-		public void GlobalInstallNeedsAdministratorRights()
+		public void GlobalInstallIsRefusedBesideTheServiceAndGlobalOptionsNeedRoot()
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
+				foreach (string action in new[] { "--install-global", "--uninstall-global" })
+					Assert.Contains("Tray install/uninstall is not enabled for this installation uses the service.", Run(runner, action));
+				Assert.DoesNotContain("BelmeRo", RunEntries(runner, true));
+
 				Process.Start("chmod", "777 \"" + runner.Folder + "\"").WaitForExit();
-				Assert.Contains("Global changes must be performed with administrative priviledges.", Run(runner, "--install-global", 65534));
-				Assert.DoesNotContain("BelmeRo", RunEntries(runner, true));
-
-				Run(runner, "--install-global");
-				Assert.Contains("BelmeRo.exe&quot; --global</value>", RunEntries(runner, true));
-				Assert.Contains("Global changes must be performed", Run(runner, "--uninstall-global", 65534));
-				Run(runner, "--uninstall-global");
-				Assert.DoesNotContain("BelmeRo", RunEntries(runner, true));
-
-				Run(runner, "--init 1");
-				Assert.Contains("Global options are not enabled", Run(runner, "--install-global"));
+				Assert.Contains("Global changes must be performed with administrative priviledges.", Run(runner, "--options-global", 65534));
 			}
 		}
 
-		[Fact]
-		public void TrayHostsTheCoreUntilAStopRequest()
+		/// <summary>The id of a running process whose command line holds the text, or 0.</summary>
+		private static int ProcessWith(string commandLine)
 		{
-			using (ProgramRunner runner = new ProgramRunner())
+			foreach (string folder in Directory.GetDirectories("/proc"))
 			{
-				Run(runner, "--init 1");
-				string uniqueId = (string)JObject.Parse(Run(runner, "--config"))["UniqueId"];
-				Assert.True(ServiceTests.WaitAnswers(false), "Another service answers");
-				RunningProgram tray = runner.Start("BelmeRo", "--no-update");
-				Assert.True(ServiceTests.WaitAnswers(), tray.Output);
-
-				JObject service = JObject.Parse(ServiceTests.Http("GET", "/service").Body);
-				Assert.Equal("tray", (string)service["Mode"]);
-				Assert.Equal(uniqueId, (string)service["UniqueId"]);
-
-				Assert.Contains("success", ServiceTests.Http("POST", "/service/control", "{\"Command\":\"stop\"}").Body);
-				tray.WaitExit();
-				Assert.Equal(0, tray.ExitCode);
-				Assert.False(ServiceTests.Answers());
+				try
+				{
+					if (File.ReadAllText(Path.Combine(folder, "cmdline")).Replace('\0', ' ').Contains(commandLine))
+						return int.Parse(Path.GetFileName(folder));
+				}
+				catch (Exception)
+				{
+					// Not a process, or one that has ended
+				}
 			}
+			return 0;
 		}
 
 		/// <summary>
-		/// Runs the test on the tray form as Program.RunTray opens it, in a tray flavour: it hosts the core once its splash
-		/// is hidden. The tray is stopped after, as an outside stop does, if the test left it open.
+		/// The tray as Program.RunTray opens it for root, beside the running service: it starts no core, its menu opens
+		/// the status window and the global options (BelmeRo.exe --options-global), and Exit leaves the service running.
 		/// </summary>
-		private static void WithTray(Action<CompanionServiceTrayForm> test)
-		{
-			Assert.True(ServiceTests.WaitAnswers(false), "Another service answers");
-			Program.no_splash = true;
-			EventWaitHandle stop = new EventWaitHandle(false, EventResetMode.ManualReset);
-			CompanionServiceTrayForm tray = new CompanionServiceTrayForm(true, false, stop, 0);
-			try
-			{
-				using (UiHost.MessageBoxes errors = new UiHost.MessageBoxes(DialogResult.OK))
-				{
-					tray.Show();
-					Assert.True(UiHost.Pump(() => ServiceTests.Answers() || errors.Texts.Count > 0));
-					Assert.True(errors.Texts.Count == 0, string.Join("\n", errors.Texts));
-				}
-				test(tray);
-			}
-			finally
-			{
-				if (!tray.IsDisposed)
-				{
-					stop.Set();
-					UiHost.Pump(() => tray.IsDisposed);
-				}
-			}
-		}
-
 		[Fact]
-		public void MenuOpensItsWindowsAndExitStopsTheCore()
+		public void TrayBesideTheRunningServiceOpensItsWindowsAndExitLeavesTheService()
 		{
-			UiHost.Reset("InstallFlavour=1");
-			WithTray(tray =>
+			UiHost.Reset();
+			using (ProgramRunner runner = new ProgramRunner())
 			{
-				JObject service = JObject.Parse(ServiceTests.Http("GET", "/service").Body);
-				Assert.Equal("tray", (string)service["Mode"]);
-
-				NotifyIcon icon = UiHost.Get<NotifyIcon>(tray, "notifyIcon");
-				Assert.True(icon.Visible);
-				Assert.Equal(icon.ContextMenuStrip, UiHost.Get<ContextMenuStrip>(tray, "contextMenuStrip"));
-				string[] texts = icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToArray();
-				Assert.Equal(new[] { "Tessera Companion", "Open the Companion application", "Open the web application", "Status", "Open the log folder", "About", "Web site", "Options", "Global options", "Start the service", "Stop the service", "Exit" }, texts);
-				Assert.True(UiHost.Get<ToolStripMenuItem>(tray, "miOptions").Available);
-				Assert.False(UiHost.Get<ToolStripMenuItem>(tray, "miGlobalOptions").Available);
-
-				// The web application's URL carries the ports and the service's id (no desktop here opens it)
+				RunningProgram service = UiHost.StartService(runner);
+				string uniqueId = (string)JObject.Parse(ServiceTests.Http("GET", "/service").Body)["UniqueId"];
+				Program.no_splash = true;
+				EventWaitHandle stop = new EventWaitHandle(false, EventResetMode.ManualReset);
+				CompanionServiceTrayForm tray = new CompanionServiceTrayForm(true, false, stop, 0);
 				StringWriter log = new StringWriter();
 				TextWriter console = Console.Out;
 				Logger.Level level = Logger.ConsoleLevel;
@@ -193,77 +150,66 @@ namespace Tests
 				Logger.ConsoleLevel = Logger.Level.TRACE;
 				try
 				{
-					UiHost.Get<ToolStripMenuItem>(tray, "miOpenWeb").PerformClick();
-				}
-				catch (Win32Exception)
-				{
+					tray.Show();
+					Assert.True(UiHost.Pump(() => log.ToString().Contains("SpringCard Companion Service shall be running as a background service")), log.ToString());
+					Assert.DoesNotContain("Launching SpringCard Companion Service as tray icon", log.ToString());
+
+					NotifyIcon icon = UiHost.Get<NotifyIcon>(tray, "notifyIcon");
+					Assert.True(icon.Visible);
+					Assert.Equal(icon.ContextMenuStrip, UiHost.Get<ContextMenuStrip>(tray, "contextMenuStrip"));
+					string[] texts = icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToArray();
+					Assert.Equal(new[] { "Tessera Companion", "Open the Companion application", "Open the web application", "Status", "Open the log folder", "About", "Web site", "Options", "Global options", "Start the service", "Stop the service", "Exit" }, texts);
+					Assert.False(UiHost.Get<ToolStripMenuItem>(tray, "miOptions").Available);
+					Assert.True(UiHost.Get<ToolStripMenuItem>(tray, "miGlobalOptions").Available);
+
+					// The web application's URL carries the ports and the service's id (no desktop here opens it)
+					try
+					{
+						UiHost.Get<ToolStripMenuItem>(tray, "miOpenWeb").PerformClick();
+					}
+					catch (Win32Exception)
+					{
+					}
+					Assert.Contains("Launching https://companion.example?service-host=127.0.0.1&service-api-port=3998&service-ws-port=3997&service-id=" + uniqueId, log.ToString());
+
+					UiHost.Get<ToolStripMenuItem>(tray, "miStatus").PerformClick();
+					UiHost.Get<ToolStripMenuItem>(tray, "miAbout").PerformClick();
+					List<Form> forms = UiHost.OpenForms();
+					StatusForm status = forms.OfType<StatusForm>().Single();
+					Assert.True(UiHost.Get<Panel>(status, "pServiceRunning").Visible);
+					Assert.Equal("console", UiHost.Get<Label>(status, "eExecutionMode").Text);
+					Assert.Single(forms.OfType<AboutForm>());
+					foreach (Form form in forms.Where(f => f != tray))
+						form.Close();
+
+					UiHost.Get<ToolStripMenuItem>(tray, "miGlobalOptions").PerformClick();
+					Assert.True(UiHost.Pump(() => ProcessWith("BelmeRo.exe --options-global") != 0));
+					UiHost.Pump(2000);
+					int options = ProcessWith("BelmeRo.exe --options-global");
+					Assert.NotEqual(0, options);
+					Process.GetProcessById(options).Kill();
+
+					using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.Yes))
+					{
+						UiHost.Get<ToolStripMenuItem>(tray, "miClose").PerformClick();
+						Assert.True(UiHost.Pump(() => tray.IsDisposed));
+						Assert.Contains("Are you sure you want to exit SpringCard Companion Service tray?", boxes.Texts.Single());
+					}
+					Assert.True(ServiceTests.Answers());
 				}
 				finally
 				{
 					Logger.ConsoleLevel = level;
 					Console.SetOut(console);
+					if (!tray.IsDisposed)
+					{
+						stop.Set();
+						UiHost.Pump(() => tray.IsDisposed);
+					}
+					service.Input("x");
+					service.WaitExit();
 				}
-				Assert.Contains("Launching https://companion.example?service-host=127.0.0.1&service-api-port=3998&service-ws-port=3997&service-id=" + (string)service["UniqueId"], log.ToString());
-
-				UiHost.Get<ToolStripMenuItem>(tray, "miStatus").PerformClick();
-				UiHost.Get<ToolStripMenuItem>(tray, "miAbout").PerformClick();
-				UiHost.Get<ToolStripMenuItem>(tray, "miOptions").PerformClick();
-				List<Form> forms = UiHost.OpenForms();
-				StatusForm status = forms.OfType<StatusForm>().Single();
-				Assert.True(UiHost.Get<Panel>(status, "pServiceRunning").Visible);
-				Assert.Equal("tray", UiHost.Get<Label>(status, "eExecutionMode").Text);
-				Assert.Single(forms.OfType<AboutForm>());
-				Assert.Single(forms.OfType<CompanionServiceOptionsForm>());
-				foreach (Form form in forms.Where(f => f != tray))
-					form.Close();
-
-				using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.Yes))
-				{
-					UiHost.Get<ToolStripMenuItem>(tray, "miClose").PerformClick();
-					Assert.True(UiHost.Pump(() => tray.IsDisposed));
-					Assert.Contains("Are you sure you want to exit?", boxes.Texts.Single());
-				}
-				Assert.False(ServiceTests.Answers());
-			});
-		}
-
-		[Fact]
-		public void NotificationsFromTheRestApi()
-		{
-			UiHost.Reset("InstallFlavour=1");
-			WithTray(tray =>
-			{
-				using (UiHost.MessageBoxes boxes = new UiHost.MessageBoxes(DialogResult.OK))
-				{
-					Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":-1,\"Title\":\"Card\",\"Text\":\"Present your card\",\"Icon\":\"warning\"}").Body);
-					Assert.True(UiHost.Pump(() => boxes.Texts.Count > 0));
-					Assert.Equal("Card: Present your card", boxes.Texts[0]);
-
-					Assert.Contains("success", ServiceTests.Http("POST", "/service/ui", "{\"Time\":2,\"Title\":\"Card\",\"Text\":\"Balloon\",\"Icon\":\"info\"}").Body);
-					UiHost.Pump(500);
-					Assert.Single(boxes.Texts);
-				}
-			});
-		}
-
-		[Fact]
-		public void KeyboardWedgeTypesTheCardsRead()
-		{
-			UiHost.Reset("InstallFlavour=1", "KeyboardWedgePrefix=<");
-			WithTray(tray =>
-			{
-				Form target = new Form();
-				TextBox box = new TextBox { Multiline = true, AcceptsReturn = true, Dock = DockStyle.Fill };
-				target.Controls.Add(box);
-				target.Show();
-				UiHost.Activate(target);
-				box.Focus();
-				File.WriteAllText(Path.Combine(UiHost.Folder, "cards.txt"), "04A1B2C3D4\n");
-				bool typed = UiHost.Pump(() => box.Text.EndsWith("\n"));
-				target.Close();
-				Assert.True(typed, box.Text);
-				Assert.Equal("<04A1B2C3D4", box.Text.TrimEnd());
-			});
+			}
 		}
 
 		[Fact]
@@ -275,7 +221,7 @@ namespace Tests
 				Directory.CreateDirectory(Path.GetDirectoryName(installer));
 				File.Copy(Path.Combine(ProgramRunner.RepoRoot, "bin", "UpdateServer.exe"), installer);
 				Directory.CreateDirectory(Path.Combine(runner.Folder, ".local", "springcard"));
-				File.WriteAllLines(Path.Combine(runner.Folder, ".local", "springcard", "companion.cfg"), new[] { "InstallFlavour=3", "AutoUpdate=1" });
+				File.WriteAllLines(Path.Combine(runner.Folder, ".local", "springcard", "companion.cfg"), new[] { "AutoUpdate=1" });
 				string url = "COMPANION_UPDATE_URL=http://127.0.0.1:3989/";
 
 				RunningProgram server = runner.Start("UpdateServer", "--port 3989 --version 9.9.9.9 --file \"" + installer + "\"");

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -46,7 +45,7 @@ namespace Tests
 			Directory.CreateDirectory(Folder);
 			ServiceCollection.UiFolder = Folder;
 			Environment.SetEnvironmentVariable("HOME", Folder);
-			Environment.SetEnvironmentVariable("COMPANION_MACHINE_CONFIG", Path.Combine(Folder, "machine.cfg"));
+			Environment.SetEnvironmentVariable("COMPANION_MACHINE_CONFIG", MachineConfig);
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
 			Environment.SetEnvironmentVariable("SPRINGCARD_SIMULATOR_DIR", Folder);
 			foreach (string folder in new[] { "APPDATA", "LOCALAPPDATA", "ALLUSERSPROFILE", "TEMP" })
@@ -55,21 +54,28 @@ namespace Tests
 			AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelmeRo.exe"), new[] { "--help" });
 		}
 
-		public static string UserConfig
+		public static string MachineConfig
 		{
 			get
 			{
-				return Path.Combine(Folder, ".local", "springcard", "companion.cfg");
+				return Path.Combine(Folder, "machine.cfg");
 			}
 		}
 
-		/// <summary>Starts from an empty configuration, then writes the given "name=value" lines into the user's.</summary>
-		public static void Reset(params string[] userConfig)
+		/// <summary>Starts from an empty configuration, then writes the given "name=value" lines into the machine's (off
+		/// Windows the flavour is always the service's, whose settings are machine-wide).</summary>
+		public static void Reset(params string[] machineConfig)
 		{
-			foreach (string file in new[] { UserConfig, Path.Combine(Folder, "machine.cfg"), Path.Combine(Folder, "cards.txt") })
+			foreach (string file in new[] { Path.Combine(Folder, ".local", "springcard", "companion.cfg"), Path.Combine(Folder, "cards.txt") })
 				File.Delete(file);
-			Directory.CreateDirectory(Path.GetDirectoryName(UserConfig));
-			File.WriteAllLines(UserConfig, userConfig);
+			File.WriteAllLines(MachineConfig, machineConfig);
+		}
+
+		/// <summary>ElnoBex.exe --console as the machine's service beside the forms of this process: with their machine
+		/// configuration, publishing its status in this process's temporary folder.</summary>
+		public static RunningProgram StartService(ProgramRunner runner)
+		{
+			return ServiceTests.StartConsole(runner, "COMPANION_MACHINE_CONFIG=" + MachineConfig, "TMPDIR=" + Path.GetTempPath());
 		}
 
 		/// <summary>Runs the message loop of this thread until the condition holds; false on timeout.</summary>
@@ -99,30 +105,6 @@ namespace Tests
 		public static void Call(object owner, string method, params object[] args)
 		{
 			owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(owner, args);
-		}
-
-		[DllImport("libX11")]
-		private static extern IntPtr XOpenDisplay(IntPtr name);
-		[DllImport("libX11")]
-		private static extern IntPtr XDefaultRootWindow(IntPtr display);
-		[DllImport("libX11")]
-		private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
-		[DllImport("libX11")]
-		private static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, ref IntPtr data, int count);
-		[DllImport("libX11")]
-		private static extern int XCloseDisplay(IntPtr display);
-
-		/// <summary>
-		/// Makes the form the active window, as a desktop's window manager does when the user clicks it (Xvfb has none;
-		/// Mono's SendKeys types into the active window).
-		/// </summary>
-		public static void Activate(Form form)
-		{
-			IntPtr display = XOpenDisplay(IntPtr.Zero);
-			IntPtr window = form.Handle;
-			XChangeProperty(display, XDefaultRootWindow(display), XInternAtom(display, "_NET_ACTIVE_WINDOW", false), XInternAtom(display, "WINDOW", false), 32, 0, ref window, 1);
-			XCloseDisplay(display);
-			Pump(200);
 		}
 
 		public static List<Form> OpenForms()

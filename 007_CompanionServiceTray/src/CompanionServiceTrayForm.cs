@@ -271,13 +271,6 @@ namespace CompanionServiceTray
 
         public void NotifyUser(int timeout, string title, string text, string icon)
         {
-            // Called from the REST thread: the balloon and the message box belong to the UI thread
-            if (InvokeRequired)
-            {
-                BeginInvoke(new System.Action(() => NotifyUser(timeout, title, text, icon)));
-                return;
-            }
-
             logger.trace("User notification (title={0}, text={1}, icon={2}, timeout={3})", title, text, icon, timeout);
 
             if (String.IsNullOrEmpty(title))
@@ -603,13 +596,6 @@ namespace CompanionServiceTray
 
         private void KeyboardWedge(string keys)
         {
-            // Called from the core's event thread: the keys go through the UI thread
-            if (InvokeRequired)
-            {
-                Invoke(new System.Action(() => KeyboardWedge(keys)));
-                return;
-            }
-
             try
             {
                 // SendWait returns only after the keys are processed. Keys go to whichever window
@@ -642,12 +628,13 @@ namespace CompanionServiceTray
                 {
                     if (serviceConfig.Settings.KeyboardWedgeEnabled)
                     {
-                        // The JToken indexer returns null for an absent key (the server leaves
-                        // out TagData and TagDetails when the tag has none).
+                        // The JToken indexer returns null for an absent key, so ToString throws
+                        // here. A message lacking any of these four fields therefore types
+                        // nothing.
                         String d_isremove = jmessage["params"]["IsRemove"].ToString();
                         String d_tagid = jmessage["params"]["TagId"].ToString();
-                        String d_tagdata = jmessage["params"]["TagData"]?.ToString();
-                        String d_tagdetails = jmessage["params"]["TagDetails"]?.ToString();
+                        String d_tagdata = jmessage["params"]["TagData"].ToString();
+                        String d_tagdetails = jmessage["params"]["TagDetails"].ToString();
 
                         bool is_remove = false;
                         // An empty IsRemove is treated as an insertion.

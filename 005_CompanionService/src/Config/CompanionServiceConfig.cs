@@ -41,6 +41,12 @@ namespace CompanionService.Config
         {
             get
             {
+                // "Non-Windows" implies package install with systemd services
+                if (SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows)
+                    return EInstallFlavour.AllUsersWithService;
+
+                // Windows only below
+
                 if (_InstallFlavour != EInstallFlavour.Unknown)
                     return _InstallFlavour;
 
@@ -83,7 +89,8 @@ namespace CompanionService.Config
 
             set
             {
-                // Outside Windows only AllUsersWithService is accepted.
+                // Outside Windows only AllUsersWithService is accepted, matching what the getter
+                // always returns there.
                 if ((SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows) && (value != EInstallFlavour.AllUsersWithService))
                     throw new Exception("This flavour is not supported out of Windows");
 
