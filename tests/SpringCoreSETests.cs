@@ -9,7 +9,7 @@ namespace Tests
 	/// </summary>
 	public class SpringCoreSETests
 	{
-		private static string OpenSsl(ProgramRunner runner, string arguments)
+		internal static string OpenSsl(ProgramRunner runner, string arguments)
 		{
 			ProcessStartInfo info = new ProcessStartInfo("openssl", arguments);
 			info.UseShellExecute = false;

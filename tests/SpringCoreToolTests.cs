@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -33,28 +32,11 @@ namespace Tests
 			Assert.Equal(244, p.ExitCode);
 		}
 
-		/* Runs each openssl command in the runner's folder */
-		private static void OpenSsl(ProgramRunner runner, params string[] commands)
-		{
-			foreach (string arguments in commands)
-			{
-				ProcessStartInfo info = new ProcessStartInfo("openssl", arguments);
-				info.UseShellExecute = false;
-				info.RedirectStandardError = true;
-				info.WorkingDirectory = runner.Folder;
-				using (Process p = Process.Start(info))
-				{
-					p.StandardError.ReadToEnd();
-					p.WaitForExit();
-					Assert.Equal(0, p.ExitCode);
-				}
-			}
-		}
-
 		/* An RSA key pair in priv.pem / pub.pem */
 		private static void MakeKeyPair(ProgramRunner runner)
 		{
-			OpenSsl(runner, "genrsa -out priv.pem 2048", "rsa -in priv.pem -pubout -out pub.pem");
+			SpringCoreSETests.OpenSsl(runner, "genrsa -out priv.pem 2048");
+			SpringCoreSETests.OpenSsl(runner, "rsa -in priv.pem -pubout -out pub.pem");
 		}
 
 		[Fact]
@@ -256,7 +238,7 @@ namespace Tests
 				JObject state = JObject.Parse(File.ReadAllText(stateFile));
 				state["FactoryPublicKey"] = string.Concat(File.ReadAllLines(Path.Combine(runner.Folder, "pub.pem")).Where(l => !l.StartsWith("-----")));
 				File.WriteAllText(stateFile, state.ToString());
-				OpenSsl(runner, "genrsa -out other.pem 2048");
+				SpringCoreSETests.OpenSsl(runner, "genrsa -out other.pem 2048");
 				AssertFailure(Tool(runner, "auth-factory"), "Authentication failed");
 				AssertSuccess(Tool(runner, "auth-factory --key-file=priv.pem"), "Authenticated OK");
 				AssertFailure(Tool(runner, "auth-factory --key-file=other.pem"), "Authentication failed");
