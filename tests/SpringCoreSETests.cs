@@ -123,6 +123,9 @@ namespace Tests
 
 				Assert.Equal(0, Run(runner, "samav-rsa 0 sign hash.bin sig.bin").ExitCode);
 				OpenSsl(runner, "dgst -sha256 -verify pub.pem -signature sig.bin message.txt");
+				RunningProgram dump = Run(runner, "samav-rsa 0 sign hash.bin -d");
+				Assert.Equal(0, dump.ExitCode);
+				Assert.Equal(System.BitConverter.ToString(File.ReadAllBytes(Path.Combine(runner.Folder, "sig.bin"))).Replace("-", "") + "\n", dump.Output);
 
 				RunningProgram verify = Run(runner, "samav-rsa 0 verify hash.bin sig.bin");
 				Assert.Contains("Verification OK", verify.Output);

@@ -910,8 +910,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the certificate request into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
-                                // A failure to write the file is reported, but success stays true,
-                                // so the exit code still reports success.
+                                success = false;
                                 break;
                             }
                         }
@@ -1098,6 +1097,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the certificate into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                success = false;
                                 break;
                             }
                         }
@@ -1312,9 +1312,14 @@ namespace SpringCoreDirectCli
                         break;
                     }
 
-                    // success is set before the file is written, so a write failure does not
-                    // change the exit code.
                     success = true;
+
+                    if (outputFiles == null)
+                    {
+                        Console.WriteLine(BinConvert.ToHex(sign));
+                        quiet = true;
+                        break;
+                    }
 
                     try
                     {
@@ -1324,6 +1329,7 @@ namespace SpringCoreDirectCli
                     {
                         Console.WriteLine("Failed to write the signature into file {0}", outputFiles[0]);
                         Console.WriteLine("Error message: {0}", e.Message);
+                        success = false;
                         break;
                     }
 
@@ -1386,6 +1392,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the public key into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                success = false;
                                 break;
                             }
                         }
@@ -1421,6 +1428,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the private key into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                success = false;
                                 break;
                             }
                         }
