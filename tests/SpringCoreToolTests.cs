@@ -47,14 +47,14 @@ namespace Tests
 				AssertSuccess(Tool(runner, "self-test"));
 				Assert.Equal("serno=5C000001", Tool(runner, "serno").Output.Trim());
 				Assert.Contains("SerialNumber=5C000001", Tool(runner, "infos").Output);
-				Assert.Contains("\t\"ProductName\"=\"CoreReader\",", Tool(runner, "infos --json").Output);
+				Assert.Equal("CoreReader", (string)JObject.Parse(Tool(runner, "infos --json").Output)["ProductName"]);
 				Assert.Contains("Voltage=4.02", Tool(runner, "battery").Output);
 				Assert.Contains("HasBattery=1", Tool(runner, "bootloader").Output);
 
 				AssertSuccess(Tool(runner, "reset"));
 				AssertSuccess(Tool(runner, "reset"));
 				Assert.Contains("RESET_COUNT=2", Tool(runner, "stats").Output);
-				Assert.Contains("\"00\"=2", Tool(runner, "stats --no-names --json").Output);
+				Assert.Equal(2, (int)JObject.Parse(Tool(runner, "stats --no-names --json").Output)["00"]);
 
 				AssertSuccess(Tool(runner, "lock-seal"));
 				Assert.Equal("FUSE_REGISTER_ID=08", Tool(runner, "dump-consts -n").Output.Trim());

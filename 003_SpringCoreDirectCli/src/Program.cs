@@ -138,6 +138,19 @@ namespace SpringCoreDirectCli
                 return n;
         }
 
+        /// <summary>
+        /// The key of an output line with its separator: "key": in JSON mode, key= in text mode.
+        /// </summary>
+        private string keyForJson(string k)
+        {
+            if (jsonOutput)
+            {
+                return string.Format("\"{0}\": ", k);
+            }
+            else
+                return k + "=";
+        }
+
         protected void main(string[] args)
         {
             if (!StartupCommon(args))
@@ -317,9 +330,9 @@ namespace SpringCoreDirectCli
                         // FormatEntry returns either a text value in v or a number in i. When v is
                         // empty, the numeric value is printed instead.
                         if (string.IsNullOrEmpty(v))
-                            info_lines.Add(string.Format("{0}={1}", quoteForJson(k), i));
+                            info_lines.Add(string.Format("{0}{1}", keyForJson(k), i));
                         else
-                            info_lines.Add(string.Format("{0}={1}", quoteForJson(k), quoteForJson(v)));
+                            info_lines.Add(string.Format("{0}{1}", keyForJson(k), quoteForJson(v)));
                     }
 
                     DumpOutput(info_lines);
@@ -359,7 +372,7 @@ namespace SpringCoreDirectCli
 
                         UInt32 v = BinUtils.ToDword(value_raw);
 
-                        stats_lines.Add(string.Format("{0}={1}", quoteForJson(k), v));
+                        stats_lines.Add(string.Format("{0}{1}", keyForJson(k), v));
                     }
 
                     DumpOutput(stats_lines);
@@ -380,14 +393,14 @@ namespace SpringCoreDirectCli
                         break;
                     }
 
-                    batt_lines.Add(string.Format("{0}={1}", quoteForJson("Level"), batt.Level));
-                    batt_lines.Add(string.Format("{0}={1}", quoteForJson("Accumulator"), batt.Accumulator));
-                    batt_lines.Add(string.Format("{0}={1}", quoteForJson("Current"), batt.Current));
+                    batt_lines.Add(string.Format("{0}{1}", keyForJson("Level"), batt.Level));
+                    batt_lines.Add(string.Format("{0}{1}", keyForJson("Accumulator"), batt.Accumulator));
+                    batt_lines.Add(string.Format("{0}{1}", keyForJson("Current"), batt.Current));
                     // en-US formatting forces a '.' decimal separator, so the voltage and
                     // temperature output does not depend on the machine's culture. That matters
                     // for the JSON output.
-                    batt_lines.Add(string.Format(new CultureInfo("en-US"), "{0}={1:##0.00}", quoteForJson("Voltage"), batt.Voltage));
-                    batt_lines.Add(string.Format(new CultureInfo("en-US"), "{0}={1:##0.0}", quoteForJson("Temperature"), batt.Temperature));
+                    batt_lines.Add(string.Format(new CultureInfo("en-US"), "{0}{1:##0.00}", keyForJson("Voltage"), batt.Voltage));
+                    batt_lines.Add(string.Format(new CultureInfo("en-US"), "{0}{1:##0.0}", keyForJson("Temperature"), batt.Temperature));
 
                     DumpOutput(batt_lines);
 
@@ -407,20 +420,20 @@ namespace SpringCoreDirectCli
                         break;
                     }
 
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("Version"), flags.Version));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("Timeout"), flags.Timeout));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("Present"), flags.Present ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("ColdReset"), flags.ColdReset ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("JustFlashed"), flags.JustFlashed ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("HasStorage"), flags.HasStorage ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("HasVegas"), flags.HasVegas ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("HasBattery"), flags.HasBattery ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("HasUsb"), flags.HasUsb ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("HasEthernet"), flags.HasEthernet ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}={1}", quoteForJson("HasAesHW"), flags.HasAesHW ? 1 : 0));
-                    flags_lines.Add(string.Format("{0}=0x{1:X08}", quoteForJson("FirmwareBegin"), flags.FirmwareBegin));
-                    flags_lines.Add(string.Format("{0}=0x{1:X08}", quoteForJson("FirmwareEnd"), flags.FirmwareEnd));
-                    flags_lines.Add(string.Format("{0}=0x{1:X08}", quoteForJson("RFU"), flags.Rfu));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("Version"), flags.Version));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("Timeout"), flags.Timeout));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("Present"), flags.Present ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("ColdReset"), flags.ColdReset ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("JustFlashed"), flags.JustFlashed ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("HasStorage"), flags.HasStorage ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("HasVegas"), flags.HasVegas ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("HasBattery"), flags.HasBattery ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("HasUsb"), flags.HasUsb ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("HasEthernet"), flags.HasEthernet ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("HasAesHW"), flags.HasAesHW ? 1 : 0));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("FirmwareBegin"), quoteForJson(string.Format("0x{0:X08}", flags.FirmwareBegin))));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("FirmwareEnd"), quoteForJson(string.Format("0x{0:X08}", flags.FirmwareEnd))));
+                    flags_lines.Add(string.Format("{0}{1}", keyForJson("RFU"), quoteForJson(string.Format("0x{0:X08}", flags.Rfu))));
 
                     DumpOutput(flags_lines);
 
@@ -457,7 +470,7 @@ namespace SpringCoreDirectCli
 
                         string v = BinConvert.ToHex(value_raw);
 
-                        consts_lines.Add(string.Format("{0}={1}", quoteForJson(k), quoteForJson(v)));
+                        consts_lines.Add(string.Format("{0}{1}", keyForJson(k), quoteForJson(v)));
                     }
 
                     DumpOutput(consts_lines);
@@ -492,7 +505,7 @@ namespace SpringCoreDirectCli
 
                         string v = BinConvert.ToHex(value_raw);
 
-                        conf_lines.Add(string.Format("{0}={1}", quoteForJson(k), quoteForJson(v)));
+                        conf_lines.Add(string.Format("{0}{1}", keyForJson(k), quoteForJson(v)));
                     }
 
                     DumpOutput(conf_lines);
@@ -526,7 +539,7 @@ namespace SpringCoreDirectCli
 
                         string v = BinConvert.ToHex(value_raw);
 
-                        templates_lines.Add(string.Format("{0}={1}", quoteForJson(k), quoteForJson(v)));
+                        templates_lines.Add(string.Format("{0}{1}", keyForJson(k), quoteForJson(v)));
                     }
 
                     DumpOutput(templates_lines);
@@ -1053,7 +1066,14 @@ namespace SpringCoreDirectCli
                         break;
                     }
 
-                    WriteRawFile(outputFiles[0], signature);
+                    if (outputFiles == null)
+                    {
+                        Console.WriteLine("{0}={1}", "seal", BinConvert.ToHex(signature));
+                    }
+                    else
+                    {
+                        WriteRawFile(outputFiles[0], signature);
+                    }
                     success = true;
                     break;
 
@@ -1126,11 +1146,11 @@ namespace SpringCoreDirectCli
 
                 // pass-to-key prints the key after the same passphrase hashing and diversification
                 // used by auth-pass and change-pass. That is why it also needs the user or admin
-                // selector. It never sets success, so it ends with the failure exit code even when
-                // the key is printed.
+                // selector.
                 case Action.PassToKeyAes:
 
                     Console.WriteLine(BinConvert.ToHex(secretKey));
+                    success = true;
                     break;
 
                 case Action.AuthenticateEcdh:
@@ -1344,7 +1364,7 @@ namespace SpringCoreDirectCli
         /// <summary>
         /// In JSON mode the lines are wrapped in braces and separated by commas, with no comma
         /// after the last line. An empty list gives "{" and "}" only. Each line must already be a
-        /// valid "key": value pair, which quoteForJson provides.
+        /// valid "key": value pair, which keyForJson and quoteForJson provide.
         /// </summary>
         protected void DumpOutput(List<string> lines)
         {
@@ -1535,13 +1555,11 @@ namespace SpringCoreDirectCli
         }
 
         /// <summary>
-        /// 'r' has no ':' in this string, so the short -r form is not declared as taking a value.
-        /// The long --reader form is registered as requiring one. 'N' is listed here but has no
-        /// case in OnParseArg.
+        /// 'N' is listed here but has no case in OnParseArg.
         /// </summary>
         protected override void OverrideArgsString(ref string optstring)
         {
-            optstring += "rk:K:nNujydF";
+            optstring += "r:k:K:nNujydF";
         }
 
         /// <summary>
