@@ -160,7 +160,7 @@ namespace Tests
 		{
 			using (ProgramRunner runner = new ProgramRunner())
 			{
-				foreach (string register in new[] { "0105=01", "0201=02", "0301=03", "0401=04" })
+				foreach (string register in new[] { "0105=01", "0201=02", "0301=03", "0401=04", "FFFF=05" })
 					runner.Run("SpringCoreConfig", "-w " + register);
 
 				Assert.Equal("0105=01\nSuccess\n", runner.Run("SpringCoreConfig", "-d const").Output);
@@ -168,6 +168,7 @@ namespace Tests
 				Assert.Equal("0301=03\nSuccess\n", runner.Run("SpringCoreConfig", "-d template").Output);
 				Assert.Equal("0401=04\nSuccess\n", runner.Run("SpringCoreConfig", "-d stats").Output);
 				Assert.Equal("0301=03\nSuccess\n", runner.Run("SpringCoreConfig", "-d 3").Output);
+				Assert.Equal("FFFF=05\nSuccess\n", runner.Run("SpringCoreConfig", "-d 255").Output);
 				Assert.Equal("0105=01\n0201=02\n0301=03\n0401=04\nSuccess\n", runner.Run("SpringCoreConfig", "-d all").Output);
 				Assert.Contains("Invalid argument", runner.Run("SpringCoreConfig", "-d everything").Output);
 			}

@@ -76,6 +76,16 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ShortVerboseWithoutLevelKeepsTheNextArgument()
+		{
+			using (ProgramRunner runner = new ProgramRunner())
+			{
+				Assert.Contains("<<< 58 0101", runner.Run("SpringCoreControl", "-v 0101").Output);
+				Assert.Contains("<<< 58 0101", runner.Run("SpringCoreControl", "0101 -v").Output);
+			}
+		}
+
+		[Fact]
 		public void HelpShowsBannerAndUsage()
 		{
 			using (ProgramRunner runner = new ProgramRunner())

@@ -93,6 +93,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ReadBackWritesTheRangeOfTheFlashToAFile()
+		{
+			using (ProgramRunner runner = new ProgramRunner())
+			{
+				Firmware(runner, "fw.bin", "1.01", 8);
+				runner.Run("SpringCoreFlash", "-f fw.bin");
+				RunningProgram p = runner.Run("SpringCoreFlash", "--readback out.bin --begin 08010020 --end 0801002B");
+				Assert.Equal(0, p.ExitCode);
+				Assert.Equal(new byte[] { 0, 0, 1, 2, 3, 4, 5, 6, 7, 0xFF, 0xFF }, File.ReadAllBytes(Path.Combine(runner.Folder, "out.bin")));
+			}
+		}
+
+		[Fact]
 		public void ContextShowsTheBootloaderAndResetDfuStartsIt()
 		{
 			using (ProgramRunner runner = new ProgramRunner())

@@ -135,23 +135,22 @@ namespace SpringCoreDirectCli
                     }
                 }
 
-                // The loop counter is a ushort and the test is <=. If paramid_max were 0xFFFF, i
-                // would wrap to 0 and the loop would never end. Sections from the name table stop
-                // well below that value.
-                for (ushort i = paramid_min; i <= paramid_max; i++)
+                // The loop counter is an int, so it goes past 0xFFFF (section 255) instead of
+                // wrapping to 0.
+                for (int i = paramid_min; i <= paramid_max; i++)
                 {
                     // The -F flag makes both dump and read use ReadFreeRegister in place of
                     // ReadRegister.
                     if (useFreeRead)
                     {
-                        if (device.Control.ReadFreeRegister(i, out byte[] bytes) && bytes != null && bytes.Length != 0)
+                        if (device.Control.ReadFreeRegister((ushort)i, out byte[] bytes) && bytes != null && bytes.Length != 0)
                         {
                             Console.WriteLine("{0:X04}={1}", i, BinConvert.ToHex(bytes));
                         }
                     }
                     else
                     {
-                        if (device.Control.ReadRegister(i, out byte[] bytes) && bytes != null && bytes.Length != 0)
+                        if (device.Control.ReadRegister((ushort)i, out byte[] bytes) && bytes != null && bytes.Length != 0)
                         {
                             Console.WriteLine("{0:X04}={1}", i, BinConvert.ToHex(bytes));
                         }
@@ -286,6 +285,8 @@ namespace SpringCoreDirectCli
                 else
                 {
                     logger.error("Error while communicating with device");
+                    CleanupCommon(ExitCode.DeviceExchangeFailed);
+                    return;
                 }
             }
 
@@ -322,9 +323,12 @@ namespace SpringCoreDirectCli
                         XmlNode child;
                         for (child = xml_node.FirstChild; child != null; child = child.NextSibling)
                         {
-                            // Every child of the root must carry a regionName attribute. If one is
-                            // missing, the null dereference throws and the exception is reported
-                            // as a parse error. Regions with other names are ignored.
+                            // Comments are skipped; every other child of the root must carry a
+                            // regionName attribute. If one is missing, the null dereference throws
+                            // and the exception is reported as a parse error. Regions with other
+                            // names are ignored.
+                            if (child.NodeType == XmlNodeType.Comment)
+                                continue;
                             var regionname = child.Attributes.GetNamedItem("regionName").Value;
                             if (regionname == "ProductionData")
                             {
@@ -336,6 +340,8 @@ namespace SpringCoreDirectCli
                                 {
                                     foreach (XmlNode sub_child in child.ChildNodes)
                                     {
+                                        if (sub_child.NodeType == XmlNodeType.Comment)
+                                            continue;
                                         // SystemConfiguration and DPC regions both add to the same
                                         // DPC block, one byte per child, in document order.
                                         nvm_dpc.Add(getByteFromFormattedHex(sub_child.Attributes.GetNamedItem("dataValue").Value));
@@ -348,13 +354,15 @@ namespace SpringCoreDirectCli
                                 {
                                     foreach (XmlNode sub_child in child.ChildNodes)
                                     {
+                                        if (sub_child.NodeType == XmlNodeType.Comment)
+                                            continue;
                                         // Each entry in the register block is written as protocol
                                         // index, count of register pairs, then each register
                                         // address followed by its value bytes.
                                         byte protocol = getByteFromFormattedHex(sub_child.Attributes.GetNamedItem("protocolIndex").Value);
                                         // The pair count is cast to byte, so more than 255 pairs
                                         // would wrap the count.
-                                        byte nr_peer = (byte)sub_child.ChildNodes.Count;
+                                        byte nr_peer = (byte)sub_child.SelectNodes("*").Count;
                                         logger.debug(sub_child.Attributes.GetNamedItem("protocolIndex").Value + " (" + nr_peer + " children) :");
 
                                         nvm_custom.Add(protocol);
@@ -364,6 +372,8 @@ namespace SpringCoreDirectCli
                                         {
                                             foreach (XmlNode sub_sub_child in sub_child.ChildNodes)
                                             {
+                                                if (sub_sub_child.NodeType == XmlNodeType.Comment)
+                                                    continue;
                                                 byte reg = getByteFromFormattedHex(sub_sub_child.Attributes.GetNamedItem("registerLogicalAddress").Value);
                                                 byte[] fwd = getBytesFromFormattedHex(sub_sub_child.Attributes.GetNamedItem("registerValue").Value);
                                                 logger.debug(sub_sub_child.Attributes.GetNamedItem("registerLogicalAddress").Value + "=" + sub_sub_child.Attributes.GetNamedItem("registerValue").Value);
@@ -687,9 +697,11 @@ namespace SpringCoreDirectCli
 
         private void WriteConfigFromURL(string configFileUrl)
         {
-            // GetTempFileName creates an empty file. The name built here is a different path, and
-            // only that path is deleted afterwards.
-            string tempFile = Path.GetTempFileName() + "-" + Path.GetFileName(configFileUrl);
+            // GetTempFileName creates an empty file; only its name is used, to build the path the
+            // download goes to, so the empty file is deleted at once.
+            string tempName = Path.GetTempFileName();
+            string tempFile = tempName + "-" + Path.GetFileName(configFileUrl);
+            File.Delete(tempName);
             logger.trace("Downloading from URL {0}", configFileUrl);
             logger.trace("Downloading to temp file {0}", tempFile);
             if (!new RestClient().DownloadTextFile(configFileUrl, tempFile))

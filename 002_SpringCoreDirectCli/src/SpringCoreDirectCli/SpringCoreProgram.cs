@@ -308,6 +308,8 @@ namespace SpringCoreDirectCli
 						// Every argument equal to the pattern is removed; when several patterns
 						// are given, only the last one found is kept.
 						args = args.Where(o => o != wildcard).ToArray();
+						// The next argument has moved into this place, so it is looked at next.
+						i--;
 					}
 				}
 			}
@@ -353,7 +355,7 @@ namespace SpringCoreDirectCli
 			int c;
 
 			// get options:
-			string optString = "lLi:pPU:A:bqC::DTN:v:hVBC::";
+			string optString = "lLi:pPU:A:bqC::DTN:v::hVBC::";
 			OverrideArgsString(ref optString);
 			Getopt getopt = new Getopt(AppInfo.Name, args, optString, options.ToArray());
 			getopt.Opterr = true;
@@ -821,7 +823,7 @@ namespace SpringCoreDirectCli
 					{
 						string tempName = device.GetProductName();
 						device.Close();
-						if (WildCardMatch(wildcard, tempName))
+						if ((tempName != null) && WildCardMatch(wildcard, tempName))
 						{
 							Console.WriteLine(string.Format("Matching device {0}: {1}", i, tempName));
 							deviceIndex = i;

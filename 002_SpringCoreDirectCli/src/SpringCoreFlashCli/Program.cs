@@ -266,7 +266,7 @@ namespace SpringCoreFlashCli
                 case 7:
                     action = Action.ForceReflash;
                     break;
-                case 'b':
+                case 9:
                     // Addresses are parsed as hexadecimal into a 32-bit value and widened to long;
                     // if --begin or --end is omitted it stays 0, so omitting --end always fails
                     // the range check.
@@ -320,8 +320,9 @@ namespace SpringCoreFlashCli
             options.Add(new LongOpt("file", Argument.Required, null, 'f'));
             options.Add(new LongOpt("firmware", Argument.Required, null, 'f'));
             options.Add(new LongOpt("reflash", Argument.None, null, 7));
-            options.Add(new LongOpt("begin", Argument.Required, null, 'b'));
-            options.Add(new LongOpt("begin-addr", Argument.Required, null, 'b'));            
+            options.Add(new LongOpt("readback", Argument.Required, null, 6));
+            options.Add(new LongOpt("begin", Argument.Required, null, 9));
+            options.Add(new LongOpt("begin-addr", Argument.Required, null, 9));            
             options.Add(new LongOpt("end", Argument.Required, null, 'e'));
             options.Add(new LongOpt("end-addr", Argument.Required, null, 'e'));            
             options.Add(new LongOpt("context", Argument.None, null, 'c'));
@@ -337,9 +338,9 @@ namespace SpringCoreFlashCli
 
         protected override void OverrideArgsString(ref string optstring)
         {
-            // A colon after a letter means that option takes an argument: f, b and e do, the
-            // others are flags.
-            optstring += "f:crb:OSEFe:RN";
+            // A colon after a letter means that option takes an argument: f and e do, the
+            // others are flags (-b is the common --bench, so --begin has no short letter).
+            optstring += "f:crOSEFe:RN";
         }
 
         protected override void Banner()
@@ -366,6 +367,9 @@ namespace SpringCoreFlashCli
             Console.WriteLine();
             Console.WriteLine("Show the file's details");
             Console.WriteLine("  " + AppInfo.Name + " --file-details <FIRMWARE FILE>");
+            Console.WriteLine();
+            Console.WriteLine("Read back the device's memory into a file");
+            Console.WriteLine("  " + AppInfo.Name + " --readback <FILE> --begin <ADDRESS> --end <ADDRESS>");
             Console.WriteLine();
 
             Usage_Common(true);
