@@ -115,6 +115,9 @@ namespace Tests
 					Assert.Contains("\"success\"", Http("POST", "/device/" + id + "/reset", "").Body);
 					Http("GET", "/device/" + id + "/reset");
 					Assert.Equal(2, (int)JObject.Parse(Http("GET", "/device/" + id + "/stats").Body)["RESET_COUNT"]);
+					// A 4-byte register of the range without a name is told under its low byte
+					Http("POST", "/device/" + id + "/exchange", "{\"Command\":\"580D041001020304\"}");
+					Assert.Equal(0x01020304, (int)JObject.Parse(Http("GET", "/device/" + id + "/stats").Body)["10"]);
 					Assert.False((bool)JObject.Parse(Http("GET", "/device/" + id + "/bootloader-info").Body)["ForceBootloader"]);
 					Assert.Contains("\"success\"", Http("GET", "/device/" + id + "/reset-bootloader").Body);
 					JObject bootloader = JObject.Parse(Http("GET", "/device/" + id + "/bootloader-info").Body);

@@ -169,6 +169,9 @@ namespace Tests
 				Assert.Equal("Invalid Token", (string)JObject.Parse(Http("POST", path + "/transmit", "{\"Token\":\"0123\",\"Command\":\"FFCA000000\"}").Body)["Message"]);
 				Assert.Equal("success", (string)JObject.Parse(Http("POST", path + "/reset", "{\"Token\":\"" + token + "\"}").Body)["Result"]);
 				Assert.Equal("003543303030303031", (string)JObject.Parse(Http("POST", path + "/control", "{\"Token\":\"" + token + "\",\"Command\":\"580103\"}").Body)["Response"]);
+				// The token of one reader drives no other
+				string contact = "/pcsc/reader/" + (string)readers["ReaderIds"][1 - index];
+				Assert.Equal("This token does not belong to this reader", (string)JObject.Parse(Http("POST", contact + "/control", "{\"Token\":\"" + token + "\",\"Command\":\"580103\"}").Body)["Message"]);
 				Assert.Equal("success", (string)JObject.Parse(Http("POST", path + "/disconnect", "{\"Token\":\"" + token + "\"}").Body)["Result"]);
 
 				// Without a token, control connects for the one command

@@ -1017,9 +1017,8 @@ namespace CompanionService.DeviceObjects
 				errorResponse = CompanionRestController.RestResponse.Error("Invalid data");
 				return null;
 			}
-			// The literal JSON null deserialises to a null request, which this check does not
-			// guard.
-			if (string.IsNullOrEmpty(request.Command))
+			// An empty body or the literal JSON null deserialises to a null request.
+			if ((request == null) || string.IsNullOrEmpty(request.Command))
 			{
 				errorResponse = CompanionRestController.RestResponse.Error("Command missing");
 				return null;
@@ -1127,9 +1126,8 @@ namespace CompanionService.DeviceObjects
 		{
 			JObject stats = new JObject();
 
-			// Only 4-byte registers in the 0x0400 to 0x04FF range are reported. For ids without an
-			// enum name, Enum.GetName returns null rather than throwing, so the catch fallback
-			// does not normally run.
+			// Only 4-byte registers in the 0x0400 to 0x04FF range are reported. An id without an
+			// enum name is reported under its low byte in hex.
 			for (UInt16 registerId = 0x0400; registerId <= 0x04FF; registerId++)
 			{
 				byte[] registerValue = null;
@@ -1140,7 +1138,7 @@ namespace CompanionService.DeviceObjects
 						string name;
 						try
 						{
-							name = Enum.GetName(typeof(DirectDevice.Statistics.Registers), registerId);
+							name = Enum.GetName(typeof(DirectDevice.Statistics.Registers), registerId) ?? BinConvert.ToHex((byte)(registerId & 0xff));
 						}
 						catch
 						{
@@ -1270,11 +1268,13 @@ namespace CompanionService.DeviceObjects
 
 		/// <summary>
 		/// Pattern defaults to solid when only Color is given. A Buzzer value of 0 leaves the
-		/// buzzer untouched. A null or invalid JSON input is not caught here.
+		/// buzzer untouched. An empty input is an empty request; invalid JSON is not caught here.
 		/// </summary>
 		public bool WriteUi(string json)
 		{
 			UiCommand request = JsonConvert.DeserializeObject<UiCommand>(json);
+			if (request == null)
+				request = new UiCommand();
 			if (!string.IsNullOrEmpty(request.Color))
 			{
 				byte pattern = 0x01;

@@ -233,8 +233,12 @@ namespace CompanionService.DeviceObjects
 
         public string[] GetIds()
         {
-            // This read is not taken under listsLocker, and after Cleanup deviceList is null.
-            return deviceList.Keys.ToArray();
+            lock (listsLocker)
+            {
+                if (deviceList == null)
+                    return null;
+                return deviceList.Keys.ToArray();
+            }
         }
 
         /// <summary>
@@ -333,10 +337,8 @@ namespace CompanionService.DeviceObjects
 
                 // Computing a unique identifier for this hardware
                 Device device;
-                // The ID comes from the registry object's hash code, not from a hardware path, so
-                // it only stays the same across updates if GetHashCode is stable for the same
-                // device.
-                string deviceId = CompanionServiceUtils.ComputeId(usbRegistry.GetHashCode().ToString());
+                // The ID comes from the device path, so it stays the same across updates.
+                string deviceId = CompanionServiceUtils.ComputeId(usbRegistry.DevicePath);
 
                 // Getting the device from the enumeration if it already exists
                 if (result.ContainsKey(deviceId))
@@ -893,21 +895,17 @@ namespace CompanionService.DeviceObjects
                 }
             }
 
-            // These reuse the "VendorName" and "ProductName" cache keys filled just above with
-            // GetVendorName/GetProductName, so the Fetch normally succeeds and
-            // GetOriginalVendorName/GetOriginalProductName are only reached when nothing was
-            // cached under that key.
-            if (!Fetch(device.DeviceId, "VendorName", out device.VendorName))
+            if (!Fetch(device.DeviceId, "OriginalVendorName", out device.VendorName))
             {
                 device.VendorName = device.Direct.GetOriginalVendorName();
                 logger.debug("{0}: VendorName: {1}", device.DeviceId, device.VendorName);
-                Store(device.DeviceId, "VendorName", device.VendorName);
+                Store(device.DeviceId, "OriginalVendorName", device.VendorName);
             }
-            if (!Fetch(device.DeviceId, "ProductName", out device.ProductName))
+            if (!Fetch(device.DeviceId, "OriginalProductName", out device.ProductName))
             {
                 device.ProductName = device.Direct.GetOriginalProductName();
                 logger.debug("{0}: ProductName: {1}", device.DeviceId, device.ProductName);
-                Store(device.DeviceId, "ProductName", device.ProductName);
+                Store(device.DeviceId, "OriginalProductName", device.ProductName);
             }
             if (!Fetch(device.DeviceId, "ProductVariant", out device.ProductVariant))
             {
@@ -1095,9 +1093,9 @@ namespace CompanionService.DeviceObjects
         {
             List<string> removed = new List<string>();
             // A controller whose key is no longer in deviceList belongs to a device that
-            // disappeared; it is closed, its cached identity data is dropped with Forget, and it
-            // leaves the map. Removal is done in a second loop because the dictionary cannot be
-            // modified while being enumerated.
+            // disappeared; it is closed and disposed, its cached identity data is dropped with
+            // Forget, and it leaves the map. Removal is done in a second loop because the
+            // dictionary cannot be modified while being enumerated.
             foreach (var pair in directDeviceList)
             {
                 if (!deviceList.ContainsKey(pair.Key))
@@ -1106,6 +1104,7 @@ namespace CompanionService.DeviceObjects
                     if (pair.Value != null)
                     {
                         pair.Value.Close();
+                        pair.Value.Dispose();
                     }
                     removed.Add(pair.Key);
                 }

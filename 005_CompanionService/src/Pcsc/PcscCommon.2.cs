@@ -322,7 +322,8 @@ namespace CompanionService.Pcsc
 			if (mychannel == null)
 				return ResultError.Generic("Invalid channel");
 
-			mychannel.ReconnectReset();
+			if (!mychannel.ReconnectReset())
+				return ResultError.ForChannel(mychannel);
 
 			return ResultSuccess.Generic();
 		}
@@ -364,6 +365,8 @@ namespace CompanionService.Pcsc
 			}
 			else
 			{
+				if (!Owner.IsOwner(pcscReader.Name))
+					return PcscCommon.ResultError.Generic("This token does not belong to this reader");
 				ClientsList[action.Token].Item2.ResetTimer();
 				mychannel = Owner.GetChannel();
 				if (mychannel == null)

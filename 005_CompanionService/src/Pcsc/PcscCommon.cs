@@ -109,11 +109,7 @@ namespace CompanionService.Pcsc
             return InUse;
         }
 
-        /// <summary>
-        /// Newtonsoft matches ShouldSerialize by exact member name, and "HardwareID" differs in
-        /// case from the HardwareId field.
-        /// </summary>
-        public bool ShouldSerializeHardwareID()
+        public bool ShouldSerializeHardwareId()
         {
             return (!string.IsNullOrEmpty(HardwareId));
         }
@@ -199,9 +195,8 @@ namespace CompanionService.Pcsc
                     s = s[1].Split(new char[] { ')' });
                     if (s.Length == 2)
                     {
-                        // devices is used here without the null check made earlier, so a null list
-                        // throws once the name has a serial.
-                        virtualDevice = devices.GetFromSerialNumber(s[0]);
+                        if (devices != null)
+                            virtualDevice = devices.GetFromSerialNumber(s[0]);
                         if (virtualDevice != null)
                         {
                             logger.debug("PC/SC reader {0} seems to be associated to device {1}", ReaderName, virtualDevice.DeviceId);
@@ -447,7 +442,7 @@ namespace CompanionService.Pcsc
 
         /// <summary>
         /// Rebuilds the table from scratch under the mutex, keeping card-present marks only for
-        /// readers still listed; duplicate computed ids make Add throw and leave the mutex held.
+        /// readers still listed; the mutex is released even when a reader fails to list.
         /// </summary>
         public void UpdateList()
         {
@@ -455,63 +450,73 @@ namespace CompanionService.Pcsc
             {
                 mutexProtect.WaitOne();
 
-                logger.trace("Listing PC/SC readers (Windows)...");
-
-                Dictionary<string, string> readerList = SCARD.ListReadersWithInstanceId();
-
-                // Virtual devices whose readers vanished are pruned before the new entries are
-                // linked.
-                if (Common.Globals.Devices != null)
-                    Common.Globals.Devices.RemoveMissingPcscVirtuals(readerList.Keys.ToList());
-
-                Dictionary<string, PcscReader> new_readerList = new Dictionary<string, PcscReader>();
-                List<string> new_readerCardPresentList = new List<string>();
-
-                foreach (var kv in readerList)
+                try
                 {
-                    logger.debug("Processing PC/SC reader {0}", kv.Key);
+                    logger.trace("Listing PC/SC readers (Windows)...");
 
-                    if (readerCardPresentList.Contains(kv.Key))
-                        new_readerCardPresentList.Add(kv.Key);
+                    Dictionary<string, string> readerList = SCARD.ListReadersWithInstanceId();
 
-                    PcscReader o = PcscReader.Instanciate(kv.Key, kv.Value, Common.Globals.Devices);
-                    new_readerList.Add(o.ReaderId, o);
+                    // Virtual devices whose readers vanished are pruned before the new entries are
+                    // linked.
+                    if (Common.Globals.Devices != null)
+                        Common.Globals.Devices.RemoveMissingPcscVirtuals(readerList.Keys.ToList());
+
+                    Dictionary<string, PcscReader> new_readerList = new Dictionary<string, PcscReader>();
+                    List<string> new_readerCardPresentList = new List<string>();
+
+                    foreach (var kv in readerList)
+                    {
+                        logger.debug("Processing PC/SC reader {0}", kv.Key);
+
+                        if (readerCardPresentList.Contains(kv.Key))
+                            new_readerCardPresentList.Add(kv.Key);
+
+                        PcscReader o = PcscReader.Instanciate(kv.Key, kv.Value, Common.Globals.Devices);
+                        new_readerList.Add(o.ReaderId, o);
+                    }
+
+                    readerCardPresentList = new_readerCardPresentList;
+                    this.readerList = new_readerList;
                 }
-
-                readerCardPresentList = new_readerCardPresentList;
-                this.readerList = new_readerList;
-
-                mutexProtect.ReleaseMutex();
+                finally
+                {
+                    mutexProtect.ReleaseMutex();
+                }
             }
             else
             {
                 mutexProtect.WaitOne();
 
-                logger.trace("Listing PC/SC readers (Unix)...");
-
-                string[] readers = SCARD.ListReaders();
-
-                if (Common.Globals.Devices != null)
-                    Common.Globals.Devices.RemoveMissingPcscVirtuals(new List<string>(readers));
-
-                Dictionary<string, PcscReader> new_readerList = new Dictionary<string, PcscReader>();
-                List <string>  new_readerCardPresentList = new List<string>();
-
-                foreach (string s in readers)
+                try
                 {
-                    logger.debug("Processing PC/SC reader {0}", s);
+                    logger.trace("Listing PC/SC readers (Unix)...");
 
-                    if (readerCardPresentList.Contains(s))
-                        new_readerCardPresentList.Add(s);
+                    string[] readers = SCARD.ListReaders();
 
-                    PcscReader o = PcscReader.Instanciate(s, null, Common.Globals.Devices);
-                    new_readerList.Add(o.ReaderId, o);
+                    if (Common.Globals.Devices != null)
+                        Common.Globals.Devices.RemoveMissingPcscVirtuals(new List<string>(readers));
+
+                    Dictionary<string, PcscReader> new_readerList = new Dictionary<string, PcscReader>();
+                    List <string>  new_readerCardPresentList = new List<string>();
+
+                    foreach (string s in readers)
+                    {
+                        logger.debug("Processing PC/SC reader {0}", s);
+
+                        if (readerCardPresentList.Contains(s))
+                            new_readerCardPresentList.Add(s);
+
+                        PcscReader o = PcscReader.Instanciate(s, null, Common.Globals.Devices);
+                        new_readerList.Add(o.ReaderId, o);
+                    }
+
+                    readerCardPresentList = new_readerCardPresentList;
+                    this.readerList = new_readerList;
                 }
-
-                readerCardPresentList = new_readerCardPresentList;
-                this.readerList = new_readerList;
-
-                mutexProtect.ReleaseMutex();
+                finally
+                {
+                    mutexProtect.ReleaseMutex();
+                }
             }
 
             
