@@ -145,7 +145,7 @@ namespace Tests
 					Assert.Contains("\"success\"", Http("PUT", "/device/" + id + "/config?specific=discard", "{\"0301\":\"05\"}").Body);
 					Assert.Null(Reader(runner)["Registers"]["0201"]);
 					Assert.Equal("05", (string)Reader(runner)["Registers"]["0301"]);
-					Assert.Equal(405, Http("PUT", "/device/" + id + "/config?specific=keep", "{\"0300\":\"01\"}").Code);
+					Assert.Equal(400, Http("PUT", "/device/" + id + "/config?specific=keep", "{\"0300\":\"01\"}").Code);
 					Assert.Contains("\"success\"", Http("DELETE", "/device/" + id + "/config").Body);
 					Assert.Null(Reader(runner)["Registers"]["0301"]);
 				});
@@ -197,7 +197,10 @@ namespace Tests
 					File.WriteAllBytes(file, Firmware("1.02"));
 					string blob = Convert.ToBase64String(Firmware("1.03"));
 					Assert.Equal("1.02", (string)JObject.Parse(Http("POST", "/utilities/firmware-info", "{\"File\":\"" + file + "\"}").Body)["version"]);
+					string[] files = Directory.GetFiles(runner.Folder);
 					Assert.Equal("1.03", (string)JObject.Parse(Http("PUT", "/utilities/firmware-info", "{\"Blob\":\"data:application/octet-stream;base64," + blob + "\"}").Body)["version"]);
+					// The blob leaves no file in the service's working (and temporary) folder
+					Assert.Equal(files, Directory.GetFiles(runner.Folder));
 					Assert.Contains("\"success\"", Http("POST", "/device/" + id + "/load-firmware", "{\"File\":\"" + file + "\"}").Body);
 					Assert.Equal("1.02", (string)JObject.Parse(Http("GET", "/device/" + id + "/firmware-info").Body)["Version"]);
 					Assert.Contains("already up to date", Http("POST", "/device/" + id + "/load-firmware", "{\"File\":\"" + file + "\"}").Body);

@@ -181,7 +181,8 @@ namespace Tests
 				RunningProgram p = StartConsole(runner);
 
 				Reply service = Http("GET", "/service");
-				Assert.Equal("*", service.Headers["Access-Control-Allow-Origin"]);
+				// Browser pages are answered only for the suite's web application (the ServerUrl setting)
+				Assert.Equal("https://companion.example", service.Headers["Access-Control-Allow-Origin"]);
 				JObject o = JObject.Parse(service.Body);
 				Assert.Equal("VeldaNix Companion Service", (string)o["Name"]);
 				Assert.Equal("console", (string)o["Mode"]);

@@ -75,8 +75,8 @@ namespace Tests
 					StateChange(client, "inactive");
 
 					JObject unknown = client.Call("reader.start.NoSuchDevice");
-					Assert.Equal(404, (int)unknown["result"]["error"]["code"]);
-					Assert.Equal("Not found", (string)unknown["result"]["error"]["message"]);
+					Assert.Equal(404, (int)unknown["error"]["code"]);
+					Assert.Equal("Not found", (string)unknown["error"]["message"]);
 				}
 				Stop(service);
 			}
@@ -120,7 +120,7 @@ namespace Tests
 					Assert.Equal("present", (string)client.Call(method)["result"]["Status"]);
 
 					JObject unknown = client.Call("pcsc.reader.NoSuchReader.connect");
-					Assert.Equal(404, (int)unknown["result"]["error"]["code"]);
+					Assert.Equal(404, (int)unknown["error"]["code"]);
 				}
 				Stop(service);
 			}
@@ -223,7 +223,7 @@ namespace Tests
 
 					File.WriteAllText(Path.Combine(runner.Folder, "unplugged"), "");
 					Assert.True(WaitReaders(client, 0), "The readers are still listed");
-					Assert.Equal(404, (int)client.Call(method)["result"]["error"]["code"]);
+					Assert.Equal(404, (int)client.Call(method)["error"]["code"]);
 
 					File.Delete(Path.Combine(runner.Folder, "unplugged"));
 					Assert.True(WaitReaders(client, 2), "The readers are not listed again");

@@ -69,21 +69,23 @@ namespace CompanionService.Rest
 				if (FileName.StartsWith("file://"))
 				{
 					result.FileName = FileName.Substring(7);
+					if (result.FileName.Length > 2 && result.FileName[0] == '/' && char.IsLetter(result.FileName[1]) && result.FileName[2] == ':')
+						result.FileName = result.FileName.Substring(1);
 					Logger.Trace("Must be local file {0}", result.FileName);
 				}
 				else if (FileName.StartsWith("http://") || FileName.StartsWith("https://"))
 				{
 					result.FileName = Path.GetTempFileName();
+					result.IsTemporary = true;
 					RestClient client = new RestClient();
 					Logger.Trace("Trying to dowload...");
 					if (!client.DownloadBinaryFile(FileName, result.FileName))
 					{
 						errorResponse = CompanionRestController.RestResponse.Error("Download failed");
+						result.Release();
 						return null;
 					}
 					Logger.Trace("Download saved to {0}", result.FileName);
-					result.IsTemporary = true;
-
 				}
 				else
 				{
@@ -109,6 +111,7 @@ namespace CompanionService.Rest
 			{
 				Logger.Trace("The file can't be read");
 				errorResponse = CompanionRestController.RestResponse.Error("Access denied");
+				result.Release();
 				return null;
 			}
 
@@ -156,12 +159,15 @@ namespace CompanionService.Rest
 				return null;
 			}
 
-			File.WriteAllBytes("TEST.TMP", result.Content);
+			result.FileName = Path.GetTempFileName();
+			result.IsTemporary = true;
+			File.WriteAllBytes(result.FileName, result.Content);
 
 			if (!DirectDevice.DFUI.ContentIsValid(result.Content))
 			{
 				Logger.Trace("The Blob is not a valid firmware");
 				errorResponse = CompanionRestController.RestResponse.Error("Unsupported content");
+				result.Release();
 				return null;
 			}
 

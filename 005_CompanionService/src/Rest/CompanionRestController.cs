@@ -14,7 +14,7 @@ namespace CompanionService.Rest
 
 		SpringCard.LibCs.Logger logger;
 
-		private int instance = 0;
+		private static int instance = 0;
 
 		public CompanionRestController()
 		{
@@ -27,7 +27,9 @@ namespace CompanionService.Rest
 
 		private void AddCORS(HttpListenerContext context)
 		{
-			context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+			// Browser pages may call the service only from the suite's web application (the ServerUrl setting)
+			if (Uri.TryCreate(CompanionService.Common.Globals.ServiceConfig.ServerUrl, UriKind.Absolute, out Uri webApp))
+				context.Response.AddHeader("Access-Control-Allow-Origin", webApp.GetLeftPart(UriPartial.Authority));
 			context.Response.AddHeader("Access-Control-Allow-Headers", "Content-Type, Accept, X-Requested-With");
 		}
 
@@ -45,7 +47,6 @@ namespace CompanionService.Rest
 			context.Response.StatusCode = 200;
 			context.Response.StatusDescription = "OK";
 			context.Response.AddHeader("Content-Type", "application/json");
-			context.Response.AddHeader("Access-Control-Allow-Origin", "*");
 			context.Response.AddHeader("Access-Control-Allow-Methods", "OPTIONS, GET, POST, PUT, DELETE");
 			context.Response.AddHeader("Access-Control-Allow-Headers", "Origin, X-Requested-With, Content-Type, Accept, Authorization");
 			SendResponse(context, "");
@@ -350,7 +351,7 @@ namespace CompanionService.Rest
 							break;
 
 						default:
-							SendResponseError(context, HttpCode.Method_Not_Allowed);
+							SendResponseError(context, HttpCode.Bad_Request);
 							return false;
 					}
 				}

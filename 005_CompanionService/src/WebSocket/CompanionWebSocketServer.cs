@@ -13,7 +13,7 @@ namespace CompanionService.WebSocket
         private System.Collections.Generic.List<Alchemy.Classes.UserContext> wsClients = new System.Collections.Generic.List<Alchemy.Classes.UserContext>();
         private bool Open;
         private SpringCard.LibCs.Logger logger;
-        private int instance;
+        private static int instance;
         public int Port { get; private set; }
         /// <summary>
         /// With Open false the server binds to loopback only, so only local programs can connect;
@@ -21,9 +21,8 @@ namespace CompanionService.WebSocket
         /// </summary>
         public CompanionWebSocketServer(int Port = 3997, bool Open = false)
         {
-            // instance is a per-object field starting at zero, so every server's logger tag is
-            // "0".
-            this.logger = new SpringCard.LibCs.Logger(this, (this.instance++).ToString());
+            // instance counts the servers created, so each server's logger has its own tag.
+            this.logger = new SpringCard.LibCs.Logger(this, (instance++).ToString());
             this.Port = Port;
             this.Open = Open;
             // This handler is added to the process-wide ServicePointManager, so it affects every
@@ -50,12 +49,12 @@ namespace CompanionService.WebSocket
             }
             catch (System.Exception ex)
             {
-                // Clearing wsServer before Stop means Stop's own call throws and is caught there;
-                // Start then reports false.
-                this.wsServer = null;
+                // A server created before the failure is stopped and disposed; Start then reports
+                // false.
                 this.logger.warning("Failed to create the WebSocket");
                 this.logger.warning("Error message: " + ex.Message);
                 this.Stop();
+                this.Dispose();
                 return false;
             }
             return true;
@@ -146,8 +145,8 @@ namespace CompanionService.WebSocket
             catch (System.Exception ex)
             {
                 this.logger.info(string.Format("WebSocket:invalid request ({0})", ex.Message));
-                // Parse and internal errors are created without the request, so the reply cannot
-                // echo the request id.
+                // A parse error is created without the request, so the reply cannot echo the
+                // request id.
                 response = JsonRpcError.Create(JsonRpcError.Codes.Parse_error);
             }
             if (response == null)
@@ -174,7 +173,7 @@ namespace CompanionService.WebSocket
                     catch (System.Exception ex)
                     {
                         this.logger.info(string.Format("WebSocket:request execution failed ({0})", ex.Message));
-                        response = JsonRpcError.Create(JsonRpcError.Codes.Internal_error);
+                        response = JsonRpcError.Create(request, JsonRpcError.Codes.Internal_error);
                     }
                 }
             }

@@ -47,9 +47,7 @@ namespace CompanionService.WebSocket
                         if (reader == null)
                         {
                             logger.debug("No such PC/SC reader!");
-                            // The 404 error object is wrapped as the data of a normal response,
-                            // not returned as a JSON-RPC error.
-                            data = JsonRpcError.Create(request, 404, "Not found");
+                            return JsonRpcError.Create(request, 404, "Not found");
                         }
                         else
                         {

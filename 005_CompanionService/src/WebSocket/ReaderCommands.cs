@@ -60,7 +60,7 @@ namespace CompanionService.WebSocket
                 Device device = CompanionService.Common.Globals.Devices.Get(deviceId);
                 if (device == null)
                 {
-                    data = JsonRpcError.Create(request, 404, "Not found");
+                    return JsonRpcError.Create(request, 404, "Not found");
                 }
                 else if (!device.Direct.Open())
                 {
