@@ -110,6 +110,21 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void AnotherUserReadsTheConfigBeforeTheMachineFolderExists()
+		{
+			using (ProgramRunner runner = new ProgramRunner())
+			{
+				// The machine's file in a folder that only root may create
+				Directory.CreateDirectory(Path.Combine(runner.Folder, "etc"));
+				Process.Start("chmod", "777 \"" + runner.Folder + "\"").WaitForExit();
+				RunningProgram p = runner.Start("BelmeRo", "--config", uid: 65534, environment: "COMPANION_MACHINE_CONFIG=" + Path.Combine(runner.Folder, "etc", "springcard", "companion.cfg"));
+				p.Close();
+				p.WaitExit();
+				Assert.Equal(3, (int)JObject.Parse(p.Output)["InstallFlavour"]);
+			}
+		}
+
 		/// <summary>The id of a running process whose command line holds the text, or 0.</summary>
 		private static int ProcessWith(string commandLine)
 		{

@@ -9,12 +9,11 @@ namespace CompanionService.Config
     public abstract class CompanionConfig
     {
         private Logger logger;
-        private int instance;
+        private static int instance;
 
         protected CompanionConfig()
         {
-            // The instance counter is per object and starts at zero, so every logger gets the tag
-            // "0".
+            // The instance counter is shared by all objects, so each logger gets its own tag.
             logger = new Logger(this, (instance++).ToString());
 
             if (SystemInfo.GetRuntimeSystem() == SystemInfo.RuntimeSystem.Windows)

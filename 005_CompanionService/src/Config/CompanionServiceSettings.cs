@@ -91,11 +91,7 @@ namespace CompanionService.Config
             set { serviceConfig.WriteBoolean(KeyboardWedgeStartReadersKey, value); }
         }
 
-        /// <summary>
-        /// This name does not match the KeyboardWedgeStartReaders property, so a convention-based
-        /// serializer will not link it to that property.
-        /// </summary>
-        public bool ShouldSerializeKeyboardWedgeStartStopReaders()
+        public bool ShouldSerializeKeyboardWedgeStartReaders()
         {
             return KeyboardWedgeEnabled;
         }

@@ -110,7 +110,7 @@ namespace CompanionService.Config
                 // finds a check overdue.
                 return DateTime.MinValue;
             }
-            set { config.WriteString(MyRegistryBranch(), VersionCheckLastKey, value.ToString("yyyy-MM-dd")); }
+            set { config.WriteString(MyRegistryBranch(), VersionCheckLastKey, value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)); }
         }
     }
 }

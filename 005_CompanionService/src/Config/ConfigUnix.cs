@@ -19,11 +19,15 @@ namespace CompanionService.Config
 
         public ConfigUnix()
         {
-            // Creating the /etc directory needs root; without it this constructor throws, and so
-            // does every config object built on Unix.
+            // Creating the /etc directory needs root; for another user the Machine branch reads its
+            // defaults and fails on write, while the User branch still works.
             string conf_dir = Path.GetDirectoryName(MachineConfigFile);
-            if (!Directory.Exists(conf_dir))
-                Directory.CreateDirectory(conf_dir);
+            try
+            {
+                if (!Directory.Exists(conf_dir))
+                    Directory.CreateDirectory(conf_dir);
+            }
+            catch (UnauthorizedAccessException) { }
 
             string conf_dir_user = Path.GetDirectoryName(UserConfigFile);
             if (!Directory.Exists(conf_dir_user))
@@ -31,29 +35,35 @@ namespace CompanionService.Config
         }
 
         /// <summary>
-        /// Returns null for any branch other than User or Machine; callers treat null as "default
-        /// on read, failure on write".
+        /// Returns null for any branch other than User or Machine, and when the file cannot be
+        /// opened (e.g. the Machine file for a user other than root); callers treat null as
+        /// "default on read, failure on write".
         /// </summary>
         protected CfgFile OpenConfigFile(ConfigBranch Branch, bool Writable)
         {
             CfgFile cfgFile = null;
 
-            switch (Branch)
+            try
             {
-                case ConfigBranch.User:
-                    if (Writable)
-                        cfgFile = CfgFile.OpenReadWrite(UserConfigFile, true);
-                    else
-                        cfgFile = CfgFile.OpenReadOnly(UserConfigFile);
-                    break;
+                switch (Branch)
+                {
+                    case ConfigBranch.User:
+                        if (Writable)
+                            cfgFile = CfgFile.OpenReadWrite(UserConfigFile, true);
+                        else
+                            cfgFile = CfgFile.OpenReadOnly(UserConfigFile);
+                        break;
 
-                case ConfigBranch.Machine:
-                    if (Writable)
-                        cfgFile = CfgFile.OpenReadWrite(MachineConfigFile, true);
-                    else
-                        cfgFile = CfgFile.OpenReadOnly(MachineConfigFile);
-                    break;
+                    case ConfigBranch.Machine:
+                        if (Writable)
+                            cfgFile = CfgFile.OpenReadWrite(MachineConfigFile, true);
+                        else
+                            cfgFile = CfgFile.OpenReadOnly(MachineConfigFile);
+                        break;
+                }
             }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
 
             return cfgFile;
         }

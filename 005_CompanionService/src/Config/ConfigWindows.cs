@@ -54,13 +54,15 @@ namespace CompanionService.Config
             switch (Branch)
             {
                 case ConfigBranch.User:
-                    if (null != Registry.CurrentUser.OpenSubKey(ApplicationRegistrySubKey))
-                        return true;
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ApplicationRegistrySubKey))
+                        if (null != key)
+                            return true;
                     break;
 
                 case ConfigBranch.Machine:
-                    if (null != Registry.LocalMachine.OpenSubKey(ApplicationRegistrySubKey))
-                        return true;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ApplicationRegistrySubKey))
+                        if (null != key)
+                            return true;
                     break;
             }
 
@@ -103,6 +105,7 @@ namespace CompanionService.Config
                         list.Add(string.Format("\t{0}={1}", name, value));
                     }
                 }
+                key.Close();
             }
 
             key = OpenKey(ConfigBranch.User, false);
@@ -121,6 +124,7 @@ namespace CompanionService.Config
                         list.Add(string.Format("\t{0}={1}", name, value));
                     }
                 }
+                key.Close();
             }
 
             if (list.Count == 0)
@@ -204,12 +208,14 @@ namespace CompanionService.Config
         {
             try
             {
-                RegistryKey key = OpenKey(Branch, false);
-                if (key == null)
-                    return DefaultValue;
-                // A value stored with another type makes the cast throw, and the catch returns the
-                // default.
-                return (String)key.GetValue(Name, DefaultValue);
+                using (RegistryKey key = OpenKey(Branch, false))
+                {
+                    if (key == null)
+                        return DefaultValue;
+                    // A value stored with another type makes the cast throw, and the catch returns the
+                    // default.
+                    return (String)key.GetValue(Name, DefaultValue);
+                }
             }
             catch
             {
@@ -241,12 +247,14 @@ namespace CompanionService.Config
         {
             try
             {
-                RegistryKey key = OpenKey(Branch, false);
-                if (key == null)
-                    return DefaultValue;
-                // The cast needs a DWORD; a string value such as "1" throws and falls back to
-                // DefaultValue.
-                return (int)key.GetValue(Name, DefaultValue);
+                using (RegistryKey key = OpenKey(Branch, false))
+                {
+                    if (key == null)
+                        return DefaultValue;
+                    // The cast needs a DWORD; a string value such as "1" throws and falls back to
+                    // DefaultValue.
+                    return (int)key.GetValue(Name, DefaultValue);
+                }
             }
             catch
             {

@@ -32,10 +32,14 @@ namespace CompanionService.LookupSetup
 
         void LookupProc(object dummy)
         {
-            // A tick can arrive after Stop has cleared the manager, so it is checked before use.
-            if (ndduManager != null)
+            // A tick can arrive while or after Stop closes the manager, so it is checked and used
+            // under the lock Stop holds.
+            lock (Globals.LookupSetupLock)
             {
-                ndduManager.Lookup();
+                if (ndduManager != null)
+                {
+                    ndduManager.Lookup();
+                }
             }
         }
 
@@ -92,28 +96,39 @@ namespace CompanionService.LookupSetup
             catch (Exception ex)
             {
                 logger.error("Failed to create NDDU manager ({0})", ex.Message);
+                // The run did not begin: no stop may end it later, and a manager that started is
+                // released (one that did not start fails to stop).
+                timerStop.Change(Timeout.Infinite, Timeout.Infinite);
+                try
+                {
+                    ndduManager.Stop();
+                    ndduManager.Close();
+                }
+                catch {}
                 errorMsg = T._("NDDU Port Already In Use");
                 return false;
             }
         }
 
         /// <summary>
-        /// Disarms both timers first so no tick or second stop races the close; OnStop fires only
-        /// when a manager was open, so End is broadcast once even if both the timer and End call
-        /// Stop.
+        /// Disarms both timers first; the close is done under the lock, and OnStop fires only when
+        /// a manager was open, so End is broadcast once even if both the timer and End call Stop.
         /// </summary>
         protected override void Stop()
         {
             timerLookup.Change(Timeout.Infinite, Timeout.Infinite);
             timerStop.Change(Timeout.Infinite, Timeout.Infinite);
 
-            if (ndduManager != null)
+            lock (Globals.LookupSetupLock)
             {
-                logger.trace("Closing NDDU");
-                ndduManager.Stop();
-                ndduManager.Close();
-                ndduManager = null;
-                OnStop();
+                if (ndduManager != null)
+                {
+                    logger.trace("Closing NDDU");
+                    ndduManager.Stop();
+                    ndduManager.Close();
+                    ndduManager = null;
+                    OnStop();
+                }
             }
         }
 

@@ -133,7 +133,9 @@ namespace CompanionService.LookupSetup
 
             try
             {
-                Stop();
+                // The device's answer came first: it has stopped the run and reports it
+                if (!Stop())
+                    return;
             }
             catch (Exception ex)
             {
@@ -160,7 +162,9 @@ namespace CompanionService.LookupSetup
             timerStop.Change(Timeout.Infinite, Timeout.Infinite);
             try
             {
-                Stop();
+                // The timeout came first: it has stopped the run and reported the failure
+                if (!Stop())
+                    return;
             }
             catch (Exception ex)
             {
@@ -209,6 +213,15 @@ namespace CompanionService.LookupSetup
             catch (Exception ex)
             {
                 logger.error("Failed to create NDDU manager ({0})", ex.Message);
+                // No timeout may report a second failure, and a manager that started is released
+                // (one that did not start fails to stop).
+                timerStop.Dispose();
+                try
+                {
+                    ndduManager.Stop();
+                    ndduManager.Close();
+                }
+                catch {}
                 errorMsg = T._("NDDU Port Already In Use");
                 Running = false;
                 return false;
@@ -216,19 +229,21 @@ namespace CompanionService.LookupSetup
         }
 
         /// <summary>
-        /// Besides closing the socket, clears the global instance, but only if it still refers to
-        /// this run.
+        /// Besides closing the socket and releasing the timer, clears the global instance, but only
+        /// if it still refers to this run. The manager is taken once, so when the timeout and the
+        /// device's answer both stop the run, only the one that closed it gets true.
         /// </summary>
-        void Stop()
+        bool Stop()
         {
             Running = false;
 
-            if (ndduManager != null)
+            NdduManager manager = Interlocked.Exchange(ref ndduManager, null);
+            if (manager != null)
             {
                 logger.trace("Closing NDDU");
-                ndduManager.Stop();
-                ndduManager.Close();
-                ndduManager = null;
+                manager.Stop();
+                manager.Close();
+                timerStop.Dispose();
             }
 
             // The lock keeps this check-and-clear atomic against other code using the global
@@ -240,6 +255,7 @@ namespace CompanionService.LookupSetup
                     Globals.LookupSetupInstance = null;
                 }
             }
+            return manager != null;
         }
 
         /// <summary>
