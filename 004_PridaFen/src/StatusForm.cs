@@ -24,7 +24,8 @@ namespace PridaFen
                 eREST.Text = serviceStatus.RestUri;
                 eWebSocket.Text = serviceStatus.WebSocketUri;
 
-                eInstallationMode1.Text = serviceConfig.InstallFlavour.ToString();
+                if (serviceConfig != null)
+                    eInstallationMode1.Text = serviceConfig.InstallFlavour.ToString();
                 eExecutionMode.Text = serviceStatus.Mode;
 
                 // The three panels share one position and size, so each branch leaves exactly one
