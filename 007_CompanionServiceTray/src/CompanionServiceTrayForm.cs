@@ -248,7 +248,9 @@ namespace CompanionServiceTray
         private async void StopLater(int time_ms)
         {
             await Task.Delay(time_ms);
-            stopEvent.Set();
+            EventWaitHandle stop = stopEvent;
+            if (stop != null)
+                stop.Set();
         }
 
         public void StopRequest()
@@ -574,7 +576,9 @@ namespace CompanionServiceTray
         {
             // One-shot timer. Autokill shuts down through the stop event like any other stop.
             this.timerKill.Enabled = false;
-            stopEvent.Set();
+            EventWaitHandle stop = stopEvent;
+            if (stop != null)
+                stop.Set();
         }
 
         /// <summary>
