@@ -60,11 +60,11 @@ namespace CompanionService
 
             // Stops and disposes the core once and drops it. After that, notifications, stop
             // requests and reset requests are ignored.
-            if (serviceCore != null)
+            CompanionServiceCore core = System.Threading.Interlocked.Exchange(ref serviceCore, null);
+            if (core != null)
             {
-                serviceCore.Stop();
-                serviceCore.Dispose();
-                serviceCore = null;
+                core.Stop();
+                core.Dispose();
             }
 
             Logger.Info("Service stopped");

@@ -41,11 +41,11 @@ namespace CompanionService
             await System.Threading.Tasks.Task.Delay(time_ms);
             Logger.Trace("Stopping the service");
 
-            if (serviceCore != null)
+            CompanionServiceCore core = System.Threading.Interlocked.Exchange(ref serviceCore, null);
+            if (core != null)
             {
-                serviceCore.Stop();
-                serviceCore.Dispose();
-                serviceCore = null;
+                core.Stop();
+                core.Dispose();
             }
 
             Console.WriteLine("Hit any key to close the windows");
