@@ -143,12 +143,7 @@ namespace SpringCoreDirectCli
         /// </summary>
         private string keyForJson(string k)
         {
-            if (jsonOutput)
-            {
-                return string.Format("\"{0}\": ", k);
-            }
-            else
-                return k + "=";
+            return quoteForJson(k) + (jsonOutput ? ": " : "=");
         }
 
         protected void main(string[] args)
