@@ -90,8 +90,7 @@ namespace SpringCoreDirectCli
                 }
                 else
                 {
-                    string s = mainStrParam.ToLower();
-                    switch (s)
+                    switch (mainStrParam.ToLower())
                     {
                         case "const":
                         case "consts":
