@@ -374,10 +374,10 @@ namespace SpringCoreDirectCli
                                                 if (sub_sub_child.NodeType == XmlNodeType.Comment)
                                                     continue;
                                                 byte reg = getByteFromFormattedHex(sub_sub_child.Attributes.GetNamedItem("registerLogicalAddress").Value);
-                                                byte[] fwd = getBytesFromFormattedHex(sub_sub_child.Attributes.GetNamedItem("registerValue").Value);
+                                                byte[] value = getBytesFromFormattedHex(sub_sub_child.Attributes.GetNamedItem("registerValue").Value);
                                                 logger.debug(sub_sub_child.Attributes.GetNamedItem("registerLogicalAddress").Value + "=" + sub_sub_child.Attributes.GetNamedItem("registerValue").Value);
                                                 nvm_custom.Add(reg);
-                                                nvm_custom.AddRange(fwd);
+                                                nvm_custom.AddRange(value);
                                             }
                                         }
                                         else
