@@ -55,8 +55,7 @@ namespace SpringCoreDirectCli
 			{
 				ConsoleColor(System.ConsoleColor.Yellow);
 				// The decode starts at offset 1 so the status byte never appears in the text line.
-				String tmp = StrUtils.ToStr_UTF8(result, 1);
-				Console.WriteLine("       {0}", tmp);
+				Console.WriteLine("       {0}", StrUtils.ToStr_UTF8(result, 1));
 				ConsoleColor();
 			}
 
