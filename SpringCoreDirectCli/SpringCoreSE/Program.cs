@@ -323,13 +323,13 @@ namespace SpringCoreDirectCli
         {
             // --raw takes an optional argument: with a hex value it supplies input data, and
             // without one it asks for raw console output instead of a file.
-            options.Add(new LongOpt("raw", Argument.Optional, null, (int)'r'));
+            options.Add(new LongOpt("raw", Argument.Optional, null, 'r'));
 
-            options.Add(new LongOpt("no-div", Argument.No, null, (int)'N'));
-            options.Add(new LongOpt("keep", Argument.No, null, (int)'k'));
-            options.Add(new LongOpt("force", Argument.No, null, (int)'y'));
-            options.Add(new LongOpt("dump", Argument.No, null, (int)'d'));
-            options.Add(new LongOpt("factory", Argument.No, null, (int)'F'));
+            options.Add(new LongOpt("no-div", Argument.No, null, 'N'));
+            options.Add(new LongOpt("keep", Argument.No, null, 'k'));
+            options.Add(new LongOpt("force", Argument.No, null, 'y'));
+            options.Add(new LongOpt("dump", Argument.No, null, 'd'));
+            options.Add(new LongOpt("factory", Argument.No, null, 'F'));
         }
 
         protected override void OverrideArgsString(ref string optstring)
