@@ -1065,13 +1065,13 @@ namespace SpringCoreDirectCli
 
                 case Action.ReadCertificate:
 
-                    byte[] pubKey;
+                    byte[] der;
 
-                    if (!device.Control.ReadPkiCertificate(programParameters.crtIndex, out pubKey))
+                    if (!device.Control.ReadPkiCertificate(programParameters.crtIndex, out der))
                     {
                         Console.WriteLine("Failed to read the certificate from the device");
                     }
-                    else if (pubKey == null || pubKey.Length == 0)
+                    else if (der == null || der.Length == 0)
                     {
                         Console.WriteLine("The device does not have a certificate at index {0}", programParameters.crtIndex);
                     }
@@ -1079,8 +1079,8 @@ namespace SpringCoreDirectCli
                     {
                         success = true;
 
-                        logger.debug("Got CRT, PER size={0}", pubKey.Length);
-                        string pemCert = PEM.Create("CERTIFICATE", pubKey);
+                        logger.debug("Got CRT, PER size={0}", der.Length);
+                        string pemCert = PEM.Create("CERTIFICATE", der);
 
                         if (outputFiles == null)
                         {
