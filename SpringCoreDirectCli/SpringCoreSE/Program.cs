@@ -323,13 +323,13 @@ namespace SpringCoreDirectCli
         {
             // --raw takes an optional argument: with a hex value it supplies input data, and
             // without one it asks for raw console output instead of a file.
-            options.Add(new LongOpt("raw", Argument.Optional, null, (int)'r'));
+            options.Add(new LongOpt("raw", Argument.Optional, null, 'r'));
 
-            options.Add(new LongOpt("no-div", Argument.No, null, (int)'N'));
-            options.Add(new LongOpt("keep", Argument.No, null, (int)'k'));
-            options.Add(new LongOpt("force", Argument.No, null, (int)'y'));
-            options.Add(new LongOpt("dump", Argument.No, null, (int)'d'));
-            options.Add(new LongOpt("factory", Argument.No, null, (int)'F'));
+            options.Add(new LongOpt("no-div", Argument.No, null, 'N'));
+            options.Add(new LongOpt("keep", Argument.No, null, 'k'));
+            options.Add(new LongOpt("force", Argument.No, null, 'y'));
+            options.Add(new LongOpt("dump", Argument.No, null, 'd'));
+            options.Add(new LongOpt("factory", Argument.No, null, 'F'));
         }
 
         protected override void OverrideArgsString(ref string optstring)
@@ -1065,13 +1065,13 @@ namespace SpringCoreDirectCli
 
                 case Action.ReadCertificate:
 
-                    byte[] pubKey;
+                    byte[] der;
 
-                    if (!device.Control.ReadPkiCertificate(programParameters.crtIndex, out pubKey))
+                    if (!device.Control.ReadPkiCertificate(programParameters.crtIndex, out der))
                     {
                         Console.WriteLine("Failed to read the certificate from the device");
                     }
-                    else if (pubKey == null || pubKey.Length == 0)
+                    else if (der == null || der.Length == 0)
                     {
                         Console.WriteLine("The device does not have a certificate at index {0}", programParameters.crtIndex);
                     }
@@ -1079,8 +1079,8 @@ namespace SpringCoreDirectCli
                     {
                         success = true;
 
-                        logger.debug("Got CRT, PER size={0}", pubKey.Length);
-                        string pemCert = PEM.Create("CERTIFICATE", pubKey);
+                        logger.debug("Got CRT, PER size={0}", der.Length);
+                        string pemCert = PEM.Create("CERTIFICATE", der);
 
                         if (outputFiles == null)
                         {
