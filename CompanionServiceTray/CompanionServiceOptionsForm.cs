@@ -319,8 +319,8 @@ namespace CompanionServiceTray
         {
             // Each reset link is shown only while its port differs from the value it restores:
             // 3998 for REST and 3997 for WebSocket.
-            lkSystemRestPortDefault.Visible = (eSystemRestPort.Value != 3998);
-            lkSystemWsPortDefault.Visible = (eSystemWsPort.Value != 3997);
+            lkSystemRestPortDefault.Visible = (eSystemRestPort.Value != CompanionServiceConfig.DefaultRestPort);
+            lkSystemWsPortDefault.Visible = (eSystemWsPort.Value != CompanionServiceConfig.DefaultWebSocketPort);
             btnSave.Enabled = changed;
         }
 
@@ -548,23 +548,23 @@ namespace CompanionServiceTray
 
         private void lkSystemRestPortDefault_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            eSystemRestPort.Value = 3998;
+            eSystemRestPort.Value = CompanionServiceConfig.DefaultRestPort;
         }
 
         private void lkSystemWsPortDefault_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            eSystemWsPort.Value = 3997;
+            eSystemWsPort.Value = CompanionServiceConfig.DefaultWebSocketPort;
         }
 
         private void eSystemRestPort_ValueChanged(object sender, EventArgs e)
         {
-            lkSystemRestPortDefault.Visible = (eSystemRestPort.Value != 3998);
+            lkSystemRestPortDefault.Visible = (eSystemRestPort.Value != CompanionServiceConfig.DefaultRestPort);
             ContentChanged();
         }
 
         private void eSystemWsPort_ValueChanged(object sender, EventArgs e)
         {
-            lkSystemWsPortDefault.Visible = (eSystemWsPort.Value != 3997);
+            lkSystemWsPortDefault.Visible = (eSystemWsPort.Value != CompanionServiceConfig.DefaultWebSocketPort);
             ContentChanged();
         }
 
