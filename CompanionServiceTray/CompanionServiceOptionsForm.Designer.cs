@@ -502,7 +502,7 @@ namespace CompanionServiceTray
             this.Name = "CompanionServiceOptionsForm";
             this.ShowInTaskbar = false;
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.CompanionServiceOptionsForm_FormClosed);
-            this.Load += new System.EventHandler(this.CompanionServicePreferencesForm_Load);
+            this.Load += new System.EventHandler(this.CompanionServiceOptionsForm_Load);
             this.statusStrip.ResumeLayout(false);
             this.statusStrip.PerformLayout();
             this.pLeft.ResumeLayout(false);

@@ -151,7 +151,7 @@ namespace CompanionServiceTray
             timerUpdateServiceState.Enabled = true;
         }
 
-        private void CompanionServicePreferencesForm_Load(object sender, EventArgs e)
+        private void CompanionServiceOptionsForm_Load(object sender, EventArgs e)
         {
             // Setting the controls below fires their change handlers. While locked is set,
             // ContentChanged leaves the changed flag alone, so loading does not count as a user
