@@ -939,13 +939,13 @@ namespace SpringCoreDirectCli
 
                     if (dontDetectDevice)
                     {
-                        byte[] subjectHash1 = new byte[48];
+                        byte[] testSubject = new byte[48];
 
                         byte[] hash1;
                         // SHA-384 is used for both hashing and signing. A signature made with a
                         // different hash in PKIGenerateSignature would not verify against this
                         // hash.
-                        if (!sam.PKIGenerateHash(SamAV.EPKIHash.SHA384, subjectHash1, out hash1))
+                        if (!sam.PKIGenerateHash(SamAV.EPKIHash.SHA384, testSubject, out hash1))
                         {
                             Console.WriteLine("Failed to compute the hash of the subject using the SAM");
                             break;
