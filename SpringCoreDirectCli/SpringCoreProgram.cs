@@ -482,7 +482,7 @@ namespace SpringCoreDirectCli
 						// A numeric level overrides the TRACE default; a missing or non-numeric
 						// argument leaves TRACE.
 						if ((arg != null) && Int32.TryParse(arg, out v))
-							Logger.ConsoleLevel = (SpringCard.LibCs.Logger.Level)Logger.IntToLevel(v);
+							Logger.ConsoleLevel = Logger.IntToLevel(v);
 						break;
 					case 'h':	// --help / -h
 						// Informational options return false, so StartupCommon stops without
