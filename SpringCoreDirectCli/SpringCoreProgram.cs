@@ -816,16 +816,16 @@ namespace SpringCoreDirectCli
 				// Each device is opened briefly just to read its product name, and the first match
 				// decides the index. If nothing matches, the code falls through to the normal
 				// index checks with the index unchanged.
-				foreach (var device_ in deviceList)
+				foreach (var devicePath in deviceList)
 				{ 
 					DirectDevice device = CreateAndOpenDevice(deviceList, i, null);
 					if (device != null)
 					{
-						string tempName = device.GetProductName();
+						string productName = device.GetProductName();
 						device.Close();
-						if ((tempName != null) && WildCardMatch(wildcard, tempName))
+						if ((productName != null) && WildCardMatch(wildcard, productName))
 						{
-							Console.WriteLine(string.Format("Matching device {0}: {1}", i, tempName));
+							Console.WriteLine(string.Format("Matching device {0}: {1}", i, productName));
 							deviceIndex = i;
 							return true;
 						}
@@ -844,7 +844,7 @@ namespace SpringCoreDirectCli
 				else
 				{
 					Console.WriteLine("Found {0} possibly SpringCore compliant device(s):", deviceList.Count);
-					foreach (var device_ in deviceList)
+					foreach (var devicePath in deviceList)
 					{
 						DirectDevice device = CreateAndOpenDevice(deviceList, i, null);
 						if (device != null)
@@ -852,14 +852,14 @@ namespace SpringCoreDirectCli
 							string buffer = device.GetVendorName();
 							if (String.IsNullOrEmpty(buffer))
 								buffer = "Unknow";
-							string temp2 = device.GetProductName();
-							if (String.IsNullOrEmpty(temp2))
-								temp2 = "Unknow";
+							string productName = device.GetProductName();
+							if (String.IsNullOrEmpty(productName))
+								productName = "Unknow";
 							string cardVariant = device.GetDetectedProductVariant();
 							if (String.IsNullOrEmpty(cardVariant))
-								Console.WriteLine("\t{0}: {1} {2}", i, buffer, temp2);
+								Console.WriteLine("\t{0}: {1} {2}", i, buffer, productName);
 							else
-								Console.WriteLine("\t{0}: {1} {2} {3}", i, buffer, temp2, cardVariant);
+								Console.WriteLine("\t{0}: {1} {2} {3}", i, buffer, productName, cardVariant);
 							if (showDeviceDetails)
 							{
 								buffer = device.GetSerialNumber();
@@ -874,7 +874,7 @@ namespace SpringCoreDirectCli
 								buffer = device.GetFirmwareName();
 								if (!String.IsNullOrEmpty(buffer))
 									Console.WriteLine("\t\tFirmware:      {0}", buffer);
-								Console.WriteLine("\t\tDevice Path:   {0}", device_);
+								Console.WriteLine("\t\tDevice Path:   {0}", devicePath);
 							}
 							device.Close();
 						}
