@@ -94,12 +94,12 @@ namespace SpringCoreFlashCli
                     {
                         // Each line is trimmed and joined with one space, so "a\r\n  b" becomes "a
                         // b"; a trailing newline leaves a trailing space.
-                        var pp = meta.Split('\n');
-                        for (int i = 0; i < pp.Length; i++)
+                        var lines = meta.Split('\n');
+                        for (int i = 0; i < lines.Length; i++)
                         {
                             if (i > 0)
                                 Console.Write(" ");
-                            Console.Write(pp[i].Trim());
+                            Console.Write(lines[i].Trim());
                         }
                         Console.WriteLine();
                     }
