@@ -77,8 +77,7 @@ namespace SpringCoreFlashCli
                     string meta;
                     if (filenameFlag)
                     {
-                        var filename = Path.GetFileName(inputFileName);
-                        meta = DirectDevice.DFUI.GetDfuMeta(content, filename);
+                        meta = DirectDevice.DFUI.GetDfuMeta(content, Path.GetFileName(inputFileName));
                     }
                     else
                     {
