@@ -78,10 +78,9 @@ namespace PridaFen
             lo.Add(new LongOpt("pause", Argument.No, null, 'w'));
             lo.Add(new LongOpt("help", Argument.No, null, 'h'));
 
-            var Argv = args;
             var exeName = "PridaFen.exe";
             // "v::" gives -v an optional value; W, w and h take none.
-            g = new Getopt(exeName, Argv, "Wv::wh", lo.ToArray());
+            g = new Getopt(exeName, args, "Wv::wh", lo.ToArray());
             g.Opterr = true;
 
             while ((opt = g.getopt()) != -1)
