@@ -571,7 +571,7 @@ namespace CompanionService.DeviceObjects
 			// With WriteOnlyIndividuals the whole map is checked before anything is written. A
 			// single register outside IndividualRegisters rejects the request, and in that case
 			// the device is neither touched nor reset.
-			if (((WriteConfigFlags)writeFlags & WriteConfigFlags.WriteOnlyIndividuals) != 0)
+			if ((writeFlags & WriteConfigFlags.WriteOnlyIndividuals) != 0)
 			{
 				// Make sure only Individual registers are concerned
 				logger.debug("Writing only individual registers");
@@ -591,7 +591,7 @@ namespace CompanionService.DeviceObjects
 				logger.debug("Restoring out-of-factory configuration");
 				// The PreserveIndividuals flag is passed through here, so the factory restore
 				// itself keeps the individual registers when that flag is set.
-				if (!Direct.Control.LoadFactoryConfig(((WriteConfigFlags)writeFlags & WriteConfigFlags.PreserveIndividuals) != 0))
+				if (!Direct.Control.LoadFactoryConfig((writeFlags & WriteConfigFlags.PreserveIndividuals) != 0))
 				{
 					logger.trace("Failed to load factory config");
 					errorMsg = GuessErrorMessage();
@@ -663,7 +663,7 @@ namespace CompanionService.DeviceObjects
 			// ComputeGuid derives the ConfigId from the factory ConfigId (read after the restore
 			// above) and the registers being written. The result is stored back into the map, so
 			// it is written together with the other registers.
-			if (((WriteConfigFlags)writeFlags & WriteConfigFlags.ComputeGuid) != 0)
+			if ((writeFlags & WriteConfigFlags.ComputeGuid) != 0)
 			{
 				logger.debug("Reading the out-of-factory ConfigId");
 				byte[] oldConfigGuid;
@@ -776,7 +776,7 @@ namespace CompanionService.DeviceObjects
 			// By default the device resets after a successful write so that it takes up the new
 			// configuration. Callers must expect the device to disappear for a while when
 			// deviceResetting is true.
-			if (((WriteConfigFlags)writeFlags & WriteConfigFlags.DontResetAfterWrite) == 0)
+			if ((writeFlags & WriteConfigFlags.DontResetAfterWrite) == 0)
 			{
 				logger.debug("Resetting the device");
 				deviceResetting = true;

@@ -395,7 +395,7 @@ namespace CompanionService.DeviceObjects
                             switch (classDescriptor)
                             {
                                 case 0x00:
-                                    logger.debug("USB CLass descritor = 0x" + ((Enum)interfaceDescriptor.Class).ToString("X02"));
+                                    logger.debug("USB CLass descritor = 0x" + interfaceDescriptor.Class.ToString("X02"));
                                     break;
 
                                 case 0x01:
