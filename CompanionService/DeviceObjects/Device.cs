@@ -880,7 +880,7 @@ namespace CompanionService.DeviceObjects
 			return WriteConfig(null, writeFlags, out deviceResetting, out configInfo, out errorMsg);
 		}
 
-		protected virtual bool ReadBooloaderInfo(out BootloaderInfo value)
+		protected virtual bool ReadBootloaderInfo(out BootloaderInfo value)
 		{
 			value = null;
 			DirectDevice.GetData.BootloaderFlags cls;
@@ -910,7 +910,7 @@ namespace CompanionService.DeviceObjects
 
 		public string ReadBootloaderInfo()
 		{
-			if (ReadBooloaderInfo(out BootloaderInfo info))
+			if (ReadBootloaderInfo(out BootloaderInfo info))
 				return JsonConvert.SerializeObject(info);
 			else
 				return null;
