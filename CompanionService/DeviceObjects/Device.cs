@@ -883,27 +883,27 @@ namespace CompanionService.DeviceObjects
 		protected virtual bool ReadBootloaderInfo(out BootloaderInfo value)
 		{
 			value = null;
-			DirectDevice.GetData.BootloaderFlags cls;
+			DirectDevice.GetData.BootloaderFlags flags;
 
-			cls = Direct.Control.GetBootloaderFlags();
-			if (cls == null) return false;
+			flags = Direct.Control.GetBootloaderFlags();
+			if (flags == null) return false;
 
 			value = new BootloaderInfo();
-			value.Version = cls.Version;
-			value.Timeout = cls.Timeout;
-			value.Present = cls.Present;
-			value.ForceBootloader = cls.ForceBootloader;
-			value.ColdReset = cls.ColdReset;
-			value.JustFlashed = cls.JustFlashed;
-			value.HasStorage = cls.HasStorage;
-			value.HasVegas = cls.HasVegas;
-			value.HasBattery = cls.HasBattery;
-			value.HasUsb = cls.HasUsb;
-			value.HasEthernet = cls.HasEthernet;
-			value.HasAesHW = cls.HasAesHW;
-			value.FirmwareBegin = cls.FirmwareBegin;
-			value.FirmwareEnd = cls.FirmwareEnd;
-			value.Rfu = cls.Rfu;
+			value.Version = flags.Version;
+			value.Timeout = flags.Timeout;
+			value.Present = flags.Present;
+			value.ForceBootloader = flags.ForceBootloader;
+			value.ColdReset = flags.ColdReset;
+			value.JustFlashed = flags.JustFlashed;
+			value.HasStorage = flags.HasStorage;
+			value.HasVegas = flags.HasVegas;
+			value.HasBattery = flags.HasBattery;
+			value.HasUsb = flags.HasUsb;
+			value.HasEthernet = flags.HasEthernet;
+			value.HasAesHW = flags.HasAesHW;
+			value.FirmwareBegin = flags.FirmwareBegin;
+			value.FirmwareEnd = flags.FirmwareEnd;
+			value.Rfu = flags.Rfu;
 			
 			return true;
 		}
