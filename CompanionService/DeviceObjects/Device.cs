@@ -571,7 +571,7 @@ namespace CompanionService.DeviceObjects
 			// With WriteOnlyIndividuals the whole map is checked before anything is written. A
 			// single register outside IndividualRegisters rejects the request, and in that case
 			// the device is neither touched nor reset.
-			if (((WriteConfigFlags)writeFlags & WriteConfigFlags.WriteOnlyIndividuals) != 0)
+			if ((writeFlags & WriteConfigFlags.WriteOnlyIndividuals) != 0)
 			{
 				// Make sure only Individual registers are concerned
 				logger.debug("Writing only individual registers");
@@ -591,7 +591,7 @@ namespace CompanionService.DeviceObjects
 				logger.debug("Restoring out-of-factory configuration");
 				// The PreserveIndividuals flag is passed through here, so the factory restore
 				// itself keeps the individual registers when that flag is set.
-				if (!Direct.Control.LoadFactoryConfig(((WriteConfigFlags)writeFlags & WriteConfigFlags.PreserveIndividuals) != 0))
+				if (!Direct.Control.LoadFactoryConfig((writeFlags & WriteConfigFlags.PreserveIndividuals) != 0))
 				{
 					logger.trace("Failed to load factory config");
 					errorMsg = GuessErrorMessage();
@@ -663,7 +663,7 @@ namespace CompanionService.DeviceObjects
 			// ComputeGuid derives the ConfigId from the factory ConfigId (read after the restore
 			// above) and the registers being written. The result is stored back into the map, so
 			// it is written together with the other registers.
-			if (((WriteConfigFlags)writeFlags & WriteConfigFlags.ComputeGuid) != 0)
+			if ((writeFlags & WriteConfigFlags.ComputeGuid) != 0)
 			{
 				logger.debug("Reading the out-of-factory ConfigId");
 				byte[] oldConfigGuid;
@@ -776,7 +776,7 @@ namespace CompanionService.DeviceObjects
 			// By default the device resets after a successful write so that it takes up the new
 			// configuration. Callers must expect the device to disappear for a while when
 			// deviceResetting is true.
-			if (((WriteConfigFlags)writeFlags & WriteConfigFlags.DontResetAfterWrite) == 0)
+			if ((writeFlags & WriteConfigFlags.DontResetAfterWrite) == 0)
 			{
 				logger.debug("Resetting the device");
 				deviceResetting = true;
@@ -880,37 +880,37 @@ namespace CompanionService.DeviceObjects
 			return WriteConfig(null, writeFlags, out deviceResetting, out configInfo, out errorMsg);
 		}
 
-		protected virtual bool ReadBooloaderInfo(out BootloaderInfo value)
+		protected virtual bool ReadBootloaderInfo(out BootloaderInfo value)
 		{
 			value = null;
-			DirectDevice.GetData.BootloaderFlags cls;
+			DirectDevice.GetData.BootloaderFlags flags;
 
-			cls = Direct.Control.GetBootloaderFlags();
-			if (cls == null) return false;
+			flags = Direct.Control.GetBootloaderFlags();
+			if (flags == null) return false;
 
 			value = new BootloaderInfo();
-			value.Version = cls.Version;
-			value.Timeout = cls.Timeout;
-			value.Present = cls.Present;
-			value.ForceBootloader = cls.ForceBootloader;
-			value.ColdReset = cls.ColdReset;
-			value.JustFlashed = cls.JustFlashed;
-			value.HasStorage = cls.HasStorage;
-			value.HasVegas = cls.HasVegas;
-			value.HasBattery = cls.HasBattery;
-			value.HasUsb = cls.HasUsb;
-			value.HasEthernet = cls.HasEthernet;
-			value.HasAesHW = cls.HasAesHW;
-			value.FirmwareBegin = cls.FirmwareBegin;
-			value.FirmwareEnd = cls.FirmwareEnd;
-			value.Rfu = cls.Rfu;
+			value.Version = flags.Version;
+			value.Timeout = flags.Timeout;
+			value.Present = flags.Present;
+			value.ForceBootloader = flags.ForceBootloader;
+			value.ColdReset = flags.ColdReset;
+			value.JustFlashed = flags.JustFlashed;
+			value.HasStorage = flags.HasStorage;
+			value.HasVegas = flags.HasVegas;
+			value.HasBattery = flags.HasBattery;
+			value.HasUsb = flags.HasUsb;
+			value.HasEthernet = flags.HasEthernet;
+			value.HasAesHW = flags.HasAesHW;
+			value.FirmwareBegin = flags.FirmwareBegin;
+			value.FirmwareEnd = flags.FirmwareEnd;
+			value.Rfu = flags.Rfu;
 			
 			return true;
 		}
 
 		public string ReadBootloaderInfo()
 		{
-			if (ReadBooloaderInfo(out BootloaderInfo info))
+			if (ReadBootloaderInfo(out BootloaderInfo info))
 				return JsonConvert.SerializeObject(info);
 			else
 				return null;
