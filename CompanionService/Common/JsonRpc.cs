@@ -60,13 +60,13 @@ namespace CompanionService.Common
         /// </summary>
         public static JsonRpcResponse Create(JsonRpcRequest request, JsonableObject result)
         {
-            JsonRpcResponse dr = new JsonRpcResponse
+            JsonRpcResponse response = new JsonRpcResponse
             {
                 Id = request.Id,
                 Result = result.ToJObject()
             };
 
-            return dr;
+            return response;
         }
     }
 
@@ -101,7 +101,7 @@ namespace CompanionService.Common
         {
             try
             {
-                return ((Codes)code).ToString().Replace("_", " ");
+                return code.ToString().Replace("_", " ");
             }
             catch
             {
