@@ -29,7 +29,7 @@ namespace CompanionService.Common
         public static CompanionServiceConfig ServiceConfig;
 
 
-        public static void Init(ICompanionServiceBase serviceObject, CompanionServiceConfig serviceConfig)
+        public static void Init(ICompanionServiceBase host, CompanionServiceConfig serviceConfig)
         {
             // The event queue is created before anything else so components built below can
             // already post events to it.
@@ -39,7 +39,7 @@ namespace CompanionService.Common
             ServiceConfig = serviceConfig;
             // ServiceObject reads ServiceConfig indirectly through GetSettings, so the config must
             // be assigned first.
-            Service = new ServiceObject(serviceObject);
+            Service = new ServiceObject(host);
 
             Logger.Info("Enumerating the devices");
             Devices = new DeviceListObject();

@@ -22,24 +22,24 @@ namespace CompanionService.Common
         public string Platform;
         public string Mode;
 
-        private ICompanionServiceBase serviceObject;
+        private ICompanionServiceBase host;
 
-        public ServiceObject(ICompanionServiceBase serviceObject)
+        public ServiceObject(ICompanionServiceBase host)
         {
-            this.serviceObject = serviceObject;
+            this.host = host;
             // Version comes from the product version of the file holding this assembly, not the
             // assembly version.
             FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(Assembly.GetAssembly(typeof(ServiceObject)).Location);
             Version = fvi.ProductVersion;
             // Lowercased so clients compare platform names without caring about case.
             Platform = SystemInfo.GetRuntimeSystem().ToString().ToLower();
-            Mode = serviceObject.GetMode();
-            UniqueId = serviceObject.GetUniqueId();
+            Mode = host.GetMode();
+            UniqueId = host.GetUniqueId();
         }
 
         public void BroadcastEventMessage(JsonRpcEvent json_message)
         {
-            serviceObject.BroadcastEventMessage(json_message.ToString());
+            host.BroadcastEventMessage(json_message.ToString());
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace CompanionService.Common
             // Title and Icon may be null; only Text is required.
             if (!string.IsNullOrEmpty(request.Text))
             {
-                serviceObject.NotifyUser(request.Time, request.Title, request.Text, request.Icon);
+                host.NotifyUser(request.Time, request.Title, request.Text, request.Icon);
             }
 
             return true;
@@ -151,11 +151,11 @@ namespace CompanionService.Common
             switch (request.Command.ToLower())
             {
                 case "stop":
-                    serviceObject.StopRequest();
+                    host.StopRequest();
                     break;
 
                 case "reset":
-                    serviceObject.ResetRequest();
+                    host.ResetRequest();
                     break;
 
                 default:
