@@ -21,7 +21,6 @@ namespace CompanionService.WebSocket
         /// </summary>
         public static JsonRpc ProcessClientRequest(CompanionService.Common.JsonRpcRequest request)
         {
-            string method = request.Method.ToLower();
             JsonableObject data = null;
             SpringCard.LibCs.Logger logger = new SpringCard.LibCs.Logger(typeof(PcscCommands).Name + ":ProcessClientRequest");
 

@@ -47,7 +47,6 @@ namespace CompanionService.WebSocket
         /// </summary>
         public static JsonRpc ProcessClientRequest(JsonRpcRequest request)
         {
-            string method = request.Method.ToLower();
             JsonableObject data = null;
 
             string[] fields = request.Method.Split('.');
