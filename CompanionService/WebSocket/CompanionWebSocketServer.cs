@@ -134,13 +134,13 @@ namespace CompanionService.WebSocket
         {
             JsonRpcRequest request = null;
             JsonRpc response = null;
-            string strInput = null;
+            string text = null;
             try
             {
                 // Receiving the message
-                strInput = context.DataFrame.ToString();
-                this.logger.debug("WebSocket --> {0}", strInput);
-                request = JsonRpcRequest.Create(context, strInput);
+                text = context.DataFrame.ToString();
+                this.logger.debug("WebSocket --> {0}", text);
+                request = JsonRpcRequest.Create(context, text);
             }
             catch (System.Exception ex)
             {
@@ -178,9 +178,9 @@ namespace CompanionService.WebSocket
                 }
             }
             // Sending the answer
-            strInput = response.ToString();
-            this.logger.debug("WebSocket <-- {0}", strInput);
-            context.Send(strInput);
+            text = response.ToString();
+            this.logger.debug("WebSocket <-- {0}", text);
+            context.Send(text);
         }
         private void OnSend(Alchemy.Classes.UserContext context)
         {
