@@ -84,12 +84,12 @@ namespace CompanionService.Status
 
 		public static CompanionServiceStatus ReadCurrent()
 		{
-			string stream = SharedStatus.Read();
+			string text = SharedStatus.Read();
 
 			try
 			{
-				Logger.Debug("Processing status string {0}", stream);
-				CompanionServiceStatus status = JsonConvert.DeserializeObject<CompanionServiceStatus>(stream);
+				Logger.Debug("Processing status string {0}", text);
+				CompanionServiceStatus status = JsonConvert.DeserializeObject<CompanionServiceStatus>(text);
 				Logger.Debug("Status is valid");
 				return status;
 			}
