@@ -1134,7 +1134,7 @@ namespace CompanionService.Rest
 		}
 
 		[RESTRoute(Method = HttpMethod.POST, PathInfo = "^/pcsc/reader/[-_0-9A-Za-z]+/control$")]
-		public void PostDeviceControl(HttpListenerContext context)
+		public void PostReaderControl(HttpListenerContext context)
 		{
 			string id = StripSlashes(context.Request.Url.Segments[context.Request.Url.Segments.Length - 2]);
 			logger.trace("POST /pcsc/reader/{0}/control", id);
