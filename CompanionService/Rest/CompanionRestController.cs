@@ -44,7 +44,7 @@ namespace CompanionService.Rest
 		{
 			logger.debug("Send OPTIONS");
 
-			context.Response.StatusCode = 200;
+			context.Response.StatusCode = (int)HttpCode.OK;
 			context.Response.StatusDescription = "OK";
 			context.Response.AddHeader("Content-Type", "application/json");
 			context.Response.AddHeader("Access-Control-Allow-Methods", "OPTIONS, GET, POST, PUT, DELETE");
