@@ -67,15 +67,15 @@ namespace CompanionService.Config
 
                 switch (flavour)
                 {
-                    case 1:
+                    case (int)EInstallFlavour.SingleUser:
                         _InstallFlavour = EInstallFlavour.SingleUser;
                         break;
 
-                    case 2:
+                    case (int)EInstallFlavour.AllUsersNoService:
                         _InstallFlavour = EInstallFlavour.AllUsersNoService;
                         break;
 
-                    case 3:
+                    case (int)EInstallFlavour.AllUsersWithService:
                         _InstallFlavour = EInstallFlavour.AllUsersWithService;
                         break;
 
