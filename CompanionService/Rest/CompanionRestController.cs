@@ -44,7 +44,7 @@ namespace CompanionService.Rest
 		{
 			logger.debug("Send OPTIONS");
 
-			context.Response.StatusCode = 200;
+			context.Response.StatusCode = (int)HttpCode.OK;
 			context.Response.StatusDescription = "OK";
 			context.Response.AddHeader("Content-Type", "application/json");
 			context.Response.AddHeader("Access-Control-Allow-Methods", "OPTIONS, GET, POST, PUT, DELETE");
@@ -1134,7 +1134,7 @@ namespace CompanionService.Rest
 		}
 
 		[RESTRoute(Method = HttpMethod.POST, PathInfo = "^/pcsc/reader/[-_0-9A-Za-z]+/control$")]
-		public void PostDeviceControl(HttpListenerContext context)
+		public void PostReaderControl(HttpListenerContext context)
 		{
 			string id = StripSlashes(context.Request.Url.Segments[context.Request.Url.Segments.Length - 2]);
 			logger.trace("POST /pcsc/reader/{0}/control", id);
